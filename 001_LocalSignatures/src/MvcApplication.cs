@@ -1,0 +1,46 @@
+namespace LocalSignatures
+{
+    using System;
+    using System.Web;
+    using System.Web.Mvc;
+    using System.Web.Routing;
+    using System.Reflection;
+    using System.Diagnostics;
+    using log4net;
+    using LocalSignatures.Interfaces;
+
+    public class MvcApplication : System.Web.HttpApplication
+    {
+        private static readonly ILog m_log = LogManager.GetLogger(typeof(MvcApplication));
+        private void Application_End(object sender, EventArgs e)
+        {
+            m_log.Info("-----------------------Application End----------------------------------");
+            Classes.RedisStore.DoUnscubscibe();
+
+            m_log.Info("-----------------------Application End completed----------------------------------");
+        }
+        protected void Application_Start()
+        {
+            log4net.Config.XmlConfigurator.Configure();
+            AreaRegistration.RegisterAllAreas();
+           
+            RouteConfig.RegisterRoutes(RouteTable.Routes);
+
+            var version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+
+            var v = log4net.LogManager.GetRepository().GetAppenders();
+
+            m_log.Info("-----------------------Application Start("+version+")----------------------------------");
+            foreach(var x in v)
+            {
+                m_log.Info("Logger running:"+x.Name);
+            }
+
+            ISignatureCache l = Classes.SignatureCache.GetSignatureCache();
+            m_log.Info("Cache count:" + l.GetCustomerListSize().ToString());
+            
+
+            m_log.Info("-----------------------Application Start Completed----------------------------------");
+        }
+    }
+}
