@@ -13,7 +13,7 @@ using System.Net.Mime;
 using Microsoft.Exchange.Data.Transport.Email;
 using Microsoft.Exchange.Data.Mime;
 using SELSARIO.MailSignatureStringTools;
-using li = LocalSignatures.LocalSignatureImageLibrary;
+using li = LocalSignatures.Classes.LocalSignatureImageLibrary;
 
 namespace LocalSignatures.Classes
 {
@@ -202,7 +202,7 @@ namespace LocalSignatures.Classes
                 // item, so all of them are passed by reference.
                 iRes = objHook.ProcessEmail(ref headers, ref mMailMessage, stIn, strModeratedBy, lstTerminatedBy, ref stOut, ref objItem);
 
-                if (iRes != SIGNATURE_STATUS.STATUS_OK)
+                if (iRes != SIGNATURE_STATUS.STATUS_SIGANTUREADDED)
                 {
                     AddError("A Signature was not applied:" + iRes.ToString());
                     m_log.Error("LocalSignatureGenerator:ProcessEmail returns an error:" + iRes.ToString());
@@ -488,16 +488,16 @@ Content-Type: multipart/alternative;
             objSignatureTemp = new MailSignature();
             TempConfig.SignatureID = -1;
             TempConfig.SignatureName = "LocalSignature";
-            TempConfig.ConfigType = SIGCONFIG_TYPE.CONFIG_TYPE_GROUP;
+            TempConfig.ConfigType = SIGCONFIG_TYPE.SIGCONFIG_GROUP;
             TempConfig.RuleName = "NoRule";
             TempConfig.GroupName = "NoUser";
 
             // load the signature
             objSignatureTemp.SignatureName = "NoName";
-            objSignatureTemp.InsertType = EMAIL_INSERT_TYPE.INSERT_NORMAL;
-            objSignatureTemp.InsertPosition = EMAIL_INSERT_POSITION.INSERT_BELOW_QUOTE;
+            objSignatureTemp.InsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL;
+            objSignatureTemp.InsertPosition = EMAIL_INSERT_POSITION.INSERT_REPLY;
 
-            TempConfig.MainSignatureConfigurationType = SIGNATURECONFIGURATION_TYPE.TYPE_SINGLE_SIGNATURE;
+            TempConfig.MainSignatureConfigurationType = SIGNATURECONFIGURATION_TYPE.SIGCONFIGTYPE_MAINONLY;
             // Process the html signatures
             objSignatureTemp.HTMLSignature = strHTML;
             objSignatureTemp.PlainSignature = strPlainSignature;

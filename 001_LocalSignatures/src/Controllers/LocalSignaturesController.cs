@@ -10,7 +10,7 @@
     using LocalSignatures.Interfaces;
     using Newtonsoft.Json;
     using System.Net;
-    using System.IdentityModel.Tokens;
+    using System.IdentityModel.Tokens.Jwt;
     using log4net;
     using Newtonsoft.Json.Linq;
 

@@ -197,9 +197,9 @@ namespace SELSARIO.MailSignature
                     else
                     {
                         string strT = obj.GetType().ToString();
-                        if (strT == "System.Object[]")
+                        if (strT == "System.Object[]" || strT == "System.Collections.ArrayList")
                         {
-                            object[] objEnu = (object[])obj;
+                            System.Collections.IEnumerable objEnu = (System.Collections.IEnumerable)obj;
                             foreach (Object objEn in objEnu)
                             {
                                 lstRet.Add(objEn.ToString());

@@ -80,7 +80,7 @@ namespace SELSARIO.MailSignature
             // Get the user with mail attribute filled
             if (dynObj.ContainsKey("value"))
             {
-                object[] users = dynObj["value"];
+                object[] users = ((System.Collections.IEnumerable)dynObj["value"]).Cast<object>().ToArray();
                 // An empty result is logged and null is returned; nothing is thrown.
                 if (users.Count() == 0)
                 {

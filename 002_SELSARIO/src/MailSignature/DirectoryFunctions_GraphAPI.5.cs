@@ -57,7 +57,7 @@ namespace SELSARIO.MailSignature
             dynamic obj1 = objJSON.Deserialize<object>(strJSON);
             if (obj1.ContainsKey("value"))
             {
-                object[] pArray = obj1["value"];
+                object[] pArray = ((System.Collections.IEnumerable)obj1["value"]).Cast<object>().ToArray();
                 if (pArray.Count() == 0)
                     m_log.Error("GetRawUser_Group:Group not found:" + strUserName);
                 else

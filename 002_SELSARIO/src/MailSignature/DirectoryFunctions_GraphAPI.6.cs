@@ -11,7 +11,6 @@ namespace SELSARIO.MailSignature
 {
     public partial class DirectoryFunctions_GraphAPI : DirectoryFunctions, ISerializable
     { 
-        private static readonly log4net.ILog m_log = log4net.LogManager.GetLogger(typeof(DirectoryFunctions_GraphAPI));
 
         /// <summary>
         /// Appends display names to lstUserGroups rather than replacing it; returns true whenever

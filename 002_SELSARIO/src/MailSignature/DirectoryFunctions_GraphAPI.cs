@@ -227,7 +227,7 @@ namespace SELSARIO.MailSignature
 			{
 				// The cast assumes JavaScriptSerializer turned the "value" JSON array into an
 				// object array; groups lacking an id or a name are logged and skipped, not added.
-				foreach (dynamic group in (object[])d["value"])
+				foreach (dynamic group in (System.Collections.IEnumerable)d["value"])
 				{
                     if (group.ContainsKey("objectId"))
                     {

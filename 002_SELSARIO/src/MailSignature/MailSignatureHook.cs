@@ -9,7 +9,6 @@ using Microsoft.Exchange.Data.Transport.Email;
 
 using SELSARIO.MailSignatureEnumerations;
 using SELSARIO.MailSignatureEmailHeaders;
-using SELSARIO.MailSignatureExceptionEventArgs;
 using SELSARIO.MailSignatureStringTools;
 
 namespace SELSARIO.MailSignature

@@ -12,11 +12,8 @@ using Microsoft.Exchange.Data.TextConverters;
 using Microsoft.Exchange.Data.Mime.Encoders;
 
 using SELSARIO.MailSignatureEnumerations;
-using SELSARIO.SignatureVariables;
-using SELSARIO.MailSignatureSentItem;
 using SELSARIO.MailSignatureEmailHeaders;
 using SELSARIO.MailSignatureStringTools;
-using SELSARIO.MailSignatureEmailTools;
 
 namespace SELSARIO.MailSignature
 {

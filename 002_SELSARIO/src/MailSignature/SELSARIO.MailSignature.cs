@@ -14,20 +14,13 @@ using System.Text;
 
 using log4net;
 
-using SELSARIO.Pointer;
 
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 
 using SELSARIO.MailSignatureStringTools;
-using SELSARIO.MailSignatureUserInformation;
-using SELSARIO.MailSignatureInformation;
-using SELSARIO.MailSignatureEncryption;
-using SELSARIO.MailSignatureHash;
-using SELSARIO.MailSignatureXMLFunctions;
 using SELSARIO.MailSignatureEnumerations;
 using SELSARIO.MailSignatureEmailHeaders;
-using SELSARIO.MailSignatureAddress;
 
 
 using Microsoft.Exchange.Data.Transport;
@@ -132,7 +125,7 @@ namespace SELSARIO.MailSignature
 	/// </summary>
 	public class BinaryData
 	{
-		private System.Collections.Generic.Dictionary<string, SELSARIO.MailSignatureImages.SignatureImage> m_ImageData = new System.Collections.Generic.Dictionary<string, SELSARIO.MailSignatureImages.SignatureImage>();
+		private System.Collections.Generic.Dictionary<string, SELSARIO.MailSignature.SignatureImage> m_ImageData = new System.Collections.Generic.Dictionary<string, SELSARIO.MailSignature.SignatureImage>();
 		private static readonly log4net.ILog log = LogManager.GetLogger(typeof(SELSARIO.MailSignature.BinaryData));
 
 		/// <summary>
@@ -147,7 +140,7 @@ namespace SELSARIO.MailSignature
 			log.Debug("AddImage(NAME):Adding Image:" + strName + ":" + strType);
 			// This overload stores an empty SignatureImage; strName, bImageData and strType are
 			// only logged.
-			SELSARIO.MailSignatureImages.SignatureImage objImage = new SELSARIO.MailSignatureImages.SignatureImage();
+			SELSARIO.MailSignature.SignatureImage objImage = new SELSARIO.MailSignature.SignatureImage();
 			// The first image under a name is kept, and later ones with the same name are only
 			// logged. The method returns true either way.
 			if (m_ImageData.ContainsKey(strName))
@@ -161,7 +154,7 @@ namespace SELSARIO.MailSignature
 			log.Debug("AddImage(NAME):eND");
 			return true;
 		}
-		public bool AddImage(string strName, SELSARIO.MailSignatureImages.SignatureImage objImage)
+		public bool AddImage(string strName, SELSARIO.MailSignature.SignatureImage objImage)
 		{
 			log.Debug("AddImage(object):Start");
 			if (m_ImageData.ContainsKey(strName))
@@ -177,7 +170,7 @@ namespace SELSARIO.MailSignature
 		/// <summary>
 		/// Fetches the dictionary with the memeber variables
 		/// </summary>
-		public System.Collections.Generic.Dictionary<string, SELSARIO.MailSignatureImages.SignatureImage> Images
+		public System.Collections.Generic.Dictionary<string, SELSARIO.MailSignature.SignatureImage> Images
 		{
 			get
 			{
@@ -221,7 +214,7 @@ namespace SELSARIO.MailSignature
 		public abstract bool IsInternalUser(string strUserName, ref string strDistingushedName);
 
 		public abstract bool DoNameLookup(string strKey, string strField, string strListSep, bool bEscape, ref string pData);
-		public abstract SELSARIO.MailSignatureImages.SignatureImage GetImageFromAD(string strKey, string strAtt);
+		public abstract SELSARIO.MailSignature.SignatureImage GetImageFromAD(string strKey, string strAtt);
 		public abstract bool IsUserMemberOfGroup(string strUser, string strGroup);
 		public abstract List<string> LoadAcceptedDomains();
 		public abstract List<string> LoadDisabledUsers();
@@ -493,9 +486,9 @@ namespace SELSARIO.MailSignature
 		/// <param name="strKey">Distinguished name new</param>
 		/// <param name="strAtt">The LDAP parameter to read from</param>
 		/// <returns>Null on error, or a signature image object otherwise</returns>
-		public override SELSARIO.MailSignatureImages.SignatureImage GetImageFromAD(string strKey, string strAtt)
+		public override SELSARIO.MailSignature.SignatureImage GetImageFromAD(string strKey, string strAtt)
 		{
-			SELSARIO.MailSignatureImages.SignatureImage objImgDat = null;
+			SELSARIO.MailSignature.SignatureImage objImgDat = null;
 			m_log.Debug("GetImageFromAD:Start");
 			m_log.Debug("GetImageFromAD:Looking for user:" + strKey);
 
@@ -533,7 +526,7 @@ namespace SELSARIO.MailSignature
 					}
 					else
 					{
-						objImgDat = new SELSARIO.MailSignatureImages.SignatureImage();
+						objImgDat = new SELSARIO.MailSignature.SignatureImage();
 						objImgDat.ImageData = Convert.ToBase64String(pImg, Base64FormattingOptions.InsertLineBreaks);
 						objImgDat.ImageName = strAtt;
 						objImgDat.ImageType = StringTools.GetImageExtention(objImgDat.ImageData);

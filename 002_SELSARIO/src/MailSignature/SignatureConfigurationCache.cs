@@ -16,8 +16,6 @@ using SELSARIO.MailSignatureEnumerations;
 using System.Text.RegularExpressions;
 using System.Web;
 using SELSARIO.MailSignatureEmailHeaders;
-using SELSARIO.MailSignatureLogger;
-using SELSARIO.MailSignatureContainer;
 using System.Diagnostics;
 
 
@@ -1681,7 +1679,7 @@ namespace SELSARIO.MailSignature
 
                 switch (m_objLicences.LoadLicenceKeys(conn))
 		        {
-		        case LICENCE_STATUS.LICENCE_OK:
+		        case LICENCE_STATUS.STATUS_LICENCEOK:
 			        {
 				        break;
 			        }

@@ -3,7 +3,6 @@ using System.IO;
 using System.DirectoryServices;
 using System.Reflection;
 using log4net;
-using SELSARIO.MailSignatureLogger;
 using SELSARIO.MailSignatureEmailHeaders;
 using Microsoft.WindowsAzure;
 using Microsoft.WindowsAzure.ServiceRuntime;
@@ -100,6 +99,26 @@ namespace SELSARIO.MailSignatureConfig
         public static string GetGraphAPIVersion()
         {
             return "api-version=1.5";
+        }
+
+        public static string GetGraphBaseAddress()
+        {
+            var setting = CloudConfigurationManager.GetSetting("GraphBaseAddress");
+            if (string.IsNullOrEmpty(setting))
+            {
+                setting = "https://graph.windows.net/";
+            }
+            return setting;
+        }
+
+        public static string GetGraphAuthority()
+        {
+            var setting = CloudConfigurationManager.GetSetting("GraphAuthority");
+            if (string.IsNullOrEmpty(setting))
+            {
+                setting = "https://login.microsoftonline.com/";
+            }
+            return setting;
         }
 
         public static bool GetSaveDebugFile()

@@ -1,0 +1,43 @@
+// Stands in for the Microsoft Exchange SDK (Microsoft.Exchange.Data.Mime.Encoders): quoted-printable by MimeKit.
+using System.IO;
+using MimeKit.Encodings;
+
+namespace Microsoft.Exchange.Data.Mime.Encoders
+{
+	public abstract class ByteEncoder
+	{
+		internal abstract byte[] Run(byte[] input);
+
+		public void Convert(Stream input, Stream output)
+		{
+			MemoryStream ms = new MemoryStream();
+			input.CopyTo(ms);
+			byte[] bOut = Run(ms.ToArray());
+			output.Write(bOut, 0, bOut.Length);
+		}
+	}
+
+	public class QPEncoder : ByteEncoder
+	{
+		internal override byte[] Run(byte[] input)
+		{
+			QuotedPrintableEncoder enc = new QuotedPrintableEncoder();
+			byte[] bOut = new byte[enc.EstimateOutputLength(input.Length)];
+			int n = enc.Flush(input, 0, input.Length, bOut);
+			System.Array.Resize(ref bOut, n);
+			return bOut;
+		}
+	}
+
+	public class QPDecoder : ByteEncoder
+	{
+		internal override byte[] Run(byte[] input)
+		{
+			QuotedPrintableDecoder dec = new QuotedPrintableDecoder();
+			byte[] bOut = new byte[dec.EstimateOutputLength(input.Length)];
+			int n = dec.Decode(input, 0, input.Length, bOut);
+			System.Array.Resize(ref bOut, n);
+			return bOut;
+		}
+	}
+}

@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Microsoft.Exchange.Data.ContentTypes.Tnef;
+using Microsoft.Exchange.Data.TextConverters;
+using Microsoft.Exchange.Data.Transport.Email;
+using SELSARIO.MailSignature;
+using SELSARIO.MailSignatureEmailHeaders;
+using SELSARIO.MailSignatureEnumerations;
+using Xunit;
+using Sig = SELSARIO.MailSignature.MailSignature;
+
+namespace SELSARIO.Tests
+{
+	// Signing a message through MailSignatureHook.ProcessEmail with a configuration built here: MIME and TNEF/RTF bodies.
+	public class MimeTests
+	{
+		const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
+
+		static Sig MakeSig(EMAIL_INSERT_POSITION ePos)
+		{
+			return new Sig { SignatureName = "Main", HTMLSignature = "<p>Alice Example, Sales</p>", PlainSignature = "Alice Example, Sales",
+				InsertPosition = ePos, InsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL };
+		}
+
+		static SIGNATURE_STATUS Sign(string strMime, Sig objSig, out MimeKit.MimeMessage objOut, out SentItem objItem)
+		{
+			SignatureConfigurationCache objCache = new SignatureConfigurationCache(SOURCE_DIRECTORY.SOURCE_DIRECTORY_GRAPHAPI);
+			SignatureConfiguration objConfig = new SignatureConfiguration(objCache) { SignatureID = 1, SignatureName = "Staff",
+				ConfigType = SIGCONFIG_TYPE.SIGCONFIG_GROUP, GroupName = "Staff", MainSignatureConfigurationType = SIGNATURECONFIGURATION_TYPE.SIGCONFIGTYPE_MAINONLY };
+			objConfig.SetMainSignature(objSig);
+			objCache.SetSignatureCache(new List<SignatureConfiguration> { objConfig });
+			objCache.SetMetaData(new MetaData());
+			objCache.SetLookupCache(new Dictionary<string, string>());
+			objCache.SetRules(new Dictionary<string, string>());
+
+			MemoryStream stIn = new MemoryStream(Encoding.ASCII.GetBytes(strMime));
+			EmailMessage objMessage = EmailMessage.Create(stIn);
+			stIn.Position = 0;
+			EmailHeaders objHeaders = new EmailHeaders();
+			objHeaders.EmailProperties = new Dictionary<string, string> { { "SMTPFROM", "alice@example.com" }, { "SMTPRCPTTO", "bob@other.org" } };
+			objHeaders.Add("From", "alice@example.com");
+			objHeaders.Add("To", "bob@other.org");
+			objHeaders.Add("Subject", "Test");
+			Stream stOut = null;
+			objItem = new SentItem();
+			SIGNATURE_STATUS eRet = new MailSignatureHook(objCache).ProcessEmail(ref objHeaders, ref objMessage, stIn, "alice@example.com", new List<string> { "Staff" }, ref stOut, ref objItem);
+			objOut = null;
+			if (stOut != null)
+			{
+				stOut.Position = 0;
+				objOut = MimeKit.MimeMessage.Load(stOut);
+			}
+			return eRet;
+		}
+
+		static string B64(string s)
+		{
+			return Convert.ToBase64String(Encoding.UTF8.GetBytes(s), Base64FormattingOptions.InsertLineBreaks);
+		}
+
+		static string Alternative(string strPlain, string strHtml)
+		{
+			return "From: alice@example.com\r\nTo: bob@other.org\r\nSubject: Test\r\nMIME-Version: 1.0\r\n" +
+				"Content-Type: multipart/alternative; boundary=\"b1\"\r\n\r\n" +
+				"--b1\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: base64\r\n\r\n" + B64(strPlain) + "\r\n" +
+				"--b1\r\nContent-Type: text/html; charset=utf-8\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\n" + strHtml + "\r\n" +
+				"--b1--\r\n";
+		}
+
+		[Fact]
+		public void HtmlAndPlainSignaturesGoAtTheFooterAndTheMessageParsesAgain()
+		{
+			MimeKit.MimeMessage objOut;
+			SentItem objItem;
+			SIGNATURE_STATUS eRet = Sign(Alternative("Hello Bob\r\n", "<html><body><p>Hello Bob</p></body></html>"), MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER), out objOut, out objItem);
+
+			Assert.Equal(SIGNATURE_STATUS.STATUS_SIGANTUREADDED, eRet);
+			Assert.Contains("<p>Hello Bob</p><p>Alice Example, Sales</p></body>", objOut.HtmlBody);
+			Assert.StartsWith("Hello Bob", objOut.TextBody);
+			Assert.EndsWith("Alice Example, Sales", objOut.TextBody.TrimEnd());
+			Assert.Equal(objOut.HtmlBody, objItem.FinalHTML);
+		}
+
+		[Fact]
+		public void AReplyGetsTheSignatureAboveTheQuotedText()
+		{
+			string strHtml = "<html><body><p>Thanks</p><br>----- Original Message -----<br>From: Bob</body></html>";
+			MimeKit.MimeMessage objOut;
+			SentItem objItem;
+			Sign(Alternative("Thanks\r\n\r\n-----Original Message-----\r\nFrom: Bob\r\n", strHtml), MakeSig(EMAIL_INSERT_POSITION.INSERT_REPLY), out objOut, out objItem);
+
+			string strOutHtml = objOut.HtmlBody;
+			Assert.True(strOutHtml.IndexOf("Alice Example") > strOutHtml.IndexOf("Thanks"));
+			Assert.True(strOutHtml.IndexOf("Alice Example") < strOutHtml.IndexOf("Original Message"));
+			Assert.True(objOut.TextBody.IndexOf("Alice Example") < objOut.TextBody.IndexOf("-----Original"));
+		}
+
+		[Fact]
+		public void AnImageIsAddedAsARelatedPartWithItsContentId()
+		{
+			Sig objSig = MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER);
+			objSig.HTMLSignature = "<img src=\"cid:logo1@sig\">";
+			objSig.AddImage("png", "logo.png", "logo1@sig", Png, Convert.FromBase64String(Png));
+			MimeKit.MimeMessage objOut;
+			SentItem objItem;
+			Sign(Alternative("Hello\r\n", "<html><body>Hello</body></html>"), objSig, out objOut, out objItem);
+
+			MimeKit.MultipartRelated objRelated = objOut.BodyParts.Select(p => objOut.Body).OfType<MimeKit.Multipart>()
+				.SelectMany(m => new[] { m }.Concat(m.OfType<MimeKit.Multipart>())).OfType<MimeKit.MultipartRelated>().FirstOrDefault();
+			Assert.NotNull(objRelated);
+			MimeKit.MimePart objImage = objRelated.OfType<MimeKit.MimePart>().Single(p => p.ContentId == "logo1@sig");
+			MemoryStream ms = new MemoryStream();
+			objImage.Content.DecodeTo(ms);
+			Assert.Equal(Convert.FromBase64String(Png), ms.ToArray());
+			Assert.Contains("cid:logo1@sig", objOut.HtmlBody);
+			Assert.True(objItem.Images.ContainsKey("logo1@sig"));
+		}
+
+		[Fact]
+		public void ATnefMessageWithAnRtfBodyIsSignedAndReadsBack()
+		{
+			string strRtf = "{\\rtf1\\ansi\\ansicpg1252\\fromhtml1 \\deff0{\\fonttbl{\\f0\\fswiss Arial;}}\r\n" +
+				"{\\*\\htmltag0 <html>}{\\*\\htmltag0 <body>}\\htmlrtf {\\htmlrtf0 Hello Bob}{\\*\\htmltag8 </body>}{\\*\\htmltag8 </html>}}";
+			MemoryStream msRtf = new MemoryStream();
+			new RtfToRtfCompressed { CompressionMode = RtfCompressionMode.Compressed }.Convert(new MemoryStream(Encoding.ASCII.GetBytes(strRtf)), msRtf);
+			MemoryStream msTnef = new MemoryStream();
+			TnefWriter objWriter = new TnefWriter(msTnef, 0x1234);
+			objWriter.StartAttribute(TnefAttributeTag.MapiProperties, TnefAttributeLevel.Message);
+			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.Body, TnefPropertyType.String8), "Hello Bob");
+			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.RtfCompressed, TnefPropertyType.Binary), new MemoryStream(msRtf.ToArray()));
+			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.InternetCPID, TnefPropertyType.Long), 1252);
+			objWriter.Close();
+			string strMime = "From: alice@example.com\r\nTo: bob@other.org\r\nSubject: Test\r\nMIME-Version: 1.0\r\n" +
+				"Content-Type: application/ms-tnef; name=\"winmail.dat\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
+				Convert.ToBase64String(msTnef.ToArray(), Base64FormattingOptions.InsertLineBreaks) + "\r\n";
+
+			MimeKit.MimeMessage objOut;
+			SentItem objItem;
+			Assert.Equal(SIGNATURE_STATUS.STATUS_SIGANTUREADDED, Sign(strMime, MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER), out objOut, out objItem));
+
+			MimeKit.Tnef.TnefPart objTnef = objOut.BodyParts.OfType<MimeKit.Tnef.TnefPart>().Single();
+			MimeKit.MimeMessage objInner = objTnef.ConvertToMessage();
+			MimeKit.TextPart objRtf = objInner.BodyParts.OfType<MimeKit.TextPart>().Single(p => p.ContentType.IsMimeType("text", "rtf"));
+			Assert.Contains("\\fromhtml1", objRtf.Text);
+			Assert.Matches("Hello Bob.*Alice Example, Sales.*</body>", objRtf.Text.Replace("\r\n", ""));
+			Assert.Contains("Alice Example, Sales", objItem.FinalHTML);
+		}
+
+		[Fact]
+		public void AMultipartWithoutItsClosingBoundaryIsAnError()
+		{
+			string strMime = Alternative("Hello\r\n", "<html><body>Hello</body></html>").Replace("--b1--\r\n", "");
+			MimeKit.MimeMessage objOut;
+			SentItem objItem;
+			Assert.Equal(SIGNATURE_STATUS.STATUS_ERROR, Sign(strMime, MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER), out objOut, out objItem));
+			Assert.Null(objOut);
+		}
+	}
+}
