@@ -15,6 +15,10 @@ DB_USER=selsario
 DB_PASSWORD=selsario-dev
 LOG=/tmp/mariadb.log
 
+# One run at a time (each one drops and reloads the databases).
+exec 9>/tmp/selsario-db.lock
+flock 9
+
 # Exit status 0 whenever the server answers, even when the login is refused.
 ping_db() { mariadb-admin --protocol=tcp -h 127.0.0.1 -P 3306 -u "$DB_USER" ping >/dev/null 2>&1; }
 
@@ -26,7 +30,7 @@ if ! ping_db; then
     fi
     # Table names case-insensitive, as in SQL Server.
     setsid nohup mariadbd --user=mysql --bind-address=127.0.0.1 --port=3306 \
-        --lower-case-table-names=1 >>"$LOG" 2>&1 < /dev/null &
+        --lower-case-table-names=1 >>"$LOG" 2>&1 < /dev/null 9>&- &
     for i in $(seq 1 60); do
         ping_db && break
         sleep 1

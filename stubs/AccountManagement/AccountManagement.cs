@@ -150,6 +150,14 @@ namespace System.DirectoryServices.AccountManagement
 			return new DirectoryEntry("LDAP://" + m_strServer + "/" + strDN, m_strUser, m_strPassword);
 		}
 
+		internal static byte[] Bytes(LdapAttribute objAttr)
+		{
+			sbyte[] lstValue = objAttr.ByteValue;
+			byte[] lstRet = new byte[lstValue.Length];
+			Buffer.BlockCopy(lstValue, 0, lstRet, 0, lstValue.Length);
+			return lstRet;
+		}
+
 		/// <summary>
 		/// RFC 4515 escaping of a filter value.
 		/// </summary>
@@ -204,7 +212,7 @@ namespace System.DirectoryServices.AccountManagement
 			DistinguishedName = objEntry.DN;
 			Name = objEntry.getAttribute("name")?.StringValue;
 			LdapAttribute objSid = objEntry.getAttribute("objectSid");
-			m_Sid = objSid == null ? null : (byte[])(Array)objSid.ByteValue;
+			m_Sid = objSid == null ? null : PrincipalContext.Bytes(objSid);
 			LdapAttribute objPrimary = objEntry.getAttribute("primaryGroupID");
 			m_iPrimaryGroupID = objPrimary == null ? 0 : int.Parse(objPrimary.StringValue);
 		}
@@ -235,7 +243,7 @@ namespace System.DirectoryServices.AccountManagement
 				LdapAttribute objAttr = objRaw.getAttribute(strAttr);
 				if (objAttr != null && objEntry.Properties.Contains(strAttr))
 				{
-					objEntry.Properties[strAttr].Value = (byte[])(Array)objAttr.ByteValue;
+					objEntry.Properties[strAttr].Value = PrincipalContext.Bytes(objAttr);
 				}
 			}
 			return objEntry;

@@ -101,8 +101,6 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
 			int count = r.ValueCount;
 			for (int i = 0; i < count; i++)
 			{
-				if (i > 0 || t.IsMultiValued)
-					r.ReadNextValue();
 				p.Values.Add(new RawValue { Data = ReadAll(r.GetRawValueReadStream()) });
 			}
 		}

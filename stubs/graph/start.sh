@@ -15,9 +15,9 @@ answers() {
 	curl -s -o /dev/null --max-time 2 --cacert "$TLS/ca.crt" "https://127.0.0.1:$LOGIN_PORT/"
 }
 
-mkdir -p "$TLS"
+mkdir -p "$TLS" && chmod 700 "$TLS"
 if [ ! -s "$TLS/server.crt" ]; then
-	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=SELSARIO stand-in local CA" \
+	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=SELSARIO stand-in local CA $(date +%s)" \
 		-addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
 		-keyout "$TLS/ca.key" -out "$TLS/ca.crt" 2>/dev/null
 	openssl req -newkey rsa:2048 -nodes -subj "/CN=127.0.0.1" -keyout "$TLS/server.key" -out "$TLS/server.csr" 2>/dev/null
@@ -27,13 +27,9 @@ if [ ! -s "$TLS/server.crt" ]; then
 fi
 
 # Mono trusts the CA once cert-sync has imported it; cert-sync drops certificates missing from the bundle
-# it is given, so it gets the system bundle plus this CA.
-MARK="$TLS/trusted.$(id -u)"
-if [ ! -f "$MARK" ]; then
-	cat /etc/ssl/certs/ca-certificates.crt "$TLS/ca.crt" > "$TLS/bundle.crt"
-	if [ "$(id -u)" = 0 ]; then cert-sync --quiet "$TLS/bundle.crt"; else cert-sync --quiet --user "$TLS/bundle.crt"; fi
-	touch "$MARK"
-fi
+# it is given, so it gets the system bundle plus this CA (a CA already present is left as it is).
+cat /etc/ssl/certs/ca-certificates.crt "$TLS/ca.crt" > "$TLS/bundle.crt"
+if [ "$(id -u)" = 0 ]; then cert-sync --quiet "$TLS/bundle.crt"; else cert-sync --quiet --user "$TLS/bundle.crt"; fi
 
 if answers; then exit 0; fi
 setsid nohup node server.js data.json $GRAPH_PORT $LOGIN_PORT "$TLS/server.key" "$TLS/server.crt" >>"$LOG" 2>&1 < /dev/null &

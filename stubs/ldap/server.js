@@ -163,21 +163,16 @@ server.bind('', (req, res, next) => {
 	const account = entries.find((e) => e.password !== undefined && (e.key === norm(name) ||
 		valuesOf(e, 'sAMAccountName').some((s) => s.toLowerCase() === lc || (data.netbiosName + '\\' + s).toLowerCase() === lc) ||
 		valuesOf(e, 'userPrincipalName').some((s) => s.toLowerCase() === lc)))
-	console.log('bind', name, account ? 'ok' : 'refused')
+	console.log('bind', name, account && account.password === req.credentials ? 'ok' : 'refused')
 	if (!account || account.password !== req.credentials) return next(new ldap.InvalidCredentialsError(name))
 	res.end()
 	return next()
 })
 
-server.search('', (req, res, next) => {
-	const base = req.baseObject
-	const baseKey = base.raw !== undefined || base.length === 0 ? '' : norm(base.toString())
-	const scope = typeof req.scope === 'number' ? req.scope : { base: 0, one: 1, sub: 2 }[req.scope]
+// Sends the entries of list that match the request's filter, with the attributes asked for.
+function answer (req, res, list) {
 	const want = req.attributes.map((a) => a.toLowerCase().split(';')[0])
 	const all = want.length === 0 || want.includes('*')
-	const list = candidates(baseKey, scope)
-	console.log('search', JSON.stringify(base.raw !== undefined ? base.raw : base.toString()), scope, req.filter.toString(), want.join(','))
-	if (list === null) return next(new ldap.NoSuchObjectError(base.toString()))
 	let sent = 0
 	for (const e of list) {
 		if (req.sizeLimit > 0 && sent >= req.sizeLimit) break
@@ -186,8 +181,24 @@ server.search('', (req, res, next) => {
 		for (const [lc, a] of e.attrs) {
 			if (all || want.includes(lc)) attributes[a.name] = a.values
 		}
-		res.send({ dn: e.dn, attributes }, true)
+		// a ready SearchEntry, as ldapjs's own attribute filter compares names case-sensitively
+		res.send(new ldap.SearchEntry({ messageId: res.messageId, objectName: e.dn, attributes: ldap.Attribute.fromObject(attributes) }))
 		sent++
+	}
+}
+
+server.search('', (req, res, next) => {
+	const base = req.baseObject
+	const baseKey = base.raw !== undefined || base.length === 0 ? '' : norm(base.toString())
+	const scope = typeof req.scope === 'number' ? req.scope : { base: 0, one: 1, sub: 2 }[req.scope]
+	const list = candidates(baseKey, scope)
+	console.log('search', JSON.stringify(base.raw !== undefined ? base.raw : base.toString()), scope, req.filter.toString(), req.attributes.join(','))
+	if (list === null) return next(new ldap.NoSuchObjectError(base.toString()))
+	try {
+		answer(req, res, list)
+	} catch (err) {
+		console.log('search failed', err.stack)
+		return next(new ldap.OperationsError(err.message))
 	}
 	res.end()
 	return next()

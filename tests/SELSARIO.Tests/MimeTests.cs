@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Microsoft.Exchange.Data.ContentTypes.Tnef;
 using Microsoft.Exchange.Data.TextConverters;
@@ -25,7 +26,7 @@ namespace SELSARIO.Tests
 				InsertPosition = ePos, InsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL };
 		}
 
-		static SIGNATURE_STATUS Sign(string strMime, Sig objSig, out MimeKit.MimeMessage objOut, out SentItem objItem)
+		static SignatureConfigurationCache MakeCache(Sig objSig)
 		{
 			SignatureConfigurationCache objCache = new SignatureConfigurationCache(SOURCE_DIRECTORY.SOURCE_DIRECTORY_GRAPHAPI);
 			SignatureConfiguration objConfig = new SignatureConfiguration(objCache) { SignatureID = 1, SignatureName = "Staff",
@@ -35,18 +36,24 @@ namespace SELSARIO.Tests
 			objCache.SetMetaData(new MetaData());
 			objCache.SetLookupCache(new Dictionary<string, string>());
 			objCache.SetRules(new Dictionary<string, string>());
+			return objCache;
+		}
 
+		// As DoSig does for a sender found in the group Staff: envelope, headers read from the stream, then ProcessEmail.
+		static SIGNATURE_STATUS Sign(string strMime, Sig objSig, out MimeKit.MimeMessage objOut, out SentItem objItem)
+		{
+			MailSignatureHook objHook = new MailSignatureHook(MakeCache(objSig));
 			MemoryStream stIn = new MemoryStream(Encoding.ASCII.GetBytes(strMime));
 			EmailMessage objMessage = EmailMessage.Create(stIn);
 			stIn.Position = 0;
 			EmailHeaders objHeaders = new EmailHeaders();
 			objHeaders.EmailProperties = new Dictionary<string, string> { { "SMTPFROM", "alice@example.com" }, { "SMTPRCPTTO", "bob@other.org" } };
-			objHeaders.Add("From", "alice@example.com");
-			objHeaders.Add("To", "bob@other.org");
-			objHeaders.Add("Subject", "Test");
+			object[] args = { objHeaders, stIn };
+			typeof(MailSignatureHook).GetMethod("GetAllHeaders", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(objHook, args);
+			objHeaders = (EmailHeaders)args[0];
 			Stream stOut = null;
 			objItem = new SentItem();
-			SIGNATURE_STATUS eRet = new MailSignatureHook(objCache).ProcessEmail(ref objHeaders, ref objMessage, stIn, "alice@example.com", new List<string> { "Staff" }, ref stOut, ref objItem);
+			SIGNATURE_STATUS eRet = objHook.ProcessEmail(ref objHeaders, ref objMessage, stIn, "alice@example.com", new List<string> { "Staff" }, ref stOut, ref objItem);
 			objOut = null;
 			if (stOut != null)
 			{
@@ -102,21 +109,21 @@ namespace SELSARIO.Tests
 		public void AnImageIsAddedAsARelatedPartWithItsContentId()
 		{
 			Sig objSig = MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER);
-			objSig.HTMLSignature = "<img src=\"cid:logo1@sig\">";
-			objSig.AddImage("png", "logo.png", "logo1@sig", Png, Convert.FromBase64String(Png));
+			SignatureImage objLogo = objSig.AddImage("png", "logo.png", "logo1", Png, Convert.FromBase64String(Png));
+			objSig.HTMLSignature = "<img src=\"cid:" + objLogo.ContentID + "\">";
 			MimeKit.MimeMessage objOut;
 			SentItem objItem;
 			Sign(Alternative("Hello\r\n", "<html><body>Hello</body></html>"), objSig, out objOut, out objItem);
 
-			MimeKit.MultipartRelated objRelated = objOut.BodyParts.Select(p => objOut.Body).OfType<MimeKit.Multipart>()
-				.SelectMany(m => new[] { m }.Concat(m.OfType<MimeKit.Multipart>())).OfType<MimeKit.MultipartRelated>().FirstOrDefault();
-			Assert.NotNull(objRelated);
-			MimeKit.MimePart objImage = objRelated.OfType<MimeKit.MimePart>().Single(p => p.ContentId == "logo1@sig");
+			MimeKit.MimeIterator objIter = new MimeKit.MimeIterator(objOut);
+			while (objIter.MoveNext() && objIter.Current.ContentId != objLogo.ContentID) { }
+			Assert.IsType<MimeKit.MultipartRelated>(objIter.Parent);
+			MimeKit.MimePart objImage = (MimeKit.MimePart)objIter.Current;
 			MemoryStream ms = new MemoryStream();
 			objImage.Content.DecodeTo(ms);
 			Assert.Equal(Convert.FromBase64String(Png), ms.ToArray());
-			Assert.Contains("cid:logo1@sig", objOut.HtmlBody);
-			Assert.True(objItem.Images.ContainsKey("logo1@sig"));
+			Assert.Contains("<img src=\"cid:" + objLogo.ContentID + "\"></body>", objOut.HtmlBody);
+			Assert.True(objItem.Images.ContainsKey(objLogo.ContentID));
 		}
 
 		[Fact]
@@ -133,20 +140,28 @@ namespace SELSARIO.Tests
 			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.RtfCompressed, TnefPropertyType.Binary), new MemoryStream(msRtf.ToArray()));
 			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.InternetCPID, TnefPropertyType.Long), 1252);
 			objWriter.Close();
-			string strMime = "From: alice@example.com\r\nTo: bob@other.org\r\nSubject: Test\r\nMIME-Version: 1.0\r\n" +
-				"Content-Type: application/ms-tnef; name=\"winmail.dat\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
+			string strMime = "Received: by test\r\nContent-Type: application/ms-tnef; name=\"winmail.dat\"\r\n" +
+				"From: alice@example.com\r\nTo: bob@other.org\r\nSubject: Test\r\nMIME-Version: 1.0\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
 				Convert.ToBase64String(msTnef.ToArray(), Base64FormattingOptions.InsertLineBreaks) + "\r\n";
 
+			Sig objSig = MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER);
+			objSig.HTMLSignature = "<p>Zo\u00eb Example, Sales</p>";
+			objSig.PlainSignature = "\r\nZo\u00eb Example, Sales";
 			MimeKit.MimeMessage objOut;
 			SentItem objItem;
-			Assert.Equal(SIGNATURE_STATUS.STATUS_SIGANTUREADDED, Sign(strMime, MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER), out objOut, out objItem));
+			Assert.Equal(SIGNATURE_STATUS.STATUS_SIGANTUREADDED, Sign(strMime, objSig, out objOut, out objItem));
 
-			MimeKit.Tnef.TnefPart objTnef = objOut.BodyParts.OfType<MimeKit.Tnef.TnefPart>().Single();
-			MimeKit.MimeMessage objInner = objTnef.ConvertToMessage();
-			MimeKit.TextPart objRtf = objInner.BodyParts.OfType<MimeKit.TextPart>().Single(p => p.ContentType.IsMimeType("text", "rtf"));
-			Assert.Contains("\\fromhtml1", objRtf.Text);
-			Assert.Matches("Hello Bob.*Alice Example, Sales.*</body>", objRtf.Text.Replace("\r\n", ""));
-			Assert.Contains("Alice Example, Sales", objItem.FinalHTML);
+			// MimeKit reads the TNEF: the plain body and the RTF, still HTML-encapsulated, carry the signature
+			MimeKit.MimeMessage objInner = objOut.BodyParts.OfType<MimeKit.Tnef.TnefPart>().Single().ConvertToMessage();
+			Assert.Equal("Hello Bob\nZo\u00eb Example, Sales", objInner.TextBody.Replace("\r\n", "\n"));
+			string strOutRtf = objInner.BodyParts.OfType<MimeKit.TextPart>().Single(p => p.ContentType.IsMimeType("text", "rtf")).Text;
+			Assert.Contains("\\fromhtml1", strOutRtf);
+			Assert.Matches("Hello Bob.*Example, Sales.*</body>", strOutRtf.Replace("\n", ""));
+			// and the parser reads the HTML back out of the RTF
+			MimeParser objParser = new MimeParser(MakeCache(objSig));
+			EmailHeaders objHeaders = new EmailHeaders();
+			objParser.ParseInputStream(new MemoryStream(Encoding.ASCII.GetBytes(objOut.ToString())), ref objHeaders);
+			Assert.Contains("Hello Bob<p>Zo\u00eb Example, Sales</p></body>", objParser.GetHTMLBodyCommon(ref objHeaders));
 		}
 
 		[Fact]
@@ -157,6 +172,19 @@ namespace SELSARIO.Tests
 			SentItem objItem;
 			Assert.Equal(SIGNATURE_STATUS.STATUS_ERROR, Sign(strMime, MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER), out objOut, out objItem));
 			Assert.Null(objOut);
+		}
+
+		[Fact]
+		public void DoSigRefusesAMessageWithNoFrom()
+		{
+			MemoryStream stIn = new MemoryStream(Encoding.ASCII.GetBytes(Alternative("Hello\r\n", "<html><body>Hello</body></html>").Replace("From: alice@example.com\r\n", "")));
+			EmailMessage objMessage = EmailMessage.Create(stIn);
+			stIn.Position = 0;
+			Stream stOut = null;
+			SIGNATURE_STATUS_EXT sRet = new MailSignatureHook(MakeCache(MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER)))
+				.DoSig(stIn, ref objMessage, ref stOut, "alice@example.com", new List<string> { "bob@other.org" }, new SIGNATURE_PROPERTIES());
+			Assert.Equal(SIGNATURE_STATUS.STATUS_NOFROMFIELD, sRet.ReturnCode);
+			Assert.Null(stOut);
 		}
 	}
 }

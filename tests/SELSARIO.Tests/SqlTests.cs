@@ -89,12 +89,13 @@ namespace SELSARIO.Tests
 			Assert.True(WaitFor(() => LocalSignatureImageLibrary.GetSQLData(strKey) == strData, 10));
 			Assert.Equal(strData, LocalSignatureImageLibrary.GetImageData(strKey));
 			Assert.Equal("", LocalSignatureImageLibrary.GetImageData("12_no-such-image.png"));
+			Scalar(Central, "delete from LocalSignatureImages where ImageHash = '" + strKey + "'");
 		}
 
 		[Fact]
 		public void ConfigurationLoadStopsAtTheLicenceGateAndRecordsTheExpiredLicence()
 		{
-			Scalar(Config, "delete from ServerStatus");
+			Scalar(Config, "delete from ServerStatus where ServerName = '" + Tenant + "'");
 			SignatureConfigurationCache cache = NewCache();
 
 			Assert.False(cache.LoadConfigurationFromSQLServer(true, Config));
@@ -188,8 +189,9 @@ namespace SELSARIO.Tests
 		[Fact]
 		public void ChangeToAConfigurationTableReloadsTheTenant()
 		{
+			string strDeleteRecord = "delete from ServerStatus where ServerName = '" + Tenant + "'";
 			Scalar(Config, "delete from Lookups where LookupName = 'SqlTestsChange'");
-			Scalar(Config, "delete from ServerStatus");
+			Scalar(Config, strDeleteRecord);
 			SignatureConfigurationListItem item = new SignatureConfigurationListItem(false);
 			item.CustomerName = "Contoso";
 			item.ConnectionString = Config;
@@ -199,14 +201,14 @@ namespace SELSARIO.Tests
 			item.Domain = Tenant;
 			item.DomainUser = "";
 			item.DomainKey = "";
-			Func<long> fnRecords = () => Convert.ToInt64(Scalar(Config, "select count(*) from ServerStatus"));
+			Func<long> fnRecords = () => Convert.ToInt64(Scalar(Config, "select count(*) from ServerStatus where ServerName = '" + Tenant + "'"));
 			MethodInfo miStop = typeof(SignatureConfigurationCache).Assembly.GetType("System.Data.SqlClient.SqlDependency").GetMethod("Stop");
 			try
 			{
 				// Each load stops at the licence gate, which records the refusal in ServerStatus.
 				Assert.False(item.InitCache(true));
 				Assert.Equal(1L, fnRecords());
-				Scalar(Config, "delete from ServerStatus");
+				Scalar(Config, strDeleteRecord);
 				Thread.Sleep(1500);
 				Assert.Equal(0L, fnRecords());
 

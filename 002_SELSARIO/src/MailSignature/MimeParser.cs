@@ -533,6 +533,7 @@ namespace SELSARIO.MailSignature
         public string RTFEncode(string strIn)
         {
             String strRet=strIn.Replace("\\", "\\\\").Replace("\t","\\tab ").Replace("\r\n", "\\par ").Replace("{","\\{").Replace("}","\\}");
+            strRet = Regex.Replace(strRet, "[^\\x00-\\x7F]", m => "\\u" + (short)m.Value[0] + "?");
             return strRet;
         }
 
@@ -687,7 +688,6 @@ namespace SELSARIO.MailSignature
                     if (iInter != iCodePage)
                     {
                         log.Debug("GetTNEFData:updating codepage");
-                        writer.WriteProperty(propReader.PropertyTag, iCodePage);
                     }
 
                     writer.WriteProperty(propReader.PropertyTag, iCodePage);
@@ -703,7 +703,7 @@ namespace SELSARIO.MailSignature
 
                 }
 
-                if (propReader.PropertyTag.Id == TnefPropertyId.Body && tnefFormat == TNEF_FORMAT.TNEF_FORMAT_RTFCOMPRESSED)
+                if (propReader.PropertyTag.Id == TnefPropertyId.Body && tnefFormat == TNEF_FORMAT.TNEF_FORMAT_RTFCOMPRESSED && eFormat == PARSE_FORMAT.FORMAT_PLAINTEXT)
                 {
                     log.Debug("GetTNEFData:Write Compress DATABODY");
                     MemoryStream ms = new MemoryStream(bRetDataTnef);
@@ -2027,7 +2027,7 @@ namespace SELSARIO.MailSignature
                             // instance and is later used to re-encode the new body.
                             if (m_strTNefCharset == "")
                             {
-                                m_strTNefCharset = encSet.BodyName;
+                                m_strTNefCharset = encSet.WebName;
                             }
                         }
                         if (propReader.PropertyTag.Id != tFormat)
@@ -3698,6 +3698,7 @@ namespace SELSARIO.MailSignature
                         lstData = GetTNEFData(objTemp, PARSE_FORMAT.FORMAT_PLAINTEXT, TNEF_FORMAT.TNEF_FORMAT_RTFCOMPRESSED);
                         if (lstData.Count == 0)
                         {
+                            m_bCompressedRTFAdded = false;
                             lstData = GetTNEFData(objTemp, PARSE_FORMAT.FORMAT_PLAINTEXT, TNEF_FORMAT.TNEF_FORMAT_NONE);
                             if (lstData.Count == 0)
                             {

@@ -327,10 +327,10 @@ namespace SELSARIO.MailSignature
 				{
 					m_log.Debug("LoadAcceptedDomains:Single Mode - using local AD");
 					// Single Mode will search the local domain
-					objEntryRoot = new DirectoryEntry("LDAP://RootDSE");
+					objEntryRoot = new DirectoryEntry("LDAP://" + pCtx.pPrincipalCtx.ConnectedServer + "/RootDSE");
 					// Exchange accepted domains are stored in the configuration partition, whose
 					// name is read from RootDSE.
-					objEntryConfig = new DirectoryEntry("LDAP://" + objEntryRoot.Properties["configurationnamingcontext"].Value);
+					objEntryConfig = new DirectoryEntry("LDAP://" + pCtx.pPrincipalCtx.ConnectedServer + "/" + objEntryRoot.Properties["configurationnamingcontext"].Value);
 				}
 				else
 				{
@@ -718,11 +718,11 @@ namespace SELSARIO.MailSignature
 			string inputString;
 			int offset;
 			string sSearch = @"LDAP://";
-			offset = strPath.IndexOf(sSearch);
+			offset = strPath.IndexOf(sSearch, StringComparison.OrdinalIgnoreCase);
 
 			if (offset == 0)
 			{
-				inputString = strPath.Substring("LDAP://".Length);
+				inputString = System.Text.RegularExpressions.Regex.Replace(strPath.Substring("LDAP://".Length), "^[^=/]+/", "");
 
 				offset = inputString.IndexOf(@"CN=");
 				if (offset == 0)
@@ -797,7 +797,7 @@ namespace SELSARIO.MailSignature
 
 					parsedSID = result.Properties["objectSid"][0].ToString();
 
-					Byte[] pDD = (result.Properties["objectSid"][0] as byte[]);
+					Byte[] pDD = (result.Properties["objectSid"][0] as byte[]) ?? (byte[])((DirectoryEntry)UserPrincipal.FindByIdentity(objCtx.pPrincipalCtx, IdentityType.DistinguishedName, result.Properties["distinguishedname"][0].ToString()).GetUnderlyingObject()).Properties["objectSid"].Value;
 					// The primary group has to be worked out from the SID because the memberOf and
 					// member attributes never list it.
 					var sid = new SecurityIdentifier(CreatePrimaryGroupSID(pDD, intPrimaryGroupID), 0);
