@@ -74,11 +74,16 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
 	public class TnefReader
 	{
 		internal readonly MimeKit.Tnef.TnefReader m_reader;
+		/// <summary>The whole TNEF, kept so that TnefWriter can copy multi-valued properties as stored.</summary>
+		internal readonly byte[] m_data;
 		private TnefPropertyReader m_propReader;
 
 		public TnefReader(Stream inputStream)
 		{
-			m_reader = new MimeKit.Tnef.TnefReader(inputStream);
+			MemoryStream ms = new MemoryStream();
+			inputStream.CopyTo(ms);
+			m_data = ms.ToArray();
+			m_reader = new MimeKit.Tnef.TnefReader(new MemoryStream(m_data));
 		}
 
 		internal TnefReader(MimeKit.Tnef.TnefReader reader)

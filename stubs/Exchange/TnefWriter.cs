@@ -98,10 +98,45 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
 			if (r.IsNamedProperty)
 				p.Name = EncodeName(r.PropertyNameId);
 			m_props.Add(p);
-			int count = r.ValueCount;
-			for (int i = 0; i < count; i++)
+			if (!t.IsMultiValued)
 			{
 				p.Values.Add(new RawValue { Data = ReadAll(r.GetRawValueReadStream()) });
+				return;
+			}
+			// MimeKit reads only the first value of a multi-valued property as raw bytes, so the values are taken from the stored TNEF
+			byte[] data = reader.m_owner.m_data;
+			int pos = r.RawValueStreamOffset;
+			int valueType = (int)t.ValueTnefType;
+			bool variable = valueType == TypeString8 || valueType == TypeUnicode || valueType == TypeBinary || valueType == TypeObject;
+			for (int i = 0; i < r.ValueCount; i++)
+			{
+				int length = variable ? BitConverter.ToInt32(data, pos) : FixedSize(valueType);
+				if (variable)
+					pos += 4;
+				byte[] value = new byte[length];
+				Array.Copy(data, pos, value, 0, length);
+				p.Values.Add(new RawValue { Data = value });
+				pos += (length + 3) & ~3;
+			}
+		}
+
+		private static int FixedSize(int valueType)
+		{
+			switch (valueType)
+			{
+				case 0x0002:
+				case 0x000B:
+					return 2;
+				case 0x0005:
+				case 0x0006:
+				case 0x0007:
+				case 0x0014:
+				case 0x0040:
+					return 8;
+				case 0x0048:
+					return 16;
+				default:
+					return 4;
 			}
 		}
 
