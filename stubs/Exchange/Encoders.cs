@@ -1,6 +1,9 @@
 // Stands in for the Microsoft Exchange SDK (Microsoft.Exchange.Data.Mime.Encoders): quoted-printable by MimeKit.
 using System.IO;
+using MimeKit;
 using MimeKit.Encodings;
+using MimeKit.IO;
+using MimeKit.IO.Filters;
 
 namespace Microsoft.Exchange.Data.Mime.Encoders
 {
@@ -21,11 +24,16 @@ namespace Microsoft.Exchange.Data.Mime.Encoders
 	{
 		internal override byte[] Run(byte[] input)
 		{
-			QuotedPrintableEncoder enc = new QuotedPrintableEncoder();
-			byte[] bOut = new byte[enc.EstimateOutputLength(input.Length)];
-			int n = enc.Flush(input, 0, input.Length, bOut);
-			System.Array.Resize(ref bOut, n);
-			return bOut;
+			// MimeKit ends encoded lines with LF; mail wants CRLF
+			MemoryStream ms = new MemoryStream();
+			using (FilteredStream fs = new FilteredStream(ms))
+			{
+				fs.Add(EncoderFilter.Create(ContentEncoding.QuotedPrintable));
+				fs.Add(new Unix2DosFilter());
+				fs.Write(input, 0, input.Length);
+				fs.Flush();
+			}
+			return ms.ToArray();
 		}
 	}
 

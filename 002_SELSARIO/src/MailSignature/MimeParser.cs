@@ -3635,8 +3635,8 @@ namespace SELSARIO.MailSignature
                             {
                                 m_objSentItem.FinalHTML = strTempData;
                                 log.Debug("AddHTMLSignatureToTNEF:Got Merged data");
-                                // The flag stays set for the life of the instance, so the later
-                                // plain pass also writes compressed RTF.
+                                // The flag stays set unless the later plain pass finds no
+                                // compressed RTF and takes the plain body instead.
                                 if (m_bCompressedRTFAdded)
                                 {
                                     if (!WriteRawTNEFData(objTemp, strTempData, iTnefCounter, PARSE_FORMAT.FORMAT_HTML, TNEF_FORMAT.TNEF_FORMAT_RTFCOMPRESSED))
