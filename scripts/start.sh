@@ -17,14 +17,12 @@ SITE=$(cd "${WEB_SITE:-001_LocalSignatures}" && pwd)
 RUN=/tmp/localsignatures-$PORT
 URL=http://127.0.0.1:$PORT/
 
-alive() { [ -f "$RUN/$1.pid" ] && kill -0 "$(cat "$RUN/$1.pid")" 2>/dev/null; }
+# alive fastcgi|nginx: the process recorded in <run folder>/<name>.pid is still that server.
+alive() { [ -f "$RUN/$1.pid" ] && grep -qa "$1" "/proc/$(cat "$RUN/$1.pid")/cmdline" 2>/dev/null; }
 
 stop_pid() {
-	alive "$1" || return 0
-	local pid
-	pid=$(cat "$RUN/$1.pid")
-	kill "-$2" "$pid" 2>/dev/null || true
-	for i in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
+	alive "$1" && kill "-$2" "$(cat "$RUN/$1.pid")" 2>/dev/null || true
+	for i in $(seq 50); do alive "$1" || break; sleep 0.2; done
 	rm -f "$RUN/$1.pid"
 }
 

@@ -230,7 +230,7 @@ namespace SELSARIO.Tests
 			Assert.True(m.Success, strSig);
 			// The logo stored with the signature in the tenant's configuration.
 			string strJson = File.ReadAllText(Path.Combine(m_app.Root, "001_LocalSignatures", "data", "contoso.onmicrosoft.com", "jsoncache.json"));
-			byte[] bPng = (byte[])JObject.Parse(strJson).SelectToken("$..m_lstImages[0].m_bRawData");
+			byte[] bPng = (byte[])JObject.Parse(strJson).SelectTokens("$..m_lstImages[0].m_bRawData").First();
 			Assert.Equal(bPng, GetBytes(m.Groups[1].Value));
 			Assert.Equal(bPng, GetBytes(m_app.Url + "LocalSignatures/Images/" + m.Groups[2].Value));
 		}
