@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -22,21 +21,6 @@ namespace SELSARIO.Tests
 		const string Central = "Server=127.0.0.1;Port=3306;Database=selsario_central;User ID=selsario;Password=selsario-dev";
 		const string Config = "Server=127.0.0.1;Port=3306;Database=selsario_config;User ID=selsario;Password=selsario-dev";
 		const string Tenant = "contoso.onmicrosoft.com";
-
-		public SqlTests()
-		{
-			// The web app reads its central database from connectionStrings/CustomerConnectionString.
-			ConnectionStringSettingsCollection cs = ConfigurationManager.ConnectionStrings;
-			if (cs["CustomerConnectionString"] != null && cs["CustomerConnectionString"].ConnectionString == Central)
-				return;
-			foreach (string strField in new[] { "readOnly", "_bReadOnly" })
-			{
-				FieldInfo f = typeof(ConfigurationElement).GetField(strField, BindingFlags.Instance | BindingFlags.NonPublic);
-				if (f != null) f.SetValue(cs, false);
-			}
-			cs.Remove("CustomerConnectionString");
-			cs.Add(new ConnectionStringSettings("CustomerConnectionString", Central));
-		}
 
 		static object Scalar(string strConn, string strSql)
 		{

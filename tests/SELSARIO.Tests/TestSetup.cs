@@ -1,0 +1,22 @@
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
+	internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace SELSARIO.Tests
+{
+	static class TestSetup
+	{
+		// Outside a web application, Mono's System.Web finds its HttpEncoder through a configuration system of its
+		// own that no longer sees this project's app.config; the first HtmlDecode would then empty appSettings and
+		// connectionStrings for every later test. The default encoder set here needs no configuration.
+		[ModuleInitializer]
+		internal static void Init()
+		{
+			System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
+		}
+	}
+}
