@@ -21,7 +21,7 @@ URL=http://127.0.0.1:$PORT/
 alive() { [ -f "$RUN/$1.pid" ] && grep -qa "$1" "/proc/$(cat "$RUN/$1.pid")/cmdline" 2>/dev/null; }
 
 stop_pid() {
-	alive "$1" && kill "-$2" "$(cat "$RUN/$1.pid")" 2>/dev/null || true
+	alive "$1" && kill "-$2" "$(cat "$RUN/$1.pid" 2>/dev/null)" 2>/dev/null || true
 	for i in $(seq 50); do alive "$1" || break; sleep 0.2; done
 	rm -f "$RUN/$1.pid"
 }
