@@ -82,27 +82,33 @@ namespace System.DirectoryServices.AccountManagement
 		{
 		}
 
+		// One connection per server and account, kept open: Mono's LDAP client aborts its reader thread
+		// when a connection is closed, which the runtime does not always survive.
+		private static readonly Dictionary<string, LdapConnection> s_Connections = new Dictionary<string, LdapConnection>();
+
 		internal List<LdapEntry> Search(string strBase, int iScope, string strFilter, string[] lstAttributes)
 		{
 			List<LdapEntry> lstRet = new List<LdapEntry>();
-			string[] lstServer = m_strServer.Split(':');
-			LdapConnection objConn = new LdapConnection();
-			try
+			lock (s_Connections)
 			{
-				objConn.Connect(lstServer[0], lstServer.Length > 1 ? int.Parse(lstServer[1]) : LdapConnection.DEFAULT_PORT);
-				if (m_strUser != null)
+				LdapConnection objConn;
+				string strKey = m_strServer + "|" + m_strUser + "|" + m_strPassword;
+				if (!s_Connections.TryGetValue(strKey, out objConn) || !objConn.Connected)
 				{
-					objConn.Bind(LdapConnection.Ldap_V3, m_strUser, m_strPassword);
+					string[] lstServer = m_strServer.Split(':');
+					objConn = new LdapConnection();
+					objConn.Connect(lstServer[0], lstServer.Length > 1 ? int.Parse(lstServer[1]) : LdapConnection.DEFAULT_PORT);
+					if (m_strUser != null)
+					{
+						objConn.Bind(LdapConnection.Ldap_V3, m_strUser, m_strPassword);
+					}
+					s_Connections[strKey] = objConn;
 				}
 				LdapSearchResults objResults = objConn.Search(strBase, iScope, strFilter, lstAttributes, false);
 				while (objResults.hasMore())
 				{
 					lstRet.Add(objResults.next());
 				}
-			}
-			finally
-			{
-				objConn.Disconnect();
 			}
 			return lstRet;
 		}

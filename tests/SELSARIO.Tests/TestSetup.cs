@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The tests share one MariaDB, Redis and the stand-ins, and Mono's runtime is fragile with many threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.Runtime.CompilerServices
 {
 	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
