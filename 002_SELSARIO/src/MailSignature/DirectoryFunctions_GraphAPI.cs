@@ -225,8 +225,8 @@ namespace SELSARIO.MailSignature
         {
 			if (d.ContainsKey("value"))
 			{
-				// The cast assumes JavaScriptSerializer turned the "value" JSON array into an
-				// object array; groups lacking an id or a name are logged and skipped, not added.
+				// The "value" JSON array comes back as object[] (.NET) or ArrayList (Mono); groups
+				// lacking an id or a name are logged and skipped, not added.
 				foreach (dynamic group in (System.Collections.IEnumerable)d["value"])
 				{
                     if (group.ContainsKey("objectId"))

@@ -17,9 +17,7 @@ namespace SELSARIO.MailSignature
 
         public RawMimeReader(Stream stIn)
         {
-            MemoryStream ms = new MemoryStream();
-            stIn.CopyTo(ms);
-            m_bData = ms.ToArray();
+            m_bData = EmailTools.ReadFully(stIn, 0);
             m_iPos = 0;
         }
 
