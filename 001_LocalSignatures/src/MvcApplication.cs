@@ -36,8 +36,16 @@ namespace LocalSignatures
                 m_log.Info("Logger running:"+x.Name);
             }
 
-            ISignatureCache l = Classes.SignatureCache.GetSignatureCache();
-            m_log.Info("Cache count:" + l.GetCustomerListSize().ToString());
+            try
+            {
+                ISignatureCache l = Classes.SignatureCache.GetSignatureCache();
+                m_log.Info("Cache count:" + l.GetCustomerListSize().ToString());
+            }
+            catch (Exception ex)
+            {
+                // The pages still serve; each signature request tries to build the cache again.
+                m_log.Fatal("Application Start: the signature cache was not built:" + ex.Message);
+            }
             
 
             m_log.Info("-----------------------Application Start Completed----------------------------------");

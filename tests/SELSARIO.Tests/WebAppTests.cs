@@ -301,7 +301,7 @@ namespace SELSARIO.Tests
 					File.Copy(strFile, strCopy);
 				}
 				string strConfig = File.ReadAllText(Path.Combine(strSite, "Web.config"));
-				strConfig = strConfig.Replace("<appSettings>", "<appSettings>" + strAppSettings).Replace("Database=selsario_central", "Database=" + strDatabase);
+				strConfig = strConfig.Replace("</appSettings>", strAppSettings + "</appSettings>").Replace("Database=selsario_central", "Database=" + strDatabase);
 				File.WriteAllText(Path.Combine(strSite, "Web.config"), strConfig);
 				m_dEnv = new Dictionary<string, string> { { "WEB_SITE", strSite }, { "WEB_PORT", iPort.ToString() }, { "WEB_NO_BUILD", "1" } };
 				m_strLog = "/tmp/localsignatures-" + iPort + "/fastcgi.log";
@@ -340,6 +340,24 @@ namespace SELSARIO.Tests
 				string strLog = v.Stop();
 				Assert.Contains("RedisStore: UnSubscribe Stated", strLog);
 				Assert.Contains("Application End completed", strLog);
+			}
+		}
+
+		[Fact]
+		public void WithoutTestTokenSettingOrDatabase_RequestsFail()
+		{
+			using (var v = new Variant(m_app, m_app.Port + 3, "<remove key=\"TestToken\" />", "selsario_missing"))
+			{
+				Assert.Contains("href=\"" + v.Url + "manifest.xml\"", GetText(v.Url));
+				// The test token is then checked as a real token, which it is not.
+				var res = Preview("ThisIsATest", Snapshot, "HTML", "Hello", v.Url);
+				Assert.False((bool)res.Item2["IsOK"]);
+				Assert.Contains("JWT", (string)res.Item2["Status"]);
+				// The tenant list could not be read: an error, not "no such tenant".
+				res = Post(v.Url + "LocalSignatures/generatesignature", new { appid = FabrikamKey, from = UserCache, to = "someone@example.org", bodyType = "Text" });
+				Assert.Equal(HttpStatusCode.OK, res.Item1);
+				Assert.False((bool)res.Item2["IsOK"]);
+				Assert.StartsWith("An error occurred", (string)res.Item2["Status"]);
 			}
 		}
 

@@ -31,9 +31,7 @@ namespace LocalSignatures.Classes
                 //Found "<"
                 m_log.Debug("StripEmailAddress:found start");
 
-                // Searches from the start, so a ">" before the "<" gives a negative length and
-                // Substring throws.
-                int nEndPos = strUser.IndexOf(">", 0);
+                int nEndPos = strUser.IndexOf(">", nStartPos);
                 if (nEndPos != -1)
                 {
                     strReturn = strUser.Substring(nStartPos + 1, nEndPos - nStartPos - 1);

@@ -101,12 +101,11 @@ namespace LocalSignatures.Classes
                 if (m_bIncludeBody)
                 {
                     strFakeBody = "          \r\n" +
-"            Hi,\\r\\n\r\n" +
-"            \\r\\n\r\n" +
+"            Hi,\r\n" +
+"            \r\n" +
 "            This is my signature preview.\r\n" +
-"            \\r\\n\r\n" +
-"            \\r\\n\r\n" +
-"            </div > ";
+"            \r\n" +
+"            \r\n";
                 }
                 else
                 {

@@ -13,10 +13,12 @@ namespace LocalSignatures.Classes
         static ConcurrentDictionary<string, string> m_imgHash =new ConcurrentDictionary<string, string>();
         public static string AddImage(int iCustID, string strImgBase64, string strEXT)
         {
-            // The key is "<custId>_<hashcode>.<ext>", e.g. customer 12 with hash -1234 and "png"
-            // gives "12_-1234.png"; the hash code is computed from the Base64 text, so identical
-            // images for one customer share a key.
-            string strHash = strImgBase64.GetHashCode().ToString() + "." + strEXT;
+            // The key is "<custId>_<hash>.<ext>", e.g. customer 12 and "png" gives "12_<64 hex>.png";
+            // the SHA-256 hash is computed from the Base64 text, so identical images for one
+            // customer share a key and different ones don't.
+            string strHash;
+            using (var objSha = System.Security.Cryptography.SHA256.Create())
+                strHash = BitConverter.ToString(objSha.ComputeHash(System.Text.Encoding.ASCII.GetBytes(strImgBase64))).Replace("-", "") + "." + strEXT;
             strHash = iCustID.ToString() + "_" + strHash;
             try
             {

@@ -112,8 +112,8 @@ namespace LocalSignatures.Classes
 
         /// <summary>
         /// Returns the cached multiplexer for this exact connection string, or else connects and
-        /// caches a new one. Two threads that miss together both connect; TryAdd keeps the first,
-        /// and the indexer returns that stored one.
+        /// caches a new one. Two threads that miss together both connect; TryAdd keeps the first, the
+        /// other connection is disposed, and both return the stored one.
         /// </summary>
         public static ConnectionMultiplexer GetConnection(string strConnection)
         {
@@ -132,9 +132,12 @@ namespace LocalSignatures.Classes
 
             objRedis = ConnectionMultiplexer.Connect(strConnection);
 
+            if (!m_lstConnections.TryAdd(strConnection, objRedis))
+            {
+                objRedis.Dispose();
+                return m_lstConnections[strConnection];
+            }
             objSubscribe = objRedis.GetSubscriber();
-
-            m_lstConnections.TryAdd(strConnection, objRedis);
             m_lstSub.TryAdd(strConnection, objSubscribe);
 
             return m_lstConnections[strConnection];

@@ -39,6 +39,16 @@ namespace LocalSignatures.Classes
             return true;
         }
 
+        /// <summary>
+        /// The add-in's test token: a request carrying it names its sender in "address" and skips the
+        /// token check. A missing TestToken setting returns an empty string, which turns this off.
+        /// </summary>
+        public static string GetTestToken()
+        {
+            string strToken = ConfigurationManager.AppSettings["TestToken"];
+            return strToken == null ? "" : strToken;
+        }
+
         public static string DumpRegexConnectionString()
         {
             string strConn = ConfigurationManager.AppSettings["DumpFileRegexConnectionString"];

@@ -25,8 +25,8 @@ namespace LocalSignatures.Classes
         private SignatureConfigurationList m_objSigConfigList;       
 
         /// <summary>
-        /// Throws when any tenant's domain list is missing, so the instance is never created in
-        /// that state.
+        /// Throws when the tenant list cannot be read or any tenant's domain list is missing, so the
+        /// instance is never created in that state.
         /// </summary>
         public SignatureCacheO365()
         {
@@ -106,8 +106,8 @@ namespace LocalSignatures.Classes
 
         /// <summary>
         /// Reads active 'M' type customers with their Redis connection, then attaches app keys by
-        /// exact tenant ID match. On a SQL error it logs and returns whatever was gathered so far,
-        /// which may be an empty or partial list.
+        /// exact tenant ID match. A SQL error is logged and thrown on, so no cache is built without
+        /// its tenants.
         /// </summary>
         public List<LocalSignatureCustomers> GetCustomerDeployments()
         {
@@ -182,6 +182,7 @@ namespace LocalSignatures.Classes
                 {
                     objConnection.Close();
                 }
+                throw;
             }
 
             return lstTenants;

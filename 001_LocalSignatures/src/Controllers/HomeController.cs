@@ -28,8 +28,8 @@
             }
             else
             {
-                ViewBag.URL = this.Request.Url.GetLeftPart(UriPartial.Authority).ToString() + "/manifest.xml";
-                ViewBag.URLPreview = this.Request.Url.GetLeftPart(UriPartial.Authority).ToString() + "/previewmanifest.xml";
+                ViewBag.URL = strBaseURL + "/manifest.xml";
+                ViewBag.URLPreview = strBaseURL + "/previewmanifest.xml";
             }
             return View();
         }

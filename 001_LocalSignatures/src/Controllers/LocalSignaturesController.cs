@@ -30,9 +30,10 @@
             request.ContentType = "application/json";
             request.Headers.Add(HttpRequestHeader.Authorization, "BEARER " + strAuthToken);
 
+            HttpWebResponse response = null;
             try
             {
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 m_log.Debug("GetJSONRequest-Got Request:");
 
                 string strDebug = response.ToString();
@@ -53,6 +54,11 @@
             {
                 m_log.Fatal("GetJSONRequest:" + ex.Message);
                 m_log.Info(ex.StackTrace.ToString());
+            }
+            finally
+            {
+                if (response != null)
+                    response.Close();
             }
             return strResponse;
         }
@@ -122,7 +128,8 @@
                     return ReturnNotAuth("Not authorised(4)");
                 }
  
-                if (strAuthToken != "ThisIsATest")
+                string strTestToken = Settings.GetTestToken();
+                if (strTestToken == "" || strAuthToken != strTestToken)
                 {
                     var handler = new JwtSecurityTokenHandler();
                     JwtSecurityToken token = new JwtSecurityToken(strAuthToken);
@@ -145,12 +152,15 @@
                     else
                     {
                         m_log.Warn("No UPN in token");
-                        strFrom = (String)jObject["address"];
+                        status = LOCALSIGNATURE_STATUS.STATUS_INVALIDTOKEN;
+                        end = DateTime.Now;
+                        LogInforMessage(status, strConfig, start, end, strFrom, strRefer);
+                        return ReturnNotAuth("Not authorised(1)");
                     }
                 }
                 else
                 {
-                    //HACK THis is only used whne automating the test
+                    // The test token (appSetting TestToken) is only used when automating the test
                     strFrom = (String)jObject["address"];
                 }
                 using (log4net.ThreadContext.Stacks["TennantUser"].Push(strFrom))
@@ -422,6 +432,7 @@
             {
        
                 m_log.Error("GetImage " + ex.StackTrace.ToString());
+                return HttpNotFound();
             }
 
             return File(base64EncodedBytes, "image/png");
@@ -440,6 +451,7 @@
             {
 
                 m_log.Error("GetImageEx " + ex.StackTrace.ToString());
+                return HttpNotFound();
             }
 
             return File(base64EncodedBytes, "image/png");
