@@ -95,6 +95,10 @@ namespace SELSARIO.Tests
 
 			Assert.Equal("Main,All,Internal,Rule,Formula,InSales", Names(cfg.EvaluateMailSignatures(ref hIn, new List<string> { "Sales" })));
 			Assert.Equal("Main,All,External,NotSales", Names(cfg.EvaluateMailSignatures(ref hOut, new List<string> { "Support" })));
+			// A recipient group with no addresses in To leaves the Cc recipients to classify.
+			EmailHeaders hGroup = Headers("clerk@example.com", "undisclosed-recipients:;", false);
+			hGroup.Add("Cc", "client@other.org");
+			Assert.Equal("Main,All,External,NotSales", Names(cfg.EvaluateMailSignatures(ref hGroup, new List<string> { "Support" })));
 			cfg.MainSignatureConfigurationType = SIGNATURECONFIGURATION_TYPE.SIGCONFIGTYPE_LINKEDONLY;
 			Assert.Equal("All,External,NotSales", Names(cfg.EvaluateMailSignatures(ref hOut, new List<string>())));
 			cfg.MainSignatureConfigurationType = SIGNATURECONFIGURATION_TYPE.SIGCONFIGTYPE_MAINONLY;
@@ -165,6 +169,26 @@ namespace SELSARIO.Tests
 				Assert.Equal("<p>Main</p>", cfg.MainSignature.HTMLSignature);
 				EmailHeaders h = Headers("boss@example.com", "colleague@example.com", true);
 				Assert.Equal("Main,All,Internal,Rule,Formula,InSales", Names(cfg.EvaluateMailSignatures(ref h, new List<string> { "Sales" })));
+			}
+		}
+
+		[Fact]
+		public void RedisValuesAreReadFreshAndOnlyAsTheRequestedType()
+		{
+			using (ConnectionMultiplexer redis = ConnectionMultiplexer.Connect("127.0.0.1:6379"))
+			{
+				IDatabase db = redis.GetDatabase();
+				db.JSONSetCompressed("JSONCACHE-configtests", new List<string> { "old" });
+				db.JSONGetCompressedFileCheck<List<string>>("JSONCACHE-configtests");
+				db.JSONSetCompressed("JSONCACHE-configtests", new List<string> { "new" });
+				Assert.Equal("new", db.JSONGetCompressedFileCheck<List<string>>("JSONCACHE-configtests").Single());
+
+				db.Set("BINCACHE-configtests", new Dictionary<string, string> { { "a", "b" } });
+				Assert.Equal("b", db.Get<Dictionary<string, string>>("BINCACHE-configtests")["a"]);
+				db.Set("BINCACHE-configtests", new System.Version(1, 2));
+				Assert.Null(db.Get<object>("BINCACHE-configtests"));
+				db.KeyDelete("JSONCACHE-configtests");
+				db.KeyDelete("BINCACHE-configtests");
 			}
 		}
 	}

@@ -18,6 +18,12 @@ namespace SELSARIO.Tests
 		}
 
 		[Fact]
+		public void DecodeQuotedPrintableDecodesEachSequenceOnce()
+		{
+			Assert.Equal("a=41 $1 \u00e9", StringTools.DecodeQuotedPrintable("a=3D41 =241 =C3=A9", System.Text.Encoding.UTF8));
+		}
+
+		[Fact]
 		public void EmailHeadersMatchNamesIgnoringCaseAndKeepEveryValue()
 		{
 			EmailHeaders h = new EmailHeaders();
@@ -25,10 +31,12 @@ namespace SELSARIO.Tests
 			EmailHeaders.AddHeaderToList(ref h, "RECEIVED: two");
 			EmailHeaders.AddHeaderToList(ref h, "X-Empty:");
 			EmailHeaders.AddHeaderToList(ref h, "no colon here");
+			EmailHeaders.AddHeaderToList(ref h, "To:a@b.com");
+			Assert.Equal("a@b.com", h["to"]);
 			Assert.Equal("one", h["received"]);
 			Assert.Equal(2, h.RawHeaders["Received"].Count);
 			Assert.Equal(" ", h["x-empty"]);
-			Assert.Equal(2, h.RawHeaders.Count);
+			Assert.Equal(3, h.RawHeaders.Count);
 		}
 
 		[Fact]

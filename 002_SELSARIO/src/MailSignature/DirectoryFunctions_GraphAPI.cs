@@ -178,28 +178,30 @@ namespace SELSARIO.MailSignature
 
 		/// <summary>
 		/// Returns the per-user dictionary, creating and registering an empty one on first request
-		/// so later calls get the same instance. The check and Add do not take m_objCacheLock, so a
-		/// concurrent Add of the same name throws, is logged, and the caller gets a dictionary that
-		/// is not stored.
+		/// so later calls get the same instance. The check and Add run under a lock on the
+		/// dictionary, so concurrent requests for one name get the same stored instance.
 		/// </summary>
 		public override Dictionary<string, string> GetUserLookupCache(string strUserName)
 		{
-			if (m_objUserLookupCache.ContainsKey(strUserName))
+			lock (m_objUserLookupCache)
 			{
-				return m_objUserLookupCache[strUserName];
-			}
-			else
-			{
-				Dictionary<string, string> objRtn = new Dictionary<string, string>();
-				try
+				if (m_objUserLookupCache.ContainsKey(strUserName))
 				{
-					m_objUserLookupCache.Add(strUserName, objRtn);
+					return m_objUserLookupCache[strUserName];
 				}
-				catch (Exception e)
+				else
 				{
-					m_log.Error("GetUserLookupCache:" + e.Message);
+					Dictionary<string, string> objRtn = new Dictionary<string, string>();
+					try
+					{
+						m_objUserLookupCache.Add(strUserName, objRtn);
+					}
+					catch (Exception e)
+					{
+						m_log.Error("GetUserLookupCache:" + e.Message);
+					}
+					return objRtn;
 				}
-				return objRtn;
 			}
 		}
 

@@ -23,7 +23,18 @@ namespace SELSARIO.MailSignature
       if (pEmailHeaders.ContainsKey(strHeader))
       {
         h = pEmailHeaders[strHeader];
-        MailMessage a = new MailMessage("test@test.com", h);
+        MailMessage a;
+        try
+        {
+          a = new MailMessage("test@test.com", h);
+        }
+        catch (Exception ex)
+        {
+          // An empty header, a group such as "undisclosed-recipients:;" or an unparsable one
+          // names no recipient.
+          log.Warn("AddHeadersToList-No recipients in " + strHeader + ":" + ex.Message);
+          return;
+        }
         // Only the bare address of each recipient is added, display names are dropped. A missing
         // header leaves dList unchanged.
         foreach (MailAddress ma in a.To)

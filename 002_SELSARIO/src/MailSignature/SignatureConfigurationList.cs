@@ -488,23 +488,34 @@ namespace SELSARIO.MailSignature
         public void UpdateCustomerCache(int iCustomerID)
         {
             m_log.Info("UpdateCustomerCache:processing object:" + iCustomerID.ToString());
-            if (m_objAllSigConfig.ContainsKey(iCustomerID))
+            // Read under the reader lock, since AddWithLock may add a tenant at the same time.
+            SignatureConfigurationListItem objOldItem;
+            m_objCacheLock.AcquireReaderLock(10000);
+            try
+            {
+                m_objAllSigConfig.TryGetValue(iCustomerID, out objOldItem);
+            }
+            finally
+            {
+                m_objCacheLock.ReleaseReaderLock();
+            }
+            if (objOldItem != null)
             {
 
-                using (log4net.ThreadContext.Stacks["TennantID"].Push(m_objAllSigConfig[iCustomerID].Domain))
+                using (log4net.ThreadContext.Stacks["TennantID"].Push(objOldItem.Domain))
                 {
                     
                     // The cache is rebuilt on a copy outside the writer lock, so lookups keep
                     // using the old entry during a slow rebuild. The copy replaces the old entry
                     // only if InitCache succeeds; on failure the old cache stays in place.
-                    SignatureConfigurationListItem objTempItem = m_objAllSigConfig[iCustomerID].SimpleCopy();                  
+                    SignatureConfigurationListItem objTempItem = objOldItem.SimpleCopy();                  
                     if (objTempItem.InitCache(true))
                     {
                         // UpdateTenantCache replaces the entry only if the key is still present,
                         // so a tenant removed in the meantime is not added back here.
                         if (UpdateTenantCache(objTempItem))
                         {
-                            m_log.Info("UpdateCustomerCache:Updated object:" + m_objAllSigConfig[iCustomerID].Domain);
+                            m_log.Info("UpdateCustomerCache:Updated object:" + objTempItem.Domain);
                             
                         }
                         else
@@ -535,7 +546,7 @@ namespace SELSARIO.MailSignature
             if (iCheckFrom != -1)
             {
                 m_log.Debug("StripEmailAddress:found start");
-                int iCheckTo = strUser.IndexOf(">", 0);
+                int iCheckTo = strUser.IndexOf(">", iCheckFrom);
 
                 if (iCheckTo != -1)
                 {
@@ -739,17 +750,25 @@ namespace SELSARIO.MailSignature
 
             m_log.Debug("GetCustomerObjectFromDomainName:Start:"+ strDomain);
            
-            foreach (KeyValuePair<int, SignatureConfigurationListItem> entry in m_objAllSigConfig)
+            m_objCacheLock.AcquireReaderLock(10000);
+            try
             {
-               
-                if (string.Equals(entry.Value.Domain, strDomain, StringComparison.OrdinalIgnoreCase))
+                foreach (KeyValuePair<int, SignatureConfigurationListItem> entry in m_objAllSigConfig)
                 {
-                    m_log.Debug("GetCustomerObjectFromDomainName:End1");
-                    return entry.Value;                   
                    
-                }
-                    
+                    if (string.Equals(entry.Value.Domain, strDomain, StringComparison.OrdinalIgnoreCase))
+                    {
+                        m_log.Debug("GetCustomerObjectFromDomainName:End1");
+                        return entry.Value;                   
+                       
+                    }
+                        
 
+                }
+            }
+            finally
+            {
+                m_objCacheLock.ReleaseReaderLock();
             }
 
             m_log.Debug("GetCustomerObjectFromDomainName:End");

@@ -53,8 +53,8 @@ namespace SELSARIO.MailSignature
 
 
         /// <summary>
-        /// Copies settings only: the result has no cache loaded, is not valid, and
-        /// DropDisabledUsers is left false whatever this item holds.
+        /// Copies settings only, DropDisabledUsers included: the result has no cache loaded and is
+        /// not valid.
         /// </summary>
         public SignatureConfigurationListItem SimpleCopy()
         {
@@ -71,6 +71,7 @@ namespace SELSARIO.MailSignature
             objNew.CustomerStatus = this.CustomerStatus;
             objNew.DirectoryCacheType = this.DirectoryCacheType;
             objNew.GraphClientType = this.GraphClientType;
+            objNew.DropDisabledUsers = this.DropDisabledUsers;
             return objNew;
         }
 
@@ -95,6 +96,7 @@ namespace SELSARIO.MailSignature
             m_tCustomerStatus = objOrig.CustomerStatus;
             m_tDirectoryCacheType = objOrig.DirectoryCacheType;
             m_tGraphClientType = objOrig.GraphClientType;
+            m_bDropDisabledUsers = objOrig.DropDisabledUsers;
             m_objSigCache = new SignatureConfigurationCache(objOrig.SignatureConfigObject);
         }
 
@@ -414,7 +416,7 @@ namespace SELSARIO.MailSignature
 
         /// <summary>
         /// The query result is thrown away; executing it is what registers the notification. The
-        /// connection is never closed, and Open throws to the caller on failure.
+        /// connection is closed after that, and Open throws to the caller on failure.
         /// </summary>
         private void StartCheckForCacheUpdates()
         {
@@ -444,6 +446,7 @@ namespace SELSARIO.MailSignature
                 {
                 }
             }
+            objSQLConnection.Close();
             m_log.Debug("StartCheckForCacheUpdates-End");
         }
 
@@ -456,15 +459,29 @@ namespace SELSARIO.MailSignature
             // In effect this means the change has been detected, we now have to clean up (this trips the dependancy)
             (sender as SqlDependency).OnChange -= OnDependencyChange;
 
-            // Exceptions are not caught here. A failed reload or re-registration ends the change
-            // watch.
-            InitCacheInternal(true);
+            // Exceptions are logged, not thrown on the notification thread; a failed reload still
+            // re-registers, and a failed re-registration ends the change watch.
+            try
+            {
+                InitCacheInternal(true);
+            }
+            catch (Exception ex)
+            {
+                m_log.Fatal("OnDependencyChange:Reload failed:" + ex.Message);
+            }
 
 
             // Re-register the SqlDependency
             m_log.Info("Starting new check...");
 
-            StartCheckForCacheUpdates();
+            try
+            {
+                StartCheckForCacheUpdates();
+            }
+            catch (Exception ex)
+            {
+                m_log.Fatal("OnDependencyChange:Failed to register for changes:" + ex.Message);
+            }
             m_log.Debug("OnDependencyChange-End");
         }
 

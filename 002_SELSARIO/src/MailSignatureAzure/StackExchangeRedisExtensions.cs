@@ -3,6 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
@@ -38,7 +41,7 @@ namespace MailSignatureAzure
                 int intinK = intIn / 1024;
                 int intoutK = intout / 1024;
                 
-                var percentage = (intout / intIn).ToString();
+                var percentage = (100L * intout / intIn).ToString();
                 m_log.Info("Compresed redis String:Start=" + intinK + "KB:End" + intoutK + "KB:%=" + percentage);
 
                 return outputData;
@@ -202,6 +205,7 @@ namespace MailSignatureAzure
             
             try {
                 BinaryFormatter binaryFormatter = new BinaryFormatter();
+                binaryFormatter.Binder = new RequestedTypeBinder(typeof(T));
                 using (MemoryStream memoryStream = new MemoryStream(stream))
                 {
                     result = (T)binaryFormatter.Deserialize(memoryStream);
@@ -214,6 +218,44 @@ namespace MailSignatureAzure
             }
             
             return result;
+        }
+
+        /// <summary>
+        /// Binds only the requested type and the types it is made of (its serialized fields, array
+        /// elements and generic arguments, and the core library's generic collection types over
+        /// those), so a cache value that names any other type is refused instead of built.
+        /// </summary>
+        sealed class RequestedTypeBinder : SerializationBinder
+        {
+            readonly HashSet<Type> m_lstAllowed = new HashSet<Type>();
+
+            public RequestedTypeBinder(Type tRequested)
+            {
+                Allow(tRequested);
+            }
+
+            void Allow(Type t)
+            {
+                if (t == null || !m_lstAllowed.Add(t))
+                    return;
+                Allow(t.GetElementType());
+                foreach (Type tArg in t.IsGenericType ? t.GetGenericArguments() : Type.EmptyTypes)
+                    Allow(tArg);
+                for (Type tBase = t; tBase != null; tBase = tBase.BaseType)
+                    foreach (FieldInfo objField in tBase.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!objField.IsNotSerialized)
+                            Allow(objField.FieldType);
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type t = Type.GetType(typeName + ", " + assemblyName);
+                bool bCoreCollection = t != null && t.IsGenericType && t.Assembly == typeof(object).Assembly
+                    && t.Namespace == "System.Collections.Generic" && t.GetGenericArguments().All(m_lstAllowed.Contains);
+                if (t == null || !(bCoreCollection || m_lstAllowed.Contains(t)))
+                    throw new SerializationException("Type not expected in this cache value:" + typeName);
+                return t;
+            }
         }
 
         // ##### TO JSON ####
@@ -265,6 +307,16 @@ namespace MailSignatureAzure
           
       
             var filePath = @"c:\AZRedCache\" + key + ".txt";
+            // Redis holds the current value, so it is read first; the local copy that
+            // JSONGetCompressed writes is read only when Redis cannot be reached.
+            try
+            {
+                return JSONGetCompressed<T>(cache, key);
+            }
+            catch (Exception ex)
+            {
+                m_log.Error("JSONGetCompressedFileCheck:Redis failed:" + ex.Message);
+            }
             if (File.Exists(filePath))
             {
                 // We have a cache file !!

@@ -43,10 +43,10 @@ namespace SELSARIO.MailSignatureEmailHeaders
 				}
 				else
 				{
-					// Skips the colon and one following character, assumed to be the space after
-					// it. "To: a@b" gives name "To" and value "a@b"; "To:a@b" would lose the first
-					// letter and give "@b".
-					strV = strHeader.Substring(pos + 2, strHeader.Length - pos - 2);
+					// Skips the colon and the space after it, if there is one: "To: a@b" and "To:a@b"
+					// both give name "To" and value "a@b".
+					int iStart = char.IsWhiteSpace(strHeader[pos + 1]) ? pos + 2 : pos + 1;
+					strV = strHeader.Substring(iStart, strHeader.Length - iStart);
 				}
 				log.Debug("AddHeaderToList:Adding Header:" + strH + ":" + strV);
 				pEmailHeaders.Add(strH, strV);

@@ -442,7 +442,9 @@ namespace SELSARIO.MailSignatureStringTools
             string pattern = @"(=[0-9A-Z][0-9A-Z])+";
             Regex regex = new Regex(pattern, RegexOptions.Multiline);
 
-            foreach (Match m in regex.Matches(input))
+            // One pass over the encoded text: decoded characters are neither matched again nor read
+            // as substitution syntax.
+            return regex.Replace(input, m =>
             {
                 byte[] b = new byte[m.Value.Length / 3];
                 for (int i = 0; i < b.Length; i++)
@@ -450,9 +452,8 @@ namespace SELSARIO.MailSignatureStringTools
                     int x = Convert.ToInt32(m.Value.Substring(i * 3 + 1, 2), 16);
                     b[i] = Convert.ToByte(x);
                 }
-                input = regex.Replace(input, enc.GetString(b), 1);
-            }
-            return input;
+                return enc.GetString(b);
+            });
         }
 
 
