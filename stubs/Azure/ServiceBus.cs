@@ -38,6 +38,7 @@ namespace Microsoft.ServiceBus.Messaging
 	public class MessagingFactory
 	{
 		readonly string m_strFolder;
+		bool m_bClosed = false;
 
 		MessagingFactory(string strFolder) { m_strFolder = strFolder; }
 
@@ -51,7 +52,13 @@ namespace Microsoft.ServiceBus.Messaging
 
 		public QueueClient CreateQueueClient(string path)
 		{
+			if (m_bClosed) throw new ObjectDisposedException("MessagingFactory");
 			return new QueueClient(Path.Combine(m_strFolder, path));
+		}
+
+		public void Close()
+		{
+			m_bClosed = true;
 		}
 	}
 
@@ -79,7 +86,7 @@ namespace Microsoft.ServiceBus.Messaging
 		}
 	}
 
-	public class BrokeredMessage
+	public class BrokeredMessage : IDisposable
 	{
 		internal string Body { get; private set; }
 
@@ -91,5 +98,10 @@ namespace Microsoft.ServiceBus.Messaging
 		}
 
 		public string MessageId { get; set; }
+
+		public void Dispose()
+		{
+			Body = null;
+		}
 	}
 }

@@ -150,6 +150,10 @@ namespace SELSARIO.Tests
 
 				var meta = (MetaData)RunLoader(cache, "LoadMetaData", conn);
 				Assert.Equal(new[] { "partner.example.org", "example.net" }, meta.GetMetaDataStrings(META_DATA_TYPE.META_DATA_OTHERDOMAINS));
+				// The central database has no MetaData table: a failed read, not empty metadata.
+				dynamic connCentral = Activator.CreateInstance(tConn, Central);
+				connCentral.Open();
+				Assert.Null(RunLoader(cache, "LoadMetaData", connCentral));
 
 				var images = (Dictionary<string, ImageLibrary>)RunLoader(cache, "LoadImageLibrary", conn);
 				Assert.Equal(69, images["LOGOS"].GetImage("logo.png").RawData.Length);

@@ -365,14 +365,22 @@ namespace SELSARIO.MailSignature
 				string[] aryStrings = strData.Split(aryMeta, StringSplitOptions.RemoveEmptyEntries);
 				if (aryStrings.Length != 3)
 				{
-					log.Warn("CheckIphoneReplyString-Invalid iPhone Meta String:" + ind.ToString());
+					log.Warn("CheckIphoneReplyString-Invalid iPhone Meta String:" + strData);
 				}
 				else
 				{
 					objPos.strOn = aryStrings[0];
 					objPos.strAt = aryStrings[1];
 					objPos.strWrote = aryStrings[2];
-					this.CheckIphoneReplyStringWithLanguage(pstrData, objPos.strOn, objPos.strAt, objPos.strWrote, bPlain, ref piPos);
+					// Like the other cache lists, an entry that is not a valid pattern is skipped.
+					try
+					{
+						this.CheckIphoneReplyStringWithLanguage(pstrData, objPos.strOn, objPos.strAt, objPos.strWrote, bPlain, ref piPos);
+					}
+					catch (System.Exception e)
+					{
+						log.Fatal("CheckIphoneReplyString:" + strData + ":" + e.Message);
+					}
 				}
 			}
 			log.Debug("CheckIphoneReplyString-End:");

@@ -76,9 +76,8 @@ namespace SELSARIO.MailSignature
           {
             i4 = h.IndexOf("\"", i3 + 1);
             i5 = h.IndexOf("<", i3 + 1);
-            // With no closing quote and no "<", i4 stays -1, so the Substring length goes negative
-            // and the call throws.
-            if (i4 == -1) { i4 = i5; } else { if (i5 != -1 && i5 < i4) { i4 = i5; } }
+            // With no closing quote and no "<", the rest of the header is the display name.
+            if (i4 == -1) { i4 = (i5 == -1) ? h.Length - 1 : i5; } else { if (i5 != -1 && i5 < i4) { i4 = i5; } }
             trim = h.Substring(i3, i4 - i3 + 1);
             h = h.Replace(trim, "");
           }
@@ -101,7 +100,7 @@ namespace SELSARIO.MailSignature
           log.Debug("AddHeadersToList-Adding Item:" + myString);
           i1 = myString.IndexOf("<");
           i2 = myString.IndexOf(">");
-          if (i1 > 0 & i2 > 0)
+          if (i1 >= 0 & i2 > i1)
           {
             eachItem = myString.Substring(i1 + 1, i2 - i1 - 1);
           }

@@ -689,12 +689,12 @@ namespace SELSARIO.MailSignature
                 //this is a per signature basis so that attachment cannot be seen across the piece
                 BinaryData bdAttachment = new BinaryData();
                 objMime.AddSignatureToMime(aSig, ref dLocalCache, ref pEmailHeaders, ref bdAttachment);
-                strUsedSigs += aSig.SignatureName;
+                strUsedSigs += aSig.SignatureName + ";";
                 
             }
 
             //write out the sigs that were used 
-            pEmailHeaders.Add("X-MAIL_SIG_CONFIGNAMEPLIED", objConfig.SignatureName);
+            pEmailHeaders.Add("X-MAIL_SIG_CONFIGNAMEPLIED", strUsedSigs);
 
 
             if (objMime.InError)

@@ -175,15 +175,16 @@ namespace SELSARIO.MailSignature
 
                 // The body is the JSON string itself, serialized by the broker. The byte buffer
                 // and the decoded copy above are not used for the message.
-                BrokeredMessage message = new BrokeredMessage(strSentItem);
+                using (BrokeredMessage message = new BrokeredMessage(strSentItem))
+                {
+                    // Each send gets a fresh ID, so the same sent item sent twice gives two distinct
+                    // messages.
+                    message.MessageId = Guid.NewGuid().ToString();
 
-                // Each send gets a fresh ID, so the same sent item sent twice gives two distinct
-                // messages.
-                message.MessageId = Guid.NewGuid().ToString();
+                    m_objQClient.Send(message);
 
-                m_objQClient.Send(message);
-
-                m_log.Info("SendItemProcessed:" + objSentItem.TenantID + ":" + objSentItem.User + ":SBMessageID=" + message.MessageId + ":EmailMessageID=" + objSentItem.MessageID);
+                    m_log.Info("SendItemProcessed:" + objSentItem.TenantID + ":" + objSentItem.User + ":SBMessageID=" + message.MessageId + ":EmailMessageID=" + objSentItem.MessageID);
+                }
             }
             catch(Exception ex)
             {
@@ -208,6 +209,15 @@ namespace SELSARIO.MailSignature
 				catch (Exception ex) { m_log.Error("Could not close queue client" + ex.Message); }
 			}
 			else m_log.Error("Could not close queue client - null object");
+
+			if (m_mf != null)
+			{
+				try
+				{
+					m_mf.Close();
+				}
+				catch (Exception ex) { m_log.Error("Could not close messaging factory" + ex.Message); }
+			}
 		}
 
 		#region Domain Cache

@@ -809,8 +809,8 @@ namespace SELSARIO.MailSignature
         }
 
        /// <summary>
-       /// Returns false both when the table is missing and when the query fails, so a database
-       /// error looks the same as an older schema.
+       /// Returns false when the table is missing; a failed query is logged and thrown on, so a
+       /// database error does not pass for an older schema.
        /// </summary>
        bool DoesTableExists(SqlConnection conn, string strTable)
         {
@@ -828,6 +828,7 @@ namespace SELSARIO.MailSignature
             {
                 log.Fatal("DoesTableExists:" + ex.Message);
                 log.Fatal(ex.StackTrace.ToString());
+                throw;
             }
             return bExists;
         }
@@ -1146,13 +1147,13 @@ namespace SELSARIO.MailSignature
             {
                 log.Fatal("LoadMetaData:" + e.Message);
                 log.Fatal(e.StackTrace.ToString());
-                // On error this closes the caller's shared connection but still returns the partly
-                // filled metadata rather than null, so the loads that follow fail on the closed
-                // connection.
+                // On error this closes the caller's shared connection and returns null, so the
+                // load stops there.
                 if (conn != null)
                 {
                     conn.Close();
                 }
+                return null;
             }
 
             log.Debug("LoadMetaData:End");
