@@ -165,6 +165,23 @@ namespace SELSARIO.Tests
 		}
 
 		[Fact]
+		public void APlainPartWithoutACharsetIsRelabelledUtf8AndAnUnknownCharsetIsAnError()
+		{
+			Sig objSig = MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER);
+			objSig.PlainSignature = "Zo\u00eb Example, Sales";
+			MimeKit.MimeMessage objOut;
+			SentItem objItem;
+			Sign(Alternative("Hello Bob\r\n", "<html><body>Hello Bob</body></html>").Replace("text/plain; charset=utf-8", "text/plain"), objSig, out objOut, out objItem);
+			MimeKit.TextPart objPlain = objOut.BodyParts.OfType<MimeKit.TextPart>().Single(p => p.IsPlain);
+			Assert.Equal("UTF-8", objPlain.ContentType.Charset);
+			Assert.EndsWith("Zo\u00eb Example, Sales", objPlain.Text.TrimEnd());
+
+			string strMime = Alternative("Hello Bob\r\n", "<html><body>Hello Bob</body></html>").Replace("text/plain; charset=utf-8", "text/plain; charset=x-no-such-charset");
+			Assert.Equal(SIGNATURE_STATUS.STATUS_ERROR, Sign(strMime, objSig, out objOut, out objItem));
+			Assert.Null(objOut);
+		}
+
+		[Fact]
 		public void AMultipartWithoutItsClosingBoundaryIsAnError()
 		{
 			string strMime = Alternative("Hello\r\n", "<html><body>Hello</body></html>").Replace("--b1--\r\n", "");

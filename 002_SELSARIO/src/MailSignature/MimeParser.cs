@@ -319,7 +319,7 @@ namespace SELSARIO.MailSignature
             if (strCharset.Length == 0)
             {
                 log.Debug("GetEncoder:No Charset - assume ascii");
-                encSet = Encoding.ASCII;
+                encSet = bCheck ? Encoding.GetEncoding("us-ascii", EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback) : Encoding.ASCII;
                 bTemp = true;
             }
             else
@@ -350,7 +350,7 @@ namespace SELSARIO.MailSignature
 
                     bTemp = true;
                 }
-                catch (NotSupportedException notSupprtedExc)
+                catch (Exception notSupprtedExc) when (notSupprtedExc is NotSupportedException || notSupprtedExc is ArgumentException)
                 {
                     log.Debug("GetEncoder:Error getting encoder:" + strCharset + ":" + strTem2);
                     log.Debug(notSupprtedExc.StackTrace);
@@ -1610,7 +1610,14 @@ namespace SELSARIO.MailSignature
                     else
                     {
                         log.Debug("WriteRawData:Setting charset");
-                        strHeader = strHeader + "; charset=" + strConvertCharset;
+                        // The parameter goes at the end of the Content-Type header, after any
+                        // folded continuation lines.
+                        int iEnd = strHeader.IndexOf("\r\n", strHeader.IndexOf("Content-Type:", StringComparison.OrdinalIgnoreCase));
+                        while (iEnd != -1 && iEnd + 2 < strHeader.Length && (strHeader[iEnd + 2] == ' ' || strHeader[iEnd + 2] == '\t'))
+                        {
+                            iEnd = strHeader.IndexOf("\r\n", iEnd + 2);
+                        }
+                        strHeader = strHeader.Insert(iEnd == -1 ? strHeader.Length : iEnd, "; charset=" + strConvertCharset);
                     }
 
                     if (strEncoding.Length > 0)
