@@ -157,6 +157,7 @@ namespace SELSARIO.Tests
 			string strOutRtf = objInner.BodyParts.OfType<MimeKit.TextPart>().Single(p => p.ContentType.IsMimeType("text", "rtf")).Text;
 			Assert.Contains("\\fromhtml1", strOutRtf);
 			Assert.Matches("Hello Bob.*Example, Sales.*</body>", strOutRtf.Replace("\n", ""));
+			Assert.Equal(strOutRtf.Count(c => c == '{'), strOutRtf.Count(c => c == '}'));
 			// and the parser reads the HTML back out of the RTF
 			MimeParser objParser = new MimeParser(MakeCache(objSig));
 			EmailHeaders objHeaders = new EmailHeaders();

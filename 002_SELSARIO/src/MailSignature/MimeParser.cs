@@ -640,7 +640,7 @@ namespace SELSARIO.MailSignature
                             strTagEncapLeft = strWorkingCopy.Substring(0, itagend);
                             if (strTagEncapLeft.Length > 0)
                             {
-                                strRet = strRet + "\\htmlrtf {\\htmlrtf0 " + strTagEncapLeft;
+                                strRet = strRet + "\\htmlrtf {\\htmlrtf0 " + strTagEncapLeft + "}\\htmlrtf0 ";
                             }
                             strWorkingCopy = strWorkingCopy.Substring(itagend);
                         }
@@ -650,7 +650,7 @@ namespace SELSARIO.MailSignature
                 }
             } while (ifi >= 0);
 
-            return strRet;
+            return strRet + "}";
         }
 
         /// <summary>
