@@ -26,11 +26,12 @@ namespace SELSARIO.Tests
 				InsertPosition = ePos, InsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL };
 		}
 
-		static SignatureConfigurationCache MakeCache(Sig objSig)
+		static SignatureConfigurationCache MakeCache(Sig objSig, bool bPlainToHtml = false)
 		{
 			SignatureConfigurationCache objCache = new SignatureConfigurationCache(SOURCE_DIRECTORY.SOURCE_DIRECTORY_GRAPHAPI);
 			SignatureConfiguration objConfig = new SignatureConfiguration(objCache) { SignatureID = 1, SignatureName = "Staff",
-				ConfigType = SIGCONFIG_TYPE.SIGCONFIG_GROUP, GroupName = "Staff", MainSignatureConfigurationType = SIGNATURECONFIGURATION_TYPE.SIGCONFIGTYPE_MAINONLY };
+				ConfigType = SIGCONFIG_TYPE.SIGCONFIG_GROUP, GroupName = "Staff", MainSignatureConfigurationType = SIGNATURECONFIGURATION_TYPE.SIGCONFIGTYPE_MAINONLY,
+				ConvertPlainTextToHTML = bPlainToHtml };
 			objConfig.SetMainSignature(objSig);
 			objCache.SetSignatureCache(new List<SignatureConfiguration> { objConfig });
 			objCache.SetMetaData(new MetaData());
@@ -40,9 +41,9 @@ namespace SELSARIO.Tests
 		}
 
 		// As DoSig does for a sender found in the group Staff: envelope, headers read from the stream, then ProcessEmail.
-		static SIGNATURE_STATUS Sign(string strMime, Sig objSig, out MimeKit.MimeMessage objOut, out SentItem objItem)
+		static SIGNATURE_STATUS Sign(string strMime, Sig objSig, out MimeKit.MimeMessage objOut, out SentItem objItem, bool bPlainToHtml = false)
 		{
-			MailSignatureHook objHook = new MailSignatureHook(MakeCache(objSig));
+			MailSignatureHook objHook = new MailSignatureHook(MakeCache(objSig, bPlainToHtml));
 			MemoryStream stIn = new MemoryStream(Encoding.ASCII.GetBytes(strMime));
 			EmailMessage objMessage = EmailMessage.Create(stIn);
 			stIn.Position = 0;
@@ -126,6 +127,22 @@ namespace SELSARIO.Tests
 			Assert.True(objItem.Images.ContainsKey(objLogo.ContentID));
 		}
 
+		// A winmail.dat message whose TNEF holds the plain Body "Hello Bob" of the given type, the compressed RTF when given, and code page 1252.
+		static string TnefMime(TnefPropertyType eBodyType, byte[] bRtf)
+		{
+			MemoryStream msTnef = new MemoryStream();
+			TnefWriter objWriter = new TnefWriter(msTnef, 0x1234);
+			objWriter.StartAttribute(TnefAttributeTag.MapiProperties, TnefAttributeLevel.Message);
+			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.Body, eBodyType), "Hello Bob");
+			if (bRtf != null)
+				objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.RtfCompressed, TnefPropertyType.Binary), new MemoryStream(bRtf));
+			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.InternetCPID, TnefPropertyType.Long), 1252);
+			objWriter.Close();
+			return "Received: by test\r\nContent-Type: application/ms-tnef; name=\"winmail.dat\"\r\n" +
+				"From: alice@example.com\r\nTo: bob@other.org\r\nSubject: Test\r\nMIME-Version: 1.0\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
+				Convert.ToBase64String(msTnef.ToArray(), Base64FormattingOptions.InsertLineBreaks) + "\r\n";
+		}
+
 		[Fact]
 		public void ATnefMessageWithAnRtfBodyIsSignedAndReadsBack()
 		{
@@ -133,16 +150,7 @@ namespace SELSARIO.Tests
 				"{\\*\\htmltag0 <html>}{\\*\\htmltag0 <body>}\\htmlrtf {\\htmlrtf0 Hello Bob}{\\*\\htmltag8 </body>}{\\*\\htmltag8 </html>}}";
 			MemoryStream msRtf = new MemoryStream();
 			new RtfToRtfCompressed { CompressionMode = RtfCompressionMode.Compressed }.Convert(new MemoryStream(Encoding.ASCII.GetBytes(strRtf)), msRtf);
-			MemoryStream msTnef = new MemoryStream();
-			TnefWriter objWriter = new TnefWriter(msTnef, 0x1234);
-			objWriter.StartAttribute(TnefAttributeTag.MapiProperties, TnefAttributeLevel.Message);
-			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.Body, TnefPropertyType.String8), "Hello Bob");
-			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.RtfCompressed, TnefPropertyType.Binary), new MemoryStream(msRtf.ToArray()));
-			objWriter.WriteProperty(new TnefPropertyTag(TnefPropertyId.InternetCPID, TnefPropertyType.Long), 1252);
-			objWriter.Close();
-			string strMime = "Received: by test\r\nContent-Type: application/ms-tnef; name=\"winmail.dat\"\r\n" +
-				"From: alice@example.com\r\nTo: bob@other.org\r\nSubject: Test\r\nMIME-Version: 1.0\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
-				Convert.ToBase64String(msTnef.ToArray(), Base64FormattingOptions.InsertLineBreaks) + "\r\n";
+			string strMime = TnefMime(TnefPropertyType.String8, msRtf.ToArray());
 
 			Sig objSig = MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER);
 			objSig.HTMLSignature = "<p>Zo\u00eb Example, Sales</p>";
@@ -163,6 +171,23 @@ namespace SELSARIO.Tests
 			EmailHeaders objHeaders = new EmailHeaders();
 			objParser.ParseInputStream(new MemoryStream(Encoding.ASCII.GetBytes(objOut.ToString())), ref objHeaders);
 			Assert.Contains("Hello Bob<p>Zo\u00eb Example, Sales</p></body>", objParser.GetHTMLBodyCommon(ref objHeaders));
+		}
+
+		[Fact]
+		public void ATnefPlainBodyIsReadByItsTypeWhenSignedOrTurnedIntoHtml()
+		{
+			Sig objSig = MakeSig(EMAIL_INSERT_POSITION.INSERT_FOOTER);
+			objSig.PlainSignature = "\r\nZo\u00eb Example, Sales";
+			MimeKit.MimeMessage objOut;
+			SentItem objItem;
+			Assert.Equal(SIGNATURE_STATUS.STATUS_SIGANTUREADDED, Sign(TnefMime(TnefPropertyType.Unicode, null), objSig, out objOut, out objItem));
+			MimeKit.MimeMessage objInner = objOut.BodyParts.OfType<MimeKit.Tnef.TnefPart>().Single().ConvertToMessage();
+			Assert.Equal("Hello Bob\nZo\u00eb Example, Sales", objInner.TextBody.Replace("\r\n", "\n"));
+
+			// with the configuration's plain-to-HTML conversion, a String8 body becomes the HTML body
+			Assert.Equal(SIGNATURE_STATUS.STATUS_SIGANTUREADDED, Sign(TnefMime(TnefPropertyType.String8, null), objSig, out objOut, out objItem, true));
+			objInner = objOut.BodyParts.OfType<MimeKit.Tnef.TnefPart>().Single().ConvertToMessage();
+			Assert.Contains(">Hello Bob</font><p>Alice Example, Sales</p>", objInner.HtmlBody);
 		}
 
 		[Fact]

@@ -978,8 +978,9 @@ namespace SELSARIO.MailSignature
 
         /// <summary>
         /// Adds a BodyHtml property built from the plain body and forces the code page to 65001
-        /// (UTF-8), which is what the new HTML bytes are encoded in. The original plain and RTF
-        /// properties are also kept, except a compressed RTF that follows a Body property.
+        /// (UTF-8), which is what the new HTML bytes are encoded in. The original Body property is
+        /// also kept; a compressed RTF is replaced by the HTML made from it, or dropped when it
+        /// follows a Body property.
         /// </summary>
         private bool ConvertPlainMAPIProperty(TnefReader reader,
                                                 TnefWriter writer,
@@ -1047,7 +1048,6 @@ namespace SELSARIO.MailSignature
                         if (iInter != iTamperCP)
                         {
                             log.Debug("GetTNEFData:updating codepage");
-                            writer.WriteProperty(propReader.PropertyTag, iTamperCP);
                         }
 
                         writer.WriteProperty(propReader.PropertyTag, iTamperCP);
@@ -1061,9 +1061,10 @@ namespace SELSARIO.MailSignature
                         MemoryStream st21 = new MemoryStream();
                         EmailTools.CopyStream(st11, st21);
                         byte[] b31 = EmailTools.ByteArrayFromStream(st21);
-                        // The plain Body property is read as UTF-16, so this path expects a
-                        // Unicode-typed Body.
-                        string strTemp1 = Encoding.Unicode.GetString(b31);
+                        // A Unicode-typed Body is UTF-16, a String8 Body is in the TNEF code page.
+                        // The plain text is kept as the Body and written in the new code page.
+                        string strTemp1 = propReader.PropertyTag.TnefType == TnefPropertyType.Unicode ? Encoding.Unicode.GetString(b31) : Encoding.GetEncoding(iPD).GetString(b31);
+                        writer.WriteProperty(propReader.PropertyTag, strTemp1);
 
                         RewiteTextToHTML(ref strTemp1);
                         string strFinal1 = "<font size=2 face=\"sans-serif\">";
@@ -1970,6 +1971,7 @@ namespace SELSARIO.MailSignature
             TnefReader reader;
             List<Stream> strLog = new List<Stream>();
             List<string> strHtml = new List<string>();
+            List<Stream> lstUnicode = new List<Stream>();
             bool bCompressedRTF = false;
 
             byte[] bTest = GetDecodedTNEFDATA(objTemp);
@@ -2075,6 +2077,10 @@ namespace SELSARIO.MailSignature
                                     MemoryStream ms3 = new MemoryStream();
                                     EmailTools.CopyStream(st6, ms3);
                                     strLog.Add(ms3);
+                                    if (propReader.PropertyTag.TnefType == TnefPropertyType.Unicode)
+                                    {
+                                        lstUnicode.Add(ms3);
+                                    }
                                     log.Debug("GetTNEFData:BodyHTML:Added");
                                     st6.Close();
                                     break;
@@ -2098,11 +2104,15 @@ namespace SELSARIO.MailSignature
                 byte[] bRawBytes = EmailTools.ByteArrayFromStream(s);
                 string strData1;
 
-                // Text taken from compressed RTF was converted to UTF-8 above. Direct properties
-                // are still in the message code page.
+                // Text taken from compressed RTF was converted to UTF-8 above. A Unicode-typed
+                // Body is UTF-16; other direct properties are still in the message code page.
                 if (bCompressedRTF)
                 {
                     strData1 = Encoding.UTF8.GetString(bRawBytes);
+                }
+                else if (lstUnicode.Contains(s))
+                {
+                    strData1 = Encoding.Unicode.GetString(bRawBytes);
                 }
                 else
                 {
