@@ -249,7 +249,7 @@ namespace SELSARIO.MailSignature
         p1 = h.IndexOf("<");
         if (p1 != -1)
         {
-          p2 = h.IndexOf(">");
+          p2 = h.IndexOf(">", p1);
           if (p2 != -1)
           {
             strDisplayName = h.Substring(p1 + 1, p2 - p1 - 1);
