@@ -36,6 +36,15 @@ namespace SELSARIO.Tests
 			Assert.Contains("Managers", lstGroups);
 			Assert.Contains("Marketing", lstGroups);
 			Assert.DoesNotContain("Domain Users", lstGroups);
+			// a user in an organisational unit gets that OU as parent container
+			Assert.Contains("OU=Staff,DC=selsario,DC=local", lstGroups);
+
+			// With credentials for a named domain controller the result path starts with the server.
+			DirectoryFunctions objNamed = DirectoryHelper.GetDirectory(SOURCE_DIRECTORY.SOURCE_DIRECTORY_ACTIVEDIRECTORY);
+			objNamed.InitDirectory(GRAPH_CLIENTTYPE.GRAPH_CLIENTTYPE_OLD, "127.0.0.1", "SELSARIO\\Administrator", "Passw0rd!", DIRECTORYCACHE_TYPE.DIRECTORYCACHE_ALL);
+			lstGroups.Clear();
+			Assert.True(objNamed.IsInternalUser("ann.lee@selsario.com", ref lstGroups, ref strDN));
+			Assert.Contains("CN=Users,DC=selsario,DC=local", lstGroups);
 		}
 
 		[Fact]
@@ -47,6 +56,9 @@ namespace SELSARIO.Tests
 			Assert.False(objDir.IsInternalUser("nobody@selsario.com", ref lstGroups, ref strDN));
 			// A wildcard in the address is escaped, not matched.
 			Assert.False(objDir.IsInternalUser("*@selsario.com", ref lstGroups, ref strDN));
+			// A mail-enabled group or a contact is no user.
+			Assert.False(objDir.IsInternalUser("sales@selsario.com", ref lstGroups, ref strDN));
+			Assert.False(objDir.IsInternalUser("carol.jones@partner.example", ref lstGroups, ref strDN));
 			Assert.Empty(lstGroups);
 			Assert.Equal("", strDN);
 		}
@@ -95,6 +107,12 @@ namespace SELSARIO.Tests
 			Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, new ArraySegment<byte>(objImage.RawData, 0, 4));
 			Assert.EndsWith("_ADImagethumbnailPhoto_png", objImage.ContentID);
 			Assert.Null(Local().GetImageFromAD(Ann, "title"));
+			// The same image added by name, data and type.
+			BinaryData objData = new BinaryData();
+			Assert.True(objData.AddImage("thumbnailPhoto", objImage.RawData, "png"));
+			Assert.Equal(objImage.RawData, objData.Images["thumbnailPhoto"].RawData);
+			Assert.Equal(objImage.ImageData, objData.Images["thumbnailPhoto"].ImageData);
+			Assert.Equal("png", objData.Images["thumbnailPhoto"].ImageType);
 		}
 	}
 }

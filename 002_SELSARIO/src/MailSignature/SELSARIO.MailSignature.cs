@@ -138,9 +138,11 @@ namespace SELSARIO.MailSignature
 		{
 			log.Debug("AddImage(NAME):Start");
 			log.Debug("AddImage(NAME):Adding Image:" + strName + ":" + strType);
-			// This overload stores an empty SignatureImage; strName, bImageData and strType are
-			// only logged.
 			SELSARIO.MailSignature.SignatureImage objImage = new SELSARIO.MailSignature.SignatureImage();
+			objImage.ImageName = strName;
+			objImage.ImageType = strType;
+			objImage.RawData = bImageData;
+			objImage.ImageData = Convert.ToBase64String(bImageData, Base64FormattingOptions.InsertLineBreaks);
 			// The first image under a name is kept, and later ones with the same name are only
 			// logged. The method returns true either way.
 			if (m_ImageData.ContainsKey(strName))
@@ -732,7 +734,7 @@ namespace SELSARIO.MailSignature
 					if (offset >= 0)
 					{
 						inputString = inputString.Substring(offset + 1);
-						if (inputString.IndexOf(@"CN=") == 0)
+						if (inputString.IndexOf(@"CN=") == 0 || inputString.IndexOf(@"OU=") == 0)
 						{
 							lstUserGroups.Add(inputString);
 						}
@@ -750,7 +752,8 @@ namespace SELSARIO.MailSignature
 		/// <summary>
 		/// Fills lstUserGroups with the primary group, the parent container and every group the
 		/// user belongs to directly or through nesting. Names and distinguished names are both
-		/// added. The first domain with a matching mail attribute wins.
+		/// added. The first domain with a user whose mail attribute matches wins; a mail-enabled
+		/// group or a contact with that address is no user.
 		/// </summary>
 		public override bool IsInternalUser(string strUserName, ref List<string> lstUserGroups, ref string strDistingushedName)
 		{
@@ -771,7 +774,7 @@ namespace SELSARIO.MailSignature
 
 				SearchResult result = new DirectorySearcher(de)
 				{
-					Filter = String.Format("(mail={0})", EscapeLdapFilterValue(strUserName)),
+					Filter = String.Format("(&(objectClass=user)(mail={0}))", EscapeLdapFilterValue(strUserName)),
 					SearchScope = System.DirectoryServices.SearchScope.Subtree,
 					PropertiesToLoad =
 					{
