@@ -769,10 +769,12 @@ namespace SELSARIO.MailSignature
 				{
 					de = new DirectoryEntry(@"LDAP://" + objCtx.strDomain, objCtx.strU, objCtx.strP);
 				}
+				// The entry, searchers and results are disposed at the end of each pass.
+				using DirectoryEntry objEntry = de;
 
 				// Find the Users primary group
 
-				SearchResult result = new DirectorySearcher(de)
+				using DirectorySearcher objSearcher = new DirectorySearcher(de)
 				{
 					Filter = String.Format("(&(objectClass=user)(mail={0}))", EscapeLdapFilterValue(strUserName)),
 					SearchScope = System.DirectoryServices.SearchScope.Subtree,
@@ -782,7 +784,8 @@ namespace SELSARIO.MailSignature
 						"primaryGroupID",
 						"objectSid"
 					}
-				}.FindOne();
+				};
+				SearchResult result = objSearcher.FindOne();
 
 				if (result == null)
 				{
@@ -810,7 +813,7 @@ namespace SELSARIO.MailSignature
 
 					// Then we enumerate the group and see what users/groups we got
 
-					SearchResult result2 = new DirectorySearcher(de)
+					using DirectorySearcher objSearcher2 = new DirectorySearcher(de)
 						{
 							Filter = string.Format("(objectSid={0})", sid.ToString()),
 							SearchScope = System.DirectoryServices.SearchScope.Subtree,
@@ -819,7 +822,8 @@ namespace SELSARIO.MailSignature
 								"distinguishedName",
 								"name"
 							}
-						}.FindOne();
+						};
+					SearchResult result2 = objSearcher2.FindOne();
 
 					if (result2 == null)
 					{
@@ -844,9 +848,8 @@ namespace SELSARIO.MailSignature
 					String objectToSearchFor = "(member:1.2.840.113556.1.4.1941:=" + EscapeLdapFilterValue(strDistingushedName) + ")";
 					// Enumerate that!!
 
-					DirectorySearcher searcher;
 					// Just calling new on it didn't work so well - this code would enumerate the CNs of all the groups too
-					searcher = new DirectorySearcher(de);
+					using DirectorySearcher searcher = new DirectorySearcher(de);
 					searcher.CacheResults = false;
 					searcher.Filter = objectToSearchFor;
 					searcher.SearchScope = System.DirectoryServices.SearchScope.Subtree;
@@ -855,7 +858,8 @@ namespace SELSARIO.MailSignature
 					searcher.PropertiesToLoad.Add("distinguishedName");
 
 
-					foreach (SearchResult result3 in searcher.FindAll())
+					using SearchResultCollection objResults = searcher.FindAll();
+					foreach (SearchResult result3 in objResults)
 					{
 						// Remove the CN for the Name
 						foreach (string element in result3.Properties.PropertyNames)
