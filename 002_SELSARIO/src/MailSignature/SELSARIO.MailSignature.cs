@@ -345,12 +345,16 @@ namespace SELSARIO.MailSignature
 					objEntryConfig = new DirectoryEntry("LDAP://" + pCtx.pPrincipalCtx.ConnectedServer + "/" + objEntryRoot.Properties["configurationnamingcontext"].Value, pCtx.strU, pCtx.strP);
 
 				}
-				DirectorySearcher objSearcher = new DirectorySearcher(objEntryConfig);
+				// The root and configuration entries, searcher and results are disposed at the end of
+				// each pass. A result's own entry is not: under Mono it shares the search connection.
+				using DirectoryEntry objRoot = objEntryRoot, objConfig = objEntryConfig;
+				using DirectorySearcher objSearcher = new DirectorySearcher(objEntryConfig);
 
 				objSearcher.Filter = "(objectClass=msExchAcceptedDomain)";
 				objSearcher.SearchScope = SearchScope.Subtree;
 
-				foreach (SearchResult searchResult in objSearcher.FindAll())
+				using SearchResultCollection objResults = objSearcher.FindAll();
+				foreach (SearchResult searchResult in objResults)
 				{
 					DirectoryEntry objData = searchResult.GetDirectoryEntry();
 
@@ -631,12 +635,12 @@ namespace SELSARIO.MailSignature
 			{
 				// An example principal: the searcher returns users whose email address matches.
 				// Only the first match in the first domain that has one is used.
-				UserPrincipal pQuery2 = new UserPrincipal(objCtx.pPrincipalCtx)
+				using UserPrincipal pQuery2 = new UserPrincipal(objCtx.pPrincipalCtx)
 				{
 					EmailAddress = strEmail,
 				};
 
-				PrincipalSearcher pSS = new PrincipalSearcher(pQuery2);
+				using PrincipalSearcher pSS = new PrincipalSearcher(pQuery2);
 				pUser = pSS.FindOne() as UserPrincipal;
 				if (pUser != null)
 					break;
@@ -902,12 +906,12 @@ namespace SELSARIO.MailSignature
 			UserPrincipal pUser = null;
 			foreach (sContext objCtx in m_PrincipalCtx)
 			{
-				UserPrincipal pQuery = new UserPrincipal(objCtx.pPrincipalCtx)
+				using UserPrincipal pQuery = new UserPrincipal(objCtx.pPrincipalCtx)
 				{
 					EmailAddress = strUserName,
 				};
 
-				PrincipalSearcher pSS = new PrincipalSearcher(pQuery);
+				using PrincipalSearcher pSS = new PrincipalSearcher(pQuery);
 				pUser = pSS.FindOne() as UserPrincipal;
 				if (pUser != null)
 					break;
@@ -1010,8 +1014,8 @@ namespace SELSARIO.MailSignature
 			// falls back to the bare NetBIOS machine name, so callers can receive either form.
 			string lComputer = System.Environment.MachineName;
 
-			PrincipalContext ctx = new PrincipalContext(ContextType.Domain);
-			ComputerPrincipal pCP = ComputerPrincipal.FindByIdentity(ctx, lComputer);
+			using PrincipalContext ctx = new PrincipalContext(ContextType.Domain);
+			using ComputerPrincipal pCP = ComputerPrincipal.FindByIdentity(ctx, lComputer);
 
 			if (pCP == null)
 			{
