@@ -38,6 +38,10 @@ namespace SELSARIO.Tests
 			Assert.DoesNotContain("Domain Users", lstGroups);
 			// a user in an organisational unit gets that OU as parent container
 			Assert.Contains("OU=Staff,DC=selsario,DC=local", lstGroups);
+			// also when the user's name holds an escaped comma
+			List<string> lstOU = new List<string>();
+			new DirectoryFunctions_AD().AddOUToList("LDAP://127.0.0.1/CN=Jones\\, Dan,OU=Staff,DC=selsario,DC=local", ref lstOU);
+			Assert.Equal(new[] { "OU=Staff,DC=selsario,DC=local" }, lstOU);
 
 			// With credentials for a named domain controller the result path starts with the server.
 			DirectoryFunctions objNamed = DirectoryHelper.GetDirectory(SOURCE_DIRECTORY.SOURCE_DIRECTORY_ACTIVEDIRECTORY);

@@ -734,7 +734,8 @@ namespace SELSARIO.MailSignature
 				if (offset == 0)
 				{
 					int iA = inputString.Length;
-					offset = inputString.IndexOf(",");
+					// The first comma that is not escaped, as in "CN=Jones\, Dan,OU=Staff".
+					offset = System.Text.RegularExpressions.Regex.Match(inputString, @"^(?:[^\\,]|\\.)*,").Length - 1;
 					if (offset >= 0)
 					{
 						inputString = inputString.Substring(offset + 1);
