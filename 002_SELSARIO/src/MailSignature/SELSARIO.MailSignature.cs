@@ -1015,8 +1015,8 @@ namespace SELSARIO.MailSignature
 			// falls back to the bare NetBIOS machine name, so callers can receive either form.
 			string lComputer = System.Environment.MachineName;
 
-			using PrincipalContext ctx = new PrincipalContext(ContextType.Domain);
-			using ComputerPrincipal pCP = ComputerPrincipal.FindByIdentity(ctx, lComputer);
+			PrincipalContext ctx = new PrincipalContext(ContextType.Domain);
+			ComputerPrincipal pCP = ComputerPrincipal.FindByIdentity(ctx, lComputer);
 
 			if (pCP == null)
 			{
