@@ -43,7 +43,7 @@ namespace SELSARIO.MailSignature
         private bool m_bAlt = false;
         private bool m_bHTMLFieldExist = false;
         private bool m_bPlainFieldExist = false;
-        private bool m_btNefExist = false;
+        private bool m_bTNefExist = false;
         private bool m_bCompressedRTFAdded = false;
 
         private bool m_bConvertPlainToHTML = false;
@@ -350,10 +350,10 @@ namespace SELSARIO.MailSignature
 
                     bTemp = true;
                 }
-                catch (Exception notSupprtedExc) when (notSupprtedExc is NotSupportedException || notSupprtedExc is ArgumentException)
+                catch (Exception notSupportedExc) when (notSupportedExc is NotSupportedException || notSupportedExc is ArgumentException)
                 {
                     log.Debug("GetEncoder:Error getting encoder:" + strCharset + ":" + strTem2);
-                    log.Debug(notSupprtedExc.StackTrace);
+                    log.Debug(notSupportedExc.StackTrace);
                     return (false);
                 }
                 catch (Exception excCharEncoder)
@@ -984,7 +984,7 @@ namespace SELSARIO.MailSignature
         /// </summary>
         private bool ConvertPlainMAPIProperty(TnefReader reader,
                                                 TnefWriter writer,
-                                                int iPD
+                                                int iCodePage
             )
         {
             bool bRet = false;
@@ -1026,7 +1026,7 @@ namespace SELSARIO.MailSignature
                         ms.Seek(0, SeekOrigin.Begin);
                         string strTemp = new StreamReader(ms).ReadToEnd();
 
-                        RewiteTextToHTML(ref strTemp);
+                        RewriteTextToHTML(ref strTemp);
                         string strFinal = "<font size=2 face=\"sans-serif\">";
                         strFinal += strTemp;
                         strFinal += "</font>";
@@ -1034,7 +1034,7 @@ namespace SELSARIO.MailSignature
                         TnefPropertyTag t3 = new TnefPropertyTag(TnefPropertyId.BodyHtml, TnefPropertyType.Binary);
                         writer.StartProperty(t3);
                         writer.StartPropertyValue();
-                        Encoding encSet = Encoding.GetEncoding(iPD);
+                        Encoding encSet = Encoding.GetEncoding(iCodePage);
                         MemoryStream ms1 = new MemoryStream(Encoding.UTF8.GetBytes(strFinal));
                         writer.WritePropertyValue(ms1);
                         st1.Close();
@@ -1063,10 +1063,10 @@ namespace SELSARIO.MailSignature
                         byte[] b31 = EmailTools.ByteArrayFromStream(st21);
                         // A Unicode-typed Body is UTF-16, a String8 Body is in the TNEF code page.
                         // The plain text is kept as the Body and written in the new code page.
-                        string strTemp1 = propReader.PropertyTag.TnefType == TnefPropertyType.Unicode ? Encoding.Unicode.GetString(b31) : Encoding.GetEncoding(iPD).GetString(b31);
+                        string strTemp1 = propReader.PropertyTag.TnefType == TnefPropertyType.Unicode ? Encoding.Unicode.GetString(b31) : Encoding.GetEncoding(iCodePage).GetString(b31);
                         writer.WriteProperty(propReader.PropertyTag, strTemp1);
 
-                        RewiteTextToHTML(ref strTemp1);
+                        RewriteTextToHTML(ref strTemp1);
                         string strFinal1 = "<font size=2 face=\"sans-serif\">";
                         strFinal1 += strTemp1;
                         strFinal1 += "</font>";
@@ -1255,8 +1255,8 @@ namespace SELSARIO.MailSignature
             writer.WritePropertyValue(strImageName);
 
             writer.StartAttribute(TnefAttributeTag.AttachData, TnefAttributeLevel.Attachment);
-            TnefPropertyTag atAttachNotFnd = new TnefPropertyTag(TnefPropertyId.AttachData, TnefPropertyType.Binary);
-            writer.StartProperty(atAttachNotFnd);
+            TnefPropertyTag atAttachData = new TnefPropertyTag(TnefPropertyId.AttachData, TnefPropertyType.Binary);
+            writer.StartProperty(atAttachData);
             writer.StartPropertyValue();
             writer.WritePropertyValue(objImage.RawData);
 
@@ -1761,13 +1761,13 @@ namespace SELSARIO.MailSignature
             log.Debug("GetTNEFCompressedData-Start");
             MemoryStream msRetData = new MemoryStream();
 
-            ConverterStream tO3 = new ConverterStream(stIn, new RtfCompressedToRtf(), ConverterStreamAccess.Read);
+            ConverterStream stDecompressed = new ConverterStream(stIn, new RtfCompressedToRtf(), ConverterStreamAccess.Read);
 
             byte[] buffer1 = new byte[4096];
             // Only the first read of up to 4096 bytes is probed to decide what the RTF contains.
             // The probe data is then fed into the real conversion along with the rest of the
             // stream.
-            int iRead = tO3.Read(buffer1, 0, buffer1.Length);
+            int iRead = stDecompressed.Read(buffer1, 0, buffer1.Length);
             if (iRead != 0)
             {
                 log.Debug("GetTNEFCompressedData-Read Compredded-" + iRead);
@@ -1779,25 +1779,25 @@ namespace SELSARIO.MailSignature
                 if (r1.EncapsulatedHtml && (eFormat == PARSE_FORMAT.FORMAT_HTML))
                 {
                     MemoryStream msTemp1 = new MemoryStream();
-                    RtfToHtml twrxHTML = new RtfToHtml();
-                    twrxHTML.OutputEncoding = Encoding.UTF8;
-                    twrxHTML.EnableHtmlDeencapsulation = true;
-                    Stream twrtand = new ConverterStream(msTemp1, twrxHTML, ConverterStreamAccess.Write);
+                    RtfToHtml objRtfToHtml = new RtfToHtml();
+                    objRtfToHtml.OutputEncoding = Encoding.UTF8;
+                    objRtfToHtml.EnableHtmlDeencapsulation = true;
+                    Stream stConverter = new ConverterStream(msTemp1, objRtfToHtml, ConverterStreamAccess.Write);
                     string strHtmlOut = "";
 
                     do
                     {
                         strHtmlOut += Encoding.Default.GetString(buffer1);
 
-                        twrtand.Write(buffer1, 0, iRead);
-                        iRead = tO3.Read(buffer1, 0, buffer1.Length);
+                        stConverter.Write(buffer1, 0, iRead);
+                        iRead = stDecompressed.Read(buffer1, 0, buffer1.Length);
                     }
                     while (iRead != 0);
 
-                    twrtand.Flush();
+                    stConverter.Flush();
                     msTemp1.Position = 0;
                     EmailTools.CopyStream(msTemp1, msRetData);
-                    twrtand.Close();
+                    stConverter.Close();
                     return msRetData;
                 }
 
@@ -1805,23 +1805,23 @@ namespace SELSARIO.MailSignature
                 {
                     log.Debug("GetTNEFData:BodyCompressed RTF-From Text");
                     MemoryStream msTemp = new MemoryStream();
-                    RtfToText twrxText = new RtfToText();
-                    twrxText.OutputEncoding = Encoding.UTF8;
+                    RtfToText objRtfToText = new RtfToText();
+                    objRtfToText.OutputEncoding = Encoding.UTF8;
 
-                    Stream twrtand = new ConverterStream(msTemp, twrxText, ConverterStreamAccess.Write);
+                    Stream stConverter = new ConverterStream(msTemp, objRtfToText, ConverterStreamAccess.Write);
 
                     do
                     {
-                        twrtand.Write(buffer1, 0, iRead);
-                        iRead = tO3.Read(buffer1, 0, buffer1.Length);
+                        stConverter.Write(buffer1, 0, iRead);
+                        iRead = stDecompressed.Read(buffer1, 0, buffer1.Length);
                     }
                     while (iRead != 0);
 
-                    twrtand.Flush();
+                    stConverter.Flush();
                     msTemp.Position = 0;
 
                     EmailTools.CopyStream(msTemp, msRetData);
-                    twrtand.Close();
+                    stConverter.Close();
                     return msRetData;
                 }
                 if (r1.ConvertedFromText == false && (eFormat == PARSE_FORMAT.FORMAT_HTML))
@@ -1849,10 +1849,10 @@ namespace SELSARIO.MailSignature
             bool bRet = false;
             MemoryStream msRetData = new MemoryStream();
 
-            ConverterStream tO3 = new ConverterStream(stIn, new RtfCompressedToRtf(), ConverterStreamAccess.Read);
+            ConverterStream stDecompressed = new ConverterStream(stIn, new RtfCompressedToRtf(), ConverterStreamAccess.Read);
 
             byte[] buffer1 = new byte[4096];
-            int iRead = tO3.Read(buffer1, 0, buffer1.Length);
+            int iRead = stDecompressed.Read(buffer1, 0, buffer1.Length);
             if (iRead != 0)
             {
                 log.Debug("GetTNEFCompressedData-Read Compredded-" + iRead);
@@ -1887,8 +1887,8 @@ namespace SELSARIO.MailSignature
             log.Debug("GetTNEFFormat:Start");
 
             TnefReader reader;
-            List<Stream> strLog = new List<Stream>();
-            List<string> strHtml = new List<string>();
+            List<Stream> lstBodyStreams = new List<Stream>();
+            List<string> lstBodies = new List<string>();
             byte[] bTest = GetDecodedTNEFDATA(objTemp);
             if (bTest == null)
             {
@@ -1924,7 +1924,7 @@ namespace SELSARIO.MailSignature
                                 {
                                     return PARSE_FORMAT.FORMAT_HTML;
                                 }
-                                strLog.Add(ms2);
+                                lstBodyStreams.Add(ms2);
                                 st5a.Close();
                                 return PARSE_FORMAT.FORMAT_PLAINTEXT_FROM_CRTF;
                             case TnefPropertyId.BodyHtml:
@@ -1940,7 +1940,7 @@ namespace SELSARIO.MailSignature
                                 log.Debug("GetTNEFData:Write Plain DATA");
                                 MemoryStream ms3 = new MemoryStream();
                                 EmailTools.CopyStream(st6, ms3);
-                                strLog.Add(ms3);
+                                lstBodyStreams.Add(ms3);
                                 log.Debug("GetTNEFData:BodyHTML:Added");
                                 st6.Close();
                                 return PARSE_FORMAT.FORMAT_PLAINTEXT;
@@ -1969,8 +1969,8 @@ namespace SELSARIO.MailSignature
 
             Encoding encSet = null;
             TnefReader reader;
-            List<Stream> strLog = new List<Stream>();
-            List<string> strHtml = new List<string>();
+            List<Stream> lstBodyStreams = new List<Stream>();
+            List<string> lstBodies = new List<string>();
             List<Stream> lstUnicode = new List<Stream>();
             bool bCompressedRTF = false;
 
@@ -1978,7 +1978,7 @@ namespace SELSARIO.MailSignature
             if (bTest == null)
             {
                 log.Fatal("GetTNEFData:Failed to get decoded RAWDATA");
-                return strHtml;
+                return lstBodies;
             }
 
             reader = new TnefReader(new MemoryStream(bTest));
@@ -2012,7 +2012,7 @@ namespace SELSARIO.MailSignature
                     break;
                 default:
                     log.Debug("GetTNEFData:unsupported type");
-                    return strHtml;
+                    return lstBodies;
             }
             // Reading stops at the first attachment-level attribute, so bodies inside attachments
             // are never returned.
@@ -2029,9 +2029,9 @@ namespace SELSARIO.MailSignature
                         log.Debug("GetTNEFData:Property:" + propReader.PropertyTag);
                         if (propReader.PropertyTag.Id == TnefPropertyId.InternetCPID)
                         {
-                            int int2 = (int)propReader.ReadValueAsInt64();
+                            int iCodePage = (int)propReader.ReadValueAsInt64();
 
-                            encSet = Encoding.GetEncoding(int2);
+                            encSet = Encoding.GetEncoding(iCodePage);
                             // Only the first code page seen is kept. The charset persists on this
                             // instance and is later used to re-encode the new body.
                             if (m_strTNefCharset == "")
@@ -2052,7 +2052,7 @@ namespace SELSARIO.MailSignature
                             if (ms2a != null)
                             {
                                 bCompressedRTF = true;
-                                strLog.Add(ms2a);
+                                lstBodyStreams.Add(ms2a);
                             }
 
                             st5a.Close();
@@ -2066,7 +2066,7 @@ namespace SELSARIO.MailSignature
                                     Stream st5 = propReader.GetRawValueReadStream();
                                     MemoryStream ms1 = new MemoryStream();
                                     EmailTools.CopyStream(st5, ms1);
-                                    strLog.Add(ms1);
+                                    lstBodyStreams.Add(ms1);
                                     log.Debug("GetTNEFData:BodyHTML:Added");
                                     st5.Close();
                                     break;
@@ -2076,7 +2076,7 @@ namespace SELSARIO.MailSignature
 
                                     MemoryStream ms3 = new MemoryStream();
                                     EmailTools.CopyStream(st6, ms3);
-                                    strLog.Add(ms3);
+                                    lstBodyStreams.Add(ms3);
                                     if (propReader.PropertyTag.TnefType == TnefPropertyType.Unicode)
                                     {
                                         lstUnicode.Add(ms3);
@@ -2096,10 +2096,10 @@ namespace SELSARIO.MailSignature
                 m_bErrorState = true;
                 log.Fatal("GetTNEFData:Failed to get an encoder from the TNEF DATA");
                 log.Debug("GetTNEFData:End");
-                return strHtml;
+                return lstBodies;
             }
 
-            foreach (Stream s in strLog)
+            foreach (Stream s in lstBodyStreams)
             {
                 byte[] bRawBytes = EmailTools.ByteArrayFromStream(s);
                 string strData1;
@@ -2119,11 +2119,11 @@ namespace SELSARIO.MailSignature
                     strData1 = encSet.GetString(bRawBytes);
                 }
 
-                strHtml.Add(strData1);
+                lstBodies.Add(strData1);
 
             }
             log.Debug("GetTNEFData:End");
-            return strHtml;
+            return lstBodies;
         }
 
         /// <summary>
@@ -2386,10 +2386,10 @@ namespace SELSARIO.MailSignature
             if (strEncoding.IndexOf("7bit") != -1)
             {
                 log.Debug("ConvertToUnicode:7bit Detected");
-                string strUTF7 = Encoding.UTF8.GetString(bRawData);
+                string strUTF8 = Encoding.UTF8.GetString(bRawData);
                 // Non-ASCII characters are turned into "?" here, so mislabelled 7bit data is
                 // changed rather than rejected.
-                bytes = System.Text.Encoding.ASCII.GetBytes(strUTF7);
+                bytes = System.Text.Encoding.ASCII.GetBytes(strUTF8);
                 log.Debug("ConvertToUnicode:End-true4");
                 return true;
             }
@@ -2503,8 +2503,7 @@ namespace SELSARIO.MailSignature
             {
                 return strData;
             }
-            string strNewDat = objModifier.ApplyBodyModifiers(strData);
-            return strNewDat;
+            return objModifier.ApplyBodyModifiers(strData);
 
         }
 
@@ -2542,15 +2541,15 @@ namespace SELSARIO.MailSignature
                     return strDataIn;
                 }
 
-                int iBodyPos = strDataIn.IndexOf(strToken, System.StringComparison.OrdinalIgnoreCase);
-                if (iBodyPos == -1)
+                int iHeadEndPos = strDataIn.IndexOf(strToken, System.StringComparison.OrdinalIgnoreCase);
+                if (iHeadEndPos == -1)
                 {
                     log.Warn("ApplyHeader:Cannot apply header- there is no end head tag");
                 }
                 else
                 {
                     log.Debug("AddedHTMLWithBodyCheck:With Body");
-                    return strDataIn.Insert(iBodyPos, strHeader);
+                    return strDataIn.Insert(iHeadEndPos, strHeader);
                 }
             }
             catch (Exception exA)
@@ -2855,7 +2854,7 @@ namespace SELSARIO.MailSignature
                         (strHeaderL.IndexOf("content-disposition: attachment;") == -1))
                     {
                         log.Debug("CheckforTNEF:found tnef-END");
-                        m_btNefExist = true;
+                        m_bTNefExist = true;
                         return;
                     }
                 }
@@ -2990,7 +2989,7 @@ namespace SELSARIO.MailSignature
                                 }
                             }
                             log.Debug("Configure:found tnef");
-                            m_btNefExist = true;
+                            m_bTNefExist = true;
                         }
                     }
                     if ((strHeaderLower.IndexOf("content-type: multipart/related") != -1))
@@ -3048,7 +3047,7 @@ namespace SELSARIO.MailSignature
             {
                 // Plain-to-HTML conversion of a MIME part is skipped when TNEF is present, because
                 // the TNEF body was handled above.
-                if (m_btNefExist == false)
+                if (m_bTNefExist == false)
                 {
                     RunConvertPlainTextToHTML(ref pEmailHeaders);
                 }
@@ -3091,33 +3090,33 @@ namespace SELSARIO.MailSignature
         /// Escapes plain text for HTML, links URLs and turns line breaks into &lt;br&gt;. The
         /// "&amp;" replacement must come first so the entities added next are not escaped again.
         /// </summary>
-        private void RewiteTextToHTML(ref string pstrIN)
+        private void RewriteTextToHTML(ref string pstrIN)
         {
             string strCR = "\r";
             string strLF = "\n";
             string strCRLF = "\r\n";
             string strReplace = "<br>";
             string strQuotReplace = "&quot;";
-            string strAtReplace = "&amp;";
+            string strAmpReplace = "&amp;";
             string strLTReplace = "&lt;";
             string strGTReplace = "&gt;";
             //Encoding & before and when ;
-            pstrIN = pstrIN.Replace("&", strAtReplace);
+            pstrIN = pstrIN.Replace("&", strAmpReplace);
             pstrIN = pstrIN.Replace("<", strLTReplace);
             pstrIN = pstrIN.Replace(">", strGTReplace);
             pstrIN = pstrIN.Replace("\"", strQuotReplace);
 
             //Encode http and mailto inputs with href
-            string strEmailPatern;
-            string strEmailReplace = "<a href=\"$1\">$1</a>";
-            strEmailPatern = @"((mailto\:|(news|(ht|f)tp(s?))\://|www.[a-zA-Z0-9].[a-zA-Z0-9]){1}\S+)";
+            string strLinkPattern;
+            string strLinkReplace = "<a href=\"$1\">$1</a>";
+            strLinkPattern = @"((mailto\:|(news|(ht|f)tp(s?))\://|www.[a-zA-Z0-9].[a-zA-Z0-9]){1}\S+)";
 
-            Match m = Regex.Match(pstrIN, strEmailPatern, RegexOptions.None);
+            Match m = Regex.Match(pstrIN, strLinkPattern, RegexOptions.None);
             if (m.Success)
             {
                 int iChar = m.Index;
             }
-            pstrIN = Regex.Replace(pstrIN, strEmailPatern, strEmailReplace);
+            pstrIN = Regex.Replace(pstrIN, strLinkPattern, strLinkReplace);
 
             // CRLF must be replaced before the lone CR and LF, or one line break would become two
             // <br>.
@@ -3138,7 +3137,7 @@ namespace SELSARIO.MailSignature
             string strCharset = StringTools.GetNamedParam("charset=", objMimePart[m_iRelPosPlain].Header);
             string strHeader = objMimePart[m_iRelPosPlain].Header;
             string strNewHeader = strHeader.Replace("text/plain", "text/html");
-            RewiteTextToHTML(ref strData);
+            RewriteTextToHTML(ref strData);
             string strFinalData = "<font size=2 face=\"sans-serif\">";
             strFinalData += strData;
             strFinalData += "</font>";
@@ -3239,15 +3238,15 @@ namespace SELSARIO.MailSignature
         private int GetRelatedEndBoundary()
         {
             int iLoop = 0;
-            string strRelBoundar;
+            string strRelBoundary;
             log.Debug("GetRelatedEndBoundary:Start");
-            strRelBoundar = "--" + m_strRelatedBoundary + "--";
+            strRelBoundary = "--" + m_strRelatedBoundary + "--";
 
             foreach (MimeParts objTemp in objMimePart)
             {
                 if (objTemp.Boundary != null)
                 {
-                    if (objTemp.Boundary.IndexOf(strRelBoundar) == 0)
+                    if (objTemp.Boundary.IndexOf(strRelBoundary) == 0)
                     {
                         log.Debug("GetRelatedEndBoundary:End:" + iLoop.ToString());
                         return iLoop;
@@ -3266,22 +3265,22 @@ namespace SELSARIO.MailSignature
         private void AddMimeImage(SignatureImage objImage)
         {
             string strHeader;
-            MimeParts imageT = new MimeParts();
-            ASCIIEncoding MyAE = new ASCIIEncoding();
+            MimeParts objImagePart = new MimeParts();
+            ASCIIEncoding encASCII = new ASCIIEncoding();
             log.Debug("AddMimeImage:Start");
             log.Debug("AddMimeImage:Adding Image" + objImage.ImageName);
-            byte[] testx2 = MyAE.GetBytes(objImage.ImageData);
+            byte[] bImageData = encASCII.GetBytes(objImage.ImageData);
 
             strHeader = "--" + m_strRelatedBoundary + "\r\nContent-Type: image/" + objImage.ImageType + "\r\nContent-ID" +
             ": <" + objImage.ContentID + ">\r\nContent-Transfer-Encoding: base64\r\n";
-            imageT.Header = strHeader;
+            objImagePart.Header = strHeader;
 
-            imageT.RawData = testx2;
+            objImagePart.RawData = bImageData;
 
             log.Debug("AddMimeImage:Header:" + strHeader);
             int iBoundPos = GetRelatedEndBoundary();
             log.Debug("AddMimeImage:Adding to Pos:" + iBoundPos);
-            objMimePart.Insert(iBoundPos, imageT);
+            objMimePart.Insert(iBoundPos, objImagePart);
             this.m_objSentItem.AddImageToSentCache(objImage);
             log.Debug("AddMimeImage:End");
         }
@@ -3367,28 +3366,28 @@ namespace SELSARIO.MailSignature
         {
             if (pEmailHeaders.EmailProperties.ContainsKey("XWAREIMG"))
             {
-                string strRawData64;
-                string strRaw64Data;
+                string strContentID;
+                string strBase64Data;
                 string strImageExt;
-                foreach (string strRawData in pEmailHeaders.EmailProperties["XWAREIMG"].Split(new char[] { ';' }))
+                foreach (string strImageId in pEmailHeaders.EmailProperties["XWAREIMG"].Split(new char[] { ';' }))
                 {
-                    string strNameCheck = "XWAREIMG-" + strRawData + "-CID";
-                    string strDataCheck = "XWAREIMG-" + strRawData + "-BASE64";
+                    string strNameCheck = "XWAREIMG-" + strImageId + "-CID";
+                    string strDataCheck = "XWAREIMG-" + strImageId + "-BASE64";
 
                     if (pEmailHeaders.EmailProperties.ContainsKey(strNameCheck))
                     {
-                        strRawData64 = pEmailHeaders.EmailProperties[strNameCheck];
+                        strContentID = pEmailHeaders.EmailProperties[strNameCheck];
                         pEmailHeaders.EmailProperties.Remove(strNameCheck);
                         if (pEmailHeaders.EmailProperties.ContainsKey(strDataCheck))
                         {
-                            strRaw64Data = pEmailHeaders.EmailProperties[strDataCheck];
+                            strBase64Data = pEmailHeaders.EmailProperties[strDataCheck];
                             pEmailHeaders.EmailProperties.Remove(strDataCheck);
-                            strImageExt = StringTools.GetImageExtention(strRaw64Data);
+                            strImageExt = StringTools.GetImageExtention(strBase64Data);
                             SignatureImage objImage = new SignatureImage();
-                            objImage.ContentRAW = strRawData64;
+                            objImage.ContentRAW = strContentID;
                             objImage.ImageType = strImageExt;
-                            objImage.ImageData = strRaw64Data;
-                            pBinaryData.AddImage(strRawData, objImage);
+                            objImage.ImageData = strBase64Data;
+                            pBinaryData.AddImage(strImageId, objImage);
 
                         }
                         else
@@ -3413,20 +3412,19 @@ namespace SELSARIO.MailSignature
         {
             try
             {
-                HttpWebRequest geo = (HttpWebRequest)WebRequest.Create(strURL);
-                geo.ProtocolVersion = HttpVersion.Version11;
-                geo.Method = "GET";
-                geo.Timeout = 1000;
+                HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create(strURL);
+                objRequest.ProtocolVersion = HttpVersion.Version11;
+                objRequest.Method = "GET";
+                objRequest.Timeout = 1000;
 
-                HttpWebResponse wr = (HttpWebResponse)geo.GetResponse();
-                string testvo = wr.ToString();
-                if (wr.StatusCode != HttpStatusCode.OK)
+                HttpWebResponse objResponse = (HttpWebResponse)objRequest.GetResponse();
+                if (objResponse.StatusCode != HttpStatusCode.OK)
                 {
-                    log.Warn("GetJSONRequest request returned following error code:" + wr.StatusCode);
+                    log.Warn("GetJSONRequest request returned following error code:" + objResponse.StatusCode);
                 }
                 byte[] val = null;
 
-                using (BinaryReader reader = new BinaryReader(wr.GetResponseStream()))
+                using (BinaryReader reader = new BinaryReader(objResponse.GetResponseStream()))
                 {
                     val = reader.ReadBytes(500000);
                     reader.Close();
@@ -3451,32 +3449,32 @@ namespace SELSARIO.MailSignature
         {
             List<SignatureImage> lstImages = new List<SignatureImage>();
             SignatureImage objImage;
-            byte[] bX = null;
+            byte[] bImageData = null;
             Regex ImgExtractorL = new Regex("<img src=\"(https://(ls|ls-trial).sighost.example/LocalSignatures/ImagesEx/(\\d{1})/([a-z-A-Z0-9_]*.[a-z-A-Z]*))\">", RegexOptions.Compiled);
-            string strNA, strFullURL, strGuid, strNumber, strName;
+            string strNA, strFullURL, strHost, strNumber, strName;
             foreach (Match ImageMatchL in ImgExtractorL.Matches(strData))
             {
                 strNA = ImageMatchL.Groups[0].Value;
                 strFullURL = ImageMatchL.Groups[1].Value;
-                strGuid = ImageMatchL.Groups[2].Value;
+                strHost = ImageMatchL.Groups[2].Value;
                 strNumber = ImageMatchL.Groups[3].Value;
                 strName = ImageMatchL.Groups[4].Value;
                 {
-                    bX = GetRemoteImageData(strFullURL);
+                    bImageData = GetRemoteImageData(strFullURL);
                     
-                    if (bX == null)
+                    if (bImageData == null)
                     {
                         log.Warn("GetLSImages:Failed to get Image Date?:" + strFullURL);
                         continue;
                     }
                     objImage = new SignatureImage();
-                    objImage.ImageData = Convert.ToBase64String(bX, Base64FormattingOptions.InsertLineBreaks);
+                    objImage.ImageData = Convert.ToBase64String(bImageData, Base64FormattingOptions.InsertLineBreaks);
                     objImage.ImageName = strName;
                     objImage.ImageType = StringTools.GetImageExtention(objImage.ImageData);
                     // The current millisecond, 0 to 999, is used as a prefix. Two images with the
                     // same name fetched in the same millisecond get the same Content-ID.
                     objImage.ContentID = DateTime.Now.Millisecond + "_ADImage" + strName + "." + objImage.ImageType;
-                    objImage.RawData = bX;
+                    objImage.RawData = bImageData;
                     pBinaryData.AddImage(strName, objImage);
                     strData = strData.Replace(strFullURL, "cid:" + objImage.ContentID);
                 }
@@ -3530,7 +3528,7 @@ namespace SELSARIO.MailSignature
                 log.Debug("AddSignatureToMime:Calling Configure(false)");
                 Configure(false, ref pEmailHeaders);
             }
-            if (m_btNefExist)
+            if (m_bTNefExist)
             {
 
                 AddTNefSignature(objSignatureObject,
@@ -3839,7 +3837,7 @@ namespace SELSARIO.MailSignature
         public string GetPlainBodyCommon(ref EmailHeaders pEmailHeaders)
         {
             string strContentTypeToken = "content-type: application/ms-tnef";
-            String strHTMLToken = "content-type: text/plain";
+            String strPlainToken = "content-type: text/plain";
 
             List<string> lstData = null;
             string strRetVal = "";
@@ -3871,7 +3869,7 @@ namespace SELSARIO.MailSignature
                         }
 
                     }
-                    else if (objTemp.Header.IndexOf(strHTMLToken, StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (objTemp.Header.IndexOf(strPlainToken, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         strRetVal = GetData(objTemp, ref pEmailHeaders);
                         break;
@@ -3997,13 +3995,13 @@ namespace SELSARIO.MailSignature
 
 
         #region Writestuff
-        private void WriteCRLFToStream(Stream stIn)
+        private void WriteCRLFToStream(Stream stOut)
         {
             log.Debug(" WriteCRLFToStream:Start");
             byte b13 = 0x0d;
             byte b10 = 0x0a;
-            stIn.WriteByte(b13);
-            stIn.WriteByte(b10);
+            stOut.WriteByte(b13);
+            stOut.WriteByte(b10);
             log.Debug(" WriteCRLFToStream:End");
         }
 
@@ -4016,12 +4014,12 @@ namespace SELSARIO.MailSignature
         public string MakeMIMEHeader(string strIn)
         {
             int ipos = 60;
-            int itvar = 0;
+            int iSpacePos = 0;
 
             bool bFinish = false;
             strIn = strIn.Trim();
             log.Debug("MakeMIMEHeader:Start:" + strIn);
-            itvar = strIn.Length;
+            iSpacePos = strIn.Length;
             if (strIn.Length < 76)
             {
                 log.Debug("MakeMIMEHeader:<76:");
@@ -4031,15 +4029,15 @@ namespace SELSARIO.MailSignature
             do
             {
                 log.Debug("MakeMIMEHeader:<76:");
-                itvar = strIn.IndexOf(" ", ipos);
-                if (itvar == -1)
+                iSpacePos = strIn.IndexOf(" ", ipos);
+                if (iSpacePos == -1)
                 {
                     bFinish = true;
                 }
                 else
                 {
-                    strIn = strIn.Insert(itvar, "\r\n");
-                    ipos = itvar + 60;
+                    strIn = strIn.Insert(iSpacePos, "\r\n");
+                    ipos = iSpacePos + 60;
                     if (strIn.Length < ipos)
                     {
                         bFinish = true;
@@ -4051,11 +4049,11 @@ namespace SELSARIO.MailSignature
             return strIn;
         }
 
-        private void WriteAllHeaders(Stream stIn, ref EmailHeaders pEmailHeaders)
+        private void WriteAllHeaders(Stream stOut, ref EmailHeaders pEmailHeaders)
         {
             string strInter;
             byte[] b;
-            ASCIIEncoding asences = new ASCIIEncoding();
+            ASCIIEncoding encASCII = new ASCIIEncoding();
 
             foreach (KeyValuePair<string, List<string>> pEntry in pEmailHeaders)
             {
@@ -4065,8 +4063,8 @@ namespace SELSARIO.MailSignature
 
                     strInter = MakeMIMEHeader(pEntry.Key + ": " + s) + "\r\n";
 
-                    b = asences.GetBytes(strInter);
-                    stIn.Write(b, 0, b.Length);
+                    b = encASCII.GetBytes(strInter);
+                    stOut.Write(b, 0, b.Length);
 
                 }
             }
@@ -4077,23 +4075,23 @@ namespace SELSARIO.MailSignature
         /// headers and the first part's data only. All other messages are written part by part,
         /// with the TNEF header lines merged into the first part.
         /// </summary>
-        public void WriteToStream(Stream stIn, ref EmailHeaders pEmailHeaders)
+        public void WriteToStream(Stream stOut, ref EmailHeaders pEmailHeaders)
         {
-            ASCIIEncoding asences = new ASCIIEncoding();
+            ASCIIEncoding encASCII = new ASCIIEncoding();
             log.Debug("WriteToStream:Start");
             byte[] btemp;
-            if (m_btNefExist && m_bMixed == false)
+            if (m_bTNefExist && m_bMixed == false)
             {
                 log.Debug("WriteToStream:Start-ntef");
                 string strTemp;
                 string strNef = "Content-Type: application/ms-tnef; name=\"winmail.dat\"\r\n";
-                btemp = asences.GetBytes(m_strPreamble);
-                stIn.Write(btemp, 0, btemp.Length);
+                btemp = encASCII.GetBytes(m_strPreamble);
+                stOut.Write(btemp, 0, btemp.Length);
                 log.Debug("WriteToStream:preamble writtem");
-                WriteCRLFToStream(stIn);
+                WriteCRLFToStream(stOut);
                 //write tnef prolog
-                btemp = asences.GetBytes(strNef);
-                stIn.Write(btemp, 0, btemp.Length);
+                btemp = encASCII.GetBytes(strNef);
+                stOut.Write(btemp, 0, btemp.Length);
                 log.Debug("WriteToStream:ntef written");
 
                 //write tnef headers
@@ -4110,15 +4108,15 @@ namespace SELSARIO.MailSignature
                         {
                             strTemp = MakeMIMEHeader(pEntry.Key + ":") + "\r\n";
                         }
-                        btemp = asences.GetBytes(strTemp);
-                        stIn.Write(btemp, 0, btemp.Length);
+                        btemp = encASCII.GetBytes(strTemp);
+                        stOut.Write(btemp, 0, btemp.Length);
                     }
                 }
                 log.Debug("WriteToStream:Headers written");
-                WriteCRLFToStream(stIn);
-                stIn.Write(objMimePart[0].RawData, 0, objMimePart[0].RawData.Length);
+                WriteCRLFToStream(stOut);
+                stOut.Write(objMimePart[0].RawData, 0, objMimePart[0].RawData.Length);
                 log.Debug("WriteToStream:Mimepart written");
-                WriteCRLFToStream(stIn);
+                WriteCRLFToStream(stOut);
 
             }
             else
@@ -4126,25 +4124,25 @@ namespace SELSARIO.MailSignature
 
                 
                 log.Debug("WriteToStream:Start-mime");
-                if (m_btNefExist)
+                if (m_bTNefExist)
                 { //write tnef body
-                    btemp = asences.GetBytes(m_strPreamble);
-                    stIn.Write(btemp, 0, btemp.Length);
+                    btemp = encASCII.GetBytes(m_strPreamble);
+                    stOut.Write(btemp, 0, btemp.Length);
                     log.Debug("WriteToStream:preamble writtem");
-                    WriteCRLFToStream(stIn);
+                    WriteCRLFToStream(stOut);
                 }
                 else
                 {
                     //write all headers
-                    WriteAllHeaders(stIn, ref pEmailHeaders);
+                    WriteAllHeaders(stOut, ref pEmailHeaders);
                     log.Debug("WriteToStream:Headers writtem");
                 }
 
-                bool btnefhad;
-                btnefhad = true;
+                bool bFirstTnefPart;
+                bFirstTnefPart = true;
                 foreach (MimeParts objTemp in objMimePart)
                 {
-                    if (m_btNefExist && btnefhad)
+                    if (m_bTNefExist && bFirstTnefPart)
                     {
                         string strHeaderX = objTemp.Header;
                         string strHeader = "";
@@ -4171,11 +4169,11 @@ namespace SELSARIO.MailSignature
                                 }
                             }
                         }
-                        btemp = asences.GetBytes(strHeader);
-                        stIn.Write(btemp, 0, btemp.Length);
-                        WriteAllHeaders(stIn, ref pEmailHeaders);
-                        WriteCRLFToStream(stIn);
-                        btnefhad = false;
+                        btemp = encASCII.GetBytes(strHeader);
+                        stOut.Write(btemp, 0, btemp.Length);
+                        WriteAllHeaders(stOut, ref pEmailHeaders);
+                        WriteCRLFToStream(stOut);
+                        bFirstTnefPart = false;
                     }
                     else
                     {
@@ -4183,32 +4181,32 @@ namespace SELSARIO.MailSignature
                         if (objTemp.Boundary != "")
                         {
                             log.Debug("WriteToStream:Loop Mime parts=Added boundary");
-                            btemp = asences.GetBytes(objTemp.Boundary);
-                            stIn.Write(btemp, 0, btemp.Length);
-                            WriteCRLFToStream(stIn);
+                            btemp = encASCII.GetBytes(objTemp.Boundary);
+                            stOut.Write(btemp, 0, btemp.Length);
+                            WriteCRLFToStream(stOut);
                         }
                         if (objTemp.Header != "")
                         {
                             log.Debug("WriteToStream:Loop Mime parts=Added Header");
-                            btemp = asences.GetBytes(objTemp.Header);
-                            stIn.Write(btemp, 0, btemp.Length);
+                            btemp = encASCII.GetBytes(objTemp.Header);
+                            stOut.Write(btemp, 0, btemp.Length);
                             // The header is followed by one blank line. A header without a
                             // trailing CRLF needs two line breaks to produce it.
                             if (objTemp.Header.EndsWith("\r\n"))
                             {
-                                WriteCRLFToStream(stIn);
+                                WriteCRLFToStream(stOut);
                             }
                             else
                             {
-                                WriteCRLFToStream(stIn);
-                                WriteCRLFToStream(stIn);
+                                WriteCRLFToStream(stOut);
+                                WriteCRLFToStream(stOut);
                             }
                         }
                         if (objTemp.RawData != null)
                         {
                             log.Debug("WriteToStream:Loop Mime parts=Added Raw");
-                            stIn.Write(objTemp.RawData, 0, objTemp.RawData.Length);
-                            WriteCRLFToStream(stIn);
+                            stOut.Write(objTemp.RawData, 0, objTemp.RawData.Length);
+                            WriteCRLFToStream(stOut);
                         }
                     }
                     log.Debug("WriteToStream:Loop Mime parts-END");
