@@ -66,9 +66,9 @@ namespace SELSARIO.MailSignature
         public void ApplyHeaderModifiers(ref SELSARIO.MailSignatureEmailHeaders.EmailHeaders pEmailHeaders)
         {
             String strOutput;
-            String strRexExPattern;
+            String strRegExPattern;
             // This value is always overwritten by ReplaceText before it is used.
-            String strRexExReplace = "$_";
+            String strRegExReplace = "$_";
             String strOtherField;
             // The edits are made in the lists of the dictionary that RawHeaders returns, not in a
             // separate copy.
@@ -81,8 +81,8 @@ namespace SELSARIO.MailSignature
                 {
                     if (pair.Value.ModifierType == "O")
                     {
-                        strRexExPattern = pair.Value.ModifierRegex;
-                        strRexExReplace = pair.Value.ReplaceText;
+                        strRegExPattern = pair.Value.ModifierRegex;
+                        strRegExReplace = pair.Value.ReplaceText;
                         strOtherField = pair.Value.OtherField;
                         // A bad pattern or a null field throws here and skips only this rule, so
                         // the remaining rules still run.
@@ -94,14 +94,14 @@ namespace SELSARIO.MailSignature
                                 for (int j = 0; j < outputEmailHeaders[strOtherField].Count; j++)
                                 {
                                     strOutput = outputEmailHeaders[strOtherField][j];
-                                    strOutput = Regex.Replace(strOutput, strRexExPattern, strRexExReplace);
+                                    strOutput = Regex.Replace(strOutput, strRegExPattern, strRegExReplace);
                                     outputEmailHeaders[strOtherField][j] = strOutput;
                                 }
                             }
                         }
                         catch (Exception exp)
                         {
-                            m_log.Fatal("ApplyBodyModifiers:Error applying modifier:" + strRexExPattern + ":" + exp.Message);
+                            m_log.Fatal("ApplyBodyModifiers:Error applying modifier:" + strRegExPattern + ":" + exp.Message);
                         }
                     }
                 }
@@ -120,9 +120,9 @@ namespace SELSARIO.MailSignature
         public String ApplyBodyModifiers(String strIn)
         {
             String strTextToApplyModFilterTo;
-            String strRexExPattern;
+            String strRegExPattern;
             // This value is always overwritten by ReplaceText before it is used.
-            String strRexExReplace = "$_";
+            String strRegExReplace = "$_";
             strTextToApplyModFilterTo = strIn;
             try
             {
@@ -130,17 +130,17 @@ namespace SELSARIO.MailSignature
                 {
                     if (pair.Value.ModifierType == "B")
                     {
-                        strRexExPattern = pair.Value.ModifierRegex;
-                        strRexExReplace = pair.Value.ReplaceText;
+                        strRegExPattern = pair.Value.ModifierRegex;
+                        strRegExReplace = pair.Value.ReplaceText;
                         // A failing rule is logged and skipped. Changes made by earlier rules are
                         // kept.
                         try
                         {
-                            strTextToApplyModFilterTo = Regex.Replace(strTextToApplyModFilterTo, strRexExPattern, strRexExReplace);
+                            strTextToApplyModFilterTo = Regex.Replace(strTextToApplyModFilterTo, strRegExPattern, strRegExReplace);
                         }
                         catch (Exception exp)
                         {
-                            m_log.Fatal("ApplyBodyModifiers:Error applying modifier:" + strRexExPattern + ":" + exp.Message);
+                            m_log.Fatal("ApplyBodyModifiers:Error applying modifier:" + strRegExPattern + ":" + exp.Message);
                         }
                     }
                 }

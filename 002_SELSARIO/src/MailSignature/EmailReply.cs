@@ -28,11 +28,11 @@ namespace SELSARIO.MailSignature
 		/// configuration cache, is logged and skipped without stopping the rest. An empty list
 		/// leaves piPos unchanged.
 		/// </summary>
-		public void CheckForReplyStringListREGEX(string strData, System.Collections.Generic.List<String> strList, ref int piPos)
+		public void CheckForReplyStringListREGEX(string strData, System.Collections.Generic.List<String> lstFind, ref int piPos)
 		{
-			log.Debug("CheckForReplyStringListREGEX-Start:Count" + strList.Count().ToString());
+			log.Debug("CheckForReplyStringListREGEX-Start:Count" + lstFind.Count().ToString());
 
-			foreach (string strFind in strList)
+			foreach (string strFind in lstFind)
 			{
 				log.Debug("CheckForReplyStringListREGEX-Loop:" + strFind);
 				try
@@ -277,9 +277,9 @@ namespace SELSARIO.MailSignature
 			int ind;
 
 			sIphoneLanguage[] objIphoneLanguage = new sIphoneLanguage[10];
-			sIphoneLanguage objPos;
+			sIphoneLanguage objMetaLanguage;
 			string strBR = "<br>";
-			string strOn;
+			string strForwardFind;
 			string[] aryMeta = { "|" };
 
 			log.Debug("CheckIphoneReplyString-Start:");
@@ -348,45 +348,45 @@ namespace SELSARIO.MailSignature
 				}
 				else
 				{
-					strOn = "";
-					strOn += strBR;
-					strOn += objIphoneLanguage[ind].strForward;
-					this.CheckForReplyStringREGEX(pstrData, strOn, ref piPos);
-					strOn = "<div><br>\r\n" + objIphoneLanguage[ind].strForward;
-					this.CheckForReplyStringREGEX(pstrData, strOn, ref piPos);
+					strForwardFind = "";
+					strForwardFind += strBR;
+					strForwardFind += objIphoneLanguage[ind].strForward;
+					this.CheckForReplyStringREGEX(pstrData, strForwardFind, ref piPos);
+					strForwardFind = "<div><br>\r\n" + objIphoneLanguage[ind].strForward;
+					this.CheckForReplyStringREGEX(pstrData, strForwardFind, ref piPos);
 				}
 			}
-			foreach (string strData in this.m_objCache.GetMetaDataString(SELSARIO.MailSignatureEnumerations.META_DATA_TYPE.META_DATA_FORWARDREPLYSTRINGIPHONE))
+			foreach (string strMetaEntry in this.m_objCache.GetMetaDataString(SELSARIO.MailSignatureEnumerations.META_DATA_TYPE.META_DATA_FORWARDREPLYSTRINGIPHONE))
 			{
-				log.Debug("CheckIphoneReplyString-Checking Meta:" + strData);
+				log.Debug("CheckIphoneReplyString-Checking Meta:" + strMetaEntry);
 				// A cache entry has the form "on|at|wrote". Empty pieces are dropped, so
 				// "On||wrote" splits into two parts and is rejected. Cache entries have no
 				// forwarded-message phrase.
-				string[] aryStrings = strData.Split(aryMeta, StringSplitOptions.RemoveEmptyEntries);
+				string[] aryStrings = strMetaEntry.Split(aryMeta, StringSplitOptions.RemoveEmptyEntries);
 				if (aryStrings.Length != 3)
 				{
-					log.Warn("CheckIphoneReplyString-Invalid iPhone Meta String:" + strData);
+					log.Warn("CheckIphoneReplyString-Invalid iPhone Meta String:" + strMetaEntry);
 				}
 				else
 				{
-					objPos.strOn = aryStrings[0];
-					objPos.strAt = aryStrings[1];
-					objPos.strWrote = aryStrings[2];
+					objMetaLanguage.strOn = aryStrings[0];
+					objMetaLanguage.strAt = aryStrings[1];
+					objMetaLanguage.strWrote = aryStrings[2];
 					// Like the other cache lists, an entry that is not a valid pattern is skipped.
 					try
 					{
-						this.CheckIphoneReplyStringWithLanguage(pstrData, objPos.strOn, objPos.strAt, objPos.strWrote, bPlain, ref piPos);
+						this.CheckIphoneReplyStringWithLanguage(pstrData, objMetaLanguage.strOn, objMetaLanguage.strAt, objMetaLanguage.strWrote, bPlain, ref piPos);
 					}
 					catch (System.Exception e)
 					{
-						log.Fatal("CheckIphoneReplyString:" + strData + ":" + e.Message);
+						log.Fatal("CheckIphoneReplyString:" + strMetaEntry + ":" + e.Message);
 					}
 				}
 			}
 			log.Debug("CheckIphoneReplyString-End:");
 		}
 		/// <summary>
-		/// Appends each of the eight "forwarded by" phrases to the prefix pfstrFind and runs the
+		/// Appends each of the eight "forwarded by" phrases to the prefix pstrFind and runs the
 		/// result as a regex. The prefix is not escaped, so any regex characters in it take effect.
 		/// Example: prefix "----- " with the first phrase gives "----- Forwarded by".
 		/// </summary>
@@ -792,8 +792,7 @@ namespace SELSARIO.MailSignature
 		/// </summary>
 		public int GetReplyStartTNEF(String strHTML)
 		{
-			int iReply = -1;
-			return iReply;
+			return -1;
 		}
 		/// <summary>
 		/// Chooses the scan by body format. A format not listed returns -1, the same as "no reply

@@ -53,12 +53,12 @@ namespace SELSARIO.MailSignature
     {
       string h;
       string eachItem;
-      int i1 = 0;
-      int i2 = 0;
-      int i3 = 0;
-      int i4 = 0;
-      int i5 = 0;
-      int ic = 0;
+      int iOpenAngle = 0;
+      int iCloseAngle = 0;
+      int iQuoteStart = 0;
+      int iQuoteEnd = 0;
+      int iAngleAfterQuote = 0;
+      int iLoopCount = 0;
 
       string trim;
       bool bFinished = false;
@@ -71,24 +71,24 @@ namespace SELSARIO.MailSignature
         // 07/05/2015 handle colons in display names
         while (!bFinished)
         {
-          i3 = h.IndexOf("\"");
-          if (i3 != -1)
+          iQuoteStart = h.IndexOf("\"");
+          if (iQuoteStart != -1)
           {
-            i4 = h.IndexOf("\"", i3 + 1);
-            i5 = h.IndexOf("<", i3 + 1);
+            iQuoteEnd = h.IndexOf("\"", iQuoteStart + 1);
+            iAngleAfterQuote = h.IndexOf("<", iQuoteStart + 1);
             // With no closing quote and no "<", the rest of the header is the display name.
-            if (i4 == -1) { i4 = (i5 == -1) ? h.Length - 1 : i5; } else { if (i5 != -1 && i5 < i4) { i4 = i5; } }
-            trim = h.Substring(i3, i4 - i3 + 1);
+            if (iQuoteEnd == -1) { iQuoteEnd = (iAngleAfterQuote == -1) ? h.Length - 1 : iAngleAfterQuote; } else { if (iAngleAfterQuote != -1 && iAngleAfterQuote < iQuoteEnd) { iQuoteEnd = iAngleAfterQuote; } }
+            trim = h.Substring(iQuoteStart, iQuoteEnd - iQuoteStart + 1);
             h = h.Replace(trim, "");
           }
           else
           {
             bFinished = true;
           }
-          ic++;
+          iLoopCount++;
           // Caps the stripping loop at 10000 passes so a header that never loses its quotes cannot
           // spin forever.
-          if (ic > 10000)
+          if (iLoopCount > 10000)
           {
             bFinished = true;
             log.Warn("AddHeadersToList-10000 interaction possible loop:" + h);
@@ -98,11 +98,11 @@ namespace SELSARIO.MailSignature
         foreach (string myString in h.Split(','))
         {
           log.Debug("AddHeadersToList-Adding Item:" + myString);
-          i1 = myString.IndexOf("<");
-          i2 = myString.IndexOf(">");
-          if (i1 >= 0 & i2 > i1)
+          iOpenAngle = myString.IndexOf("<");
+          iCloseAngle = myString.IndexOf(">");
+          if (iOpenAngle >= 0 & iCloseAngle > iOpenAngle)
           {
-            eachItem = myString.Substring(i1 + 1, i2 - i1 - 1);
+            eachItem = myString.Substring(iOpenAngle + 1, iCloseAngle - iOpenAngle - 1);
           }
           else
           {
@@ -124,7 +124,7 @@ namespace SELSARIO.MailSignature
     /// in a listed domain. With bInternal false, returns true when any recipient is outside the
     /// listed domains. No recipients gives false either way.
     /// </summary>
-    public static bool IsAnyRecipientInternalExternal(ref EmailHeaders pEmailHeaders, bool bInternal, List<string> strExDomains, List<string> strOtherDomains)
+    public static bool IsAnyRecipientInternalExternal(ref EmailHeaders pEmailHeaders, bool bInternal, List<string> lstAcceptedDomains, List<string> lstOtherDomains)
     {
       log.Debug("IsAnyRecipientInternalExternal-Start");
       int i = 0;
@@ -149,7 +149,7 @@ namespace SELSARIO.MailSignature
         {
           strDomain = s.Substring(i + 1);
         }
-        foreach (string str in strExDomains)
+        foreach (string str in lstAcceptedDomains)
         {
           // Domain match is exact and case-insensitive; subdomains such as mail.example.com do not
           // match example.com.
@@ -161,7 +161,7 @@ namespace SELSARIO.MailSignature
           }
         }
 
-        foreach (string str in strOtherDomains)
+        foreach (string str in lstOtherDomains)
         {
           if (String.Compare(strDomain, str, true) == 0)
           {
@@ -235,24 +235,24 @@ namespace SELSARIO.MailSignature
     public static string GetNameFromEmail(ref EmailHeaders pEmailHeaders)
     {
       string h;
-      string strDisplayName = "";
-      string strHEaderName = "from";
-      int p1;
-      int p2;
-      if (pEmailHeaders.ContainsKey(strHEaderName))
+      string strAddress = "";
+      string strHeaderName = "from";
+      int iStart;
+      int iEnd;
+      if (pEmailHeaders.ContainsKey(strHeaderName))
       {
-        h = pEmailHeaders[strHEaderName];
-        strDisplayName = h;
+        h = pEmailHeaders[strHeaderName];
+        strAddress = h;
 
         // Returns the address inside the angle brackets, not the display name; with no "<" the
         // whole header is returned as is.
-        p1 = h.IndexOf("<");
-        if (p1 != -1)
+        iStart = h.IndexOf("<");
+        if (iStart != -1)
         {
-          p2 = h.IndexOf(">", p1);
-          if (p2 != -1)
+          iEnd = h.IndexOf(">", iStart);
+          if (iEnd != -1)
           {
-            strDisplayName = h.Substring(p1 + 1, p2 - p1 - 1);
+            strAddress = h.Substring(iStart + 1, iEnd - iStart - 1);
           }
           else
           {
@@ -262,10 +262,10 @@ namespace SELSARIO.MailSignature
       }
       else
       {
-        strDisplayName = "";
+        strAddress = "";
         log.Warn("GetNameFromEmail:There is no 'FROM' header in the email!");
       }
-      return strDisplayName;
+      return strAddress;
     }
 
     // 12/08/2014

@@ -360,11 +360,11 @@ namespace SELSARIO.MailSignature
                 log.Debug("DoImageLookup:END-null object - nothing to do");
                 return true;
             }
-            string strAttibutes = StringTools.GetNamedParam("attributes=", pData);
-            log.Debug("DoImageLookup:Got Attributed:" + strAttibutes);
+            string strAttributes = StringTools.GetNamedParam("attributes=", pData);
+            log.Debug("DoImageLookup:Got Attributed:" + strAttributes);
             // Attributes are HTML-decoded and appended after one space, e.g. "width=80" gives
             // "<img src=cid:ID width=80 >".
-            strAttibutes = System.Web.HttpUtility.HtmlDecode(strAttibutes);
+            strAttributes = System.Web.HttpUtility.HtmlDecode(strAttributes);
             string strType = StringTools.GetNamedParam("type=", pData);
             // type=AD reads the image from a directory attribute; type=SG reads it from a cached
             // library. Any other type returns false, and the tag becomes empty.
@@ -396,9 +396,9 @@ namespace SELSARIO.MailSignature
                     return bRet;
                 }
                 pData = "<img src=cid:" + objImage.ContentID;
-                if (strAttibutes.Length > 0)
+                if (strAttributes.Length > 0)
                 {
-                    pData = pData + " " + strAttibutes;
+                    pData = pData + " " + strAttributes;
                 }
                 pData = pData + " >";
                 log.Debug("DoImageLookup:Set IMG:" + pData);
@@ -436,9 +436,9 @@ namespace SELSARIO.MailSignature
                 }
                 pBinaryData.AddImage(strKey, objImage);
                 pData = "<img src=cid:" + objImage.ContentID;
-                if (strAttibutes.Length > 0)
+                if (strAttributes.Length > 0)
                 {
-                    pData = pData + " " + strAttibutes;
+                    pData = pData + " " + strAttributes;
                 }
                 pData = pData + " >";
                 log.Debug("DoImageLookup:Set IMG2:" + pData);
@@ -639,7 +639,7 @@ namespace SELSARIO.MailSignature
         /// case pData holds either the stored lookup for the full tag text or "command not
         /// present". pbNoCache is set for results that must not be reused.
         /// </summary>
-        private Boolean RunCommand(ref EmailHeaders pEmailHeaders, int iCommand, ref string pData, SELSARIO.MailSignatureEnumerations.PARSE_FORMAT eFormat, ref Boolean pbNoCache, ref BinaryData pObjectData)
+        private Boolean RunCommand(ref EmailHeaders pEmailHeaders, int iCommand, ref string pData, SELSARIO.MailSignatureEnumerations.PARSE_FORMAT eFormat, ref Boolean pbNoCache, ref BinaryData pBinaryData)
         {
 
 
@@ -753,7 +753,7 @@ namespace SELSARIO.MailSignature
                 case PARSER_COMMANDS.IMAGE:
                     log.Debug("RunCommand:IMAGE");
                     pbNoCache = true; //We can't Cache these due to the fact that they hold pointers to image attachments
-                    if (!DoImageLookup(ref pEmailHeaders, ref pData, eFormat,ref pObjectData))
+                    if (!DoImageLookup(ref pEmailHeaders, ref pData, eFormat,ref pBinaryData))
                     {
                         pData = "";
                     }
@@ -837,7 +837,7 @@ namespace SELSARIO.MailSignature
                         log.Debug("FindCommand:Not found in cache:");
                         // The original tag text is kept as the key, because strCommand is
                         // overwritten with the result by RunCommand.
-                        string strCacheVal = strCommand;
+                        string strCacheKey = strCommand;
                         Boolean bNoCache = false;
                         int iCommand = GetCommand(strCommand);
                         if (RunCommand(ref pEmailHeaders, iCommand, ref strCommand, eFormat, ref bNoCache, ref pBinaryData))
@@ -854,7 +854,7 @@ namespace SELSARIO.MailSignature
                             if (pLookupCache != null)
                             {
                                 log.Debug("FindCommand:Valid cache adding");
-                                AddLookupToCache(ref pLookupCache, strCacheVal, strCommand);
+                                AddLookupToCache(ref pLookupCache, strCacheKey, strCommand);
                             }
                         }
                         log.Debug("FindCommand:Replacing contents:");

@@ -44,9 +44,9 @@ namespace SELSARIO.MailSignature
             }
         #endregion
         #region Constructors
-            public MailSignatureHook(SignatureConfigurationCache objTemp)
+            public MailSignatureHook(SignatureConfigurationCache objConfigCache)
         {
-            m_objConfig = objTemp;
+            m_objConfig = objConfigCache;
         }
         #endregion 
 
@@ -69,7 +69,7 @@ namespace SELSARIO.MailSignature
             //flags to be checked and updated if the email has not already been processed
             string strCWHeader = "X-CWesigProcessed";
             string strVersionHeader = "X-MAIL_SIG_VERSION";
-            string srtServerHeader = "X-MAIL_SIG_SERVER";
+            string strServerHeader = "X-MAIL_SIG_SERVER";
 
             log.Debug("HasMailBeenProcessed:START");
 
@@ -86,24 +86,24 @@ namespace SELSARIO.MailSignature
                 log.Debug("HasMailBeenProcessed:Adding X-CWEsigProcessedFlag");
 
                 //Add a processedFlag at the bottom of the headers
-                MimeNode topChild = lstHeaders.LastChild;
+                MimeNode objLastChild = lstHeaders.LastChild;
                 objNewHeader = new TextHeader(strCWHeader, "Y");
-                lstHeaders.InsertBefore(objNewHeader, topChild);
+                lstHeaders.InsertBefore(objNewHeader, objLastChild);
 
                 //Add the custom headers for passing info around the system
                 string strVersion = ServerInfo.ServerVersion;
                 string strServer = ServerInfo.ServerName;
                 
                 objNewHeader = new TextHeader(strVersionHeader, strVersion);
-                lstHeaders.InsertBefore(objNewHeader, topChild);
+                lstHeaders.InsertBefore(objNewHeader, objLastChild);
 
-                objNewHeader = new TextHeader(srtServerHeader, strServer);
-                lstHeaders.InsertBefore(objNewHeader, topChild);
+                objNewHeader = new TextHeader(strServerHeader, strServer);
+                lstHeaders.InsertBefore(objNewHeader, objLastChild);
 
                 //Lets add what we can add to the EmailHeader
                 pEmailHeaders.Add(strCWHeader, "Y");
                 pEmailHeaders.Add(strVersionHeader, strVersion);
-                pEmailHeaders.Add(srtServerHeader, strServer);
+                pEmailHeaders.Add(strServerHeader, strServer);
             }
 
             //fire event
@@ -238,13 +238,13 @@ namespace SELSARIO.MailSignature
                                 pEmailHeaders.Clear();
                                 log.Debug("GetAllHeaders:Found a new MULTIPART");
                                 //this is for gmail, we add this to a clear list
-                                int iPos, iPos2;
+                                int iPos, iPosTab;
                                 do
                                 {
                                     strResult = rStreamReader.ReadStringLine();
                                     iPos = strResult.IndexOf(" ");
-                                    iPos2 = strResult.IndexOf("\t");
-                                } while (iPos == 0 | iPos2 == 0);
+                                    iPosTab = strResult.IndexOf("\t");
+                                } while (iPos == 0 | iPosTab == 0);
 
                                 strLine = "";
                                 while (strResult != "")
@@ -297,7 +297,7 @@ namespace SELSARIO.MailSignature
         /// <param name="strSMTPFrom"></param>
         /// <param name="strRCPT"></param>
         /// <returns></returns>
-        public SIGNATURE_STATUS_EXT DoSig(Stream stIn, ref EmailMessage mMailMessage, ref Stream stReturn,string strSMTPFrom, List<string> strRCPT,SIGNATURE_PROPERTIES tProperties)
+        public SIGNATURE_STATUS_EXT DoSig(Stream stIn, ref EmailMessage mMailMessage, ref Stream stReturn,string strSMTPFrom, List<string> lstRCPT,SIGNATURE_PROPERTIES tProperties)
         {
             string strFromAddress = "";
             string strUserPrincipal = "";
@@ -312,7 +312,7 @@ namespace SELSARIO.MailSignature
             try
             {
                 dSMTPProps.Add("SMTPFROM", strSMTPFrom);
-                dSMTPProps.Add("SMTPRCPTTO", String.Join(";", strRCPT.ToArray()));
+                dSMTPProps.Add("SMTPRCPTTO", String.Join(";", lstRCPT.ToArray()));
             }
             catch (Exception ex)
             {
@@ -626,7 +626,7 @@ namespace SELSARIO.MailSignature
             {
                 //this is the test version using the supplied configuration
                 string strEmbeddedHTML = "";
-                string strEmbeddePlain = "";
+                string strEmbeddedPlain = "";
                 MailSignature sTestEmbeddedSig = new MailSignature();
                 objConfig = new SignatureConfiguration(m_objConfig);
                 if (pEmailHeaders.ContainsKey("CWUseEmbedded_HTML"))
@@ -639,9 +639,9 @@ namespace SELSARIO.MailSignature
 
                 if (pEmailHeaders.ContainsKey("CWUseEmbedded_Plain"))
                 {
-                    strEmbeddePlain = pEmailHeaders["CWUseEmbedded_Plain"];
-                    strEmbeddePlain = strEmbeddePlain.Replace("*", "\r\n");
-                    sTestEmbeddedSig.PlainSignature = strEmbeddePlain;
+                    strEmbeddedPlain = pEmailHeaders["CWUseEmbedded_Plain"];
+                    strEmbeddedPlain = strEmbeddedPlain.Replace("*", "\r\n");
+                    sTestEmbeddedSig.PlainSignature = strEmbeddedPlain;
                     sTestEmbeddedSig.SignatureName = "Embedded Plain Text Test Email";
                 }
 

@@ -90,8 +90,8 @@ namespace SELSARIO.MailSignature
                 if (RuntimeSettings.RandomImageNames == true)
                 {
                     // make sure we do not duplicate cached content id names that can mess up the mime sending
-                    Guid strGuid = Guid.NewGuid();
-                    String UniqueID = Convert.ToBase64String(strGuid.ToByteArray());
+                    Guid objGuid = Guid.NewGuid();
+                    String UniqueID = Convert.ToBase64String(objGuid.ToByteArray());
                     UniqueID = UniqueID.Replace("=", "");
                     UniqueID = UniqueID.Replace("+", "");
                     UniqueID = UniqueID.Replace("/", "");

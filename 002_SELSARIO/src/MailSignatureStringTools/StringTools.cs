@@ -264,7 +264,7 @@ namespace SELSARIO.MailSignatureStringTools
 
         public static int GetNextQuote(int iStartQuote, string strData)
         {
-            int intChar92 = (int)'\\';
+            int iBackslash = (int)'\\';
 
             while (true)
             {
@@ -274,7 +274,7 @@ namespace SELSARIO.MailSignatureStringTools
                     // No closing quote
                     return -1;
                 }
-                if (strData[iNewQuote - 1] == intChar92)
+                if (strData[iNewQuote - 1] == iBackslash)
                 {
                     // Quote is escaped no good...
                     iStartQuote = iNewQuote + 1;
@@ -389,44 +389,44 @@ namespace SELSARIO.MailSignatureStringTools
 
         }
 
-        public static string EncodeQuotedprintable(byte[] bIn)
+        public static string EncodeQuotedPrintable(byte[] bIn)
         {
             // Need to make this acceptable for emails
             int iLen = 0;
             int iMaxLen = 72;
-            int iFirstSpace = 0;
+            int iLineLen = 0;
             string strOut = "";
 
             for (int iB = 0; iB < bIn.Length; iB++)
             {
-                int iC = (int)bIn[iB];
+                int iC = bIn[iB];
 
-                if ((iC < 33) || (iC == 61) || (iC >= 127) || ((iFirstSpace == 0) && (iC == 46)))
+                if ((iC < 33) || (iC == 61) || (iC >= 127) || ((iLineLen == 0) && (iC == 46)))
                 {
                     // Encode them
                     strOut = strOut + "=";
                     strOut = strOut + BitConverter.ToString(bIn, iB, 1);
-                    iFirstSpace = iFirstSpace + 3;
+                    iLineLen = iLineLen + 3;
                     iLen += 3;
 
                 } else
                 {
                     strOut = strOut + Encoding.ASCII.GetString(bIn, iB, 1);
-                    iFirstSpace++;
+                    iLineLen++;
                     iLen++;
                 }
 
-                if (iFirstSpace > iMaxLen)
+                if (iLineLen > iMaxLen)
                 {
                     // Fire new CRLF
                     strOut = strOut + "=\r\n";
-                    iFirstSpace = 0;
+                    iLineLen = 0;
                     iLen += 3;
 
                 }
             }
 
-            if (iFirstSpace != 0)
+            if (iLineLen != 0)
             {
                 // Fire new CRLF
                 strOut = strOut + "=\r\n";
