@@ -64,11 +64,11 @@ namespace SELSARIO.MailSignature
                 m_strEmailAddresses.Add(strM);
             }
 
-            foreach (string strPros in this.GetAttribute("proxyAddresses"))
+            foreach (string strProxy in this.GetAttribute("proxyAddresses"))
             {
-                if (strPros.IndexOf("SMTP:", StringComparison.OrdinalIgnoreCase) == 0)
+                if (strProxy.IndexOf("SMTP:", StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    strEmail = strPros.Substring(5); // 4 + 1
+                    strEmail = strProxy.Substring(5); // 4 + 1
                     m_strEmailAddresses.Add(strEmail);
                 }
             }
@@ -265,12 +265,12 @@ namespace SELSARIO.MailSignature
                 }
             }
 
-            foreach (string strPros in objUser.GetAttribute("proxyAddresses"))
+            foreach (string strProxy in objUser.GetAttribute("proxyAddresses"))
             {
-                if (strPros.IndexOf("SMTP:", StringComparison.OrdinalIgnoreCase) == 0)
+                if (strProxy.IndexOf("SMTP:", StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     // Removes the five characters of "SMTP:" to leave the bare address.
-                    string strEmail = strPros.Substring(5);
+                    string strEmail = strProxy.Substring(5);
                     if (string.Equals(strEmail, m_strUserName, StringComparison.OrdinalIgnoreCase))
                     {
                         objUser.LastFindResult = m_strUserName;

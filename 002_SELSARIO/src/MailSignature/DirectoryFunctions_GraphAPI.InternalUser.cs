@@ -54,10 +54,10 @@ namespace SELSARIO.MailSignature
                 }
             }
             JavaScriptSerializer objJSON = new JavaScriptSerializer();
-            dynamic obj1 = objJSON.Deserialize<object>(strJSON);
-            if (obj1.ContainsKey("value"))
+            dynamic dynObj = objJSON.Deserialize<object>(strJSON);
+            if (dynObj.ContainsKey("value"))
             {
-                object[] pArray = ((System.Collections.IEnumerable)obj1["value"]).Cast<object>().ToArray();
+                object[] pArray = ((System.Collections.IEnumerable)dynObj["value"]).Cast<object>().ToArray();
                 if (pArray.Count() == 0)
                     m_log.Error("GetRawUser_Group:Group not found:" + strUserName);
                 else

@@ -73,8 +73,8 @@ namespace SELSARIO.MailSignature
 
         private bool LoadUserGroups(String strAuthToken)
         {
-            long iCountRecordsExpired = 0;
-            long iCountRecordsExpiredTotal = 0;
+            long iCountSinceLog = 0;
+            long iCountTotal = 0;
             long iModSize = 0;
             m_log.Info("LoadUserGroups:Stating Load Group membership for domain:" + m_strTenant + ": Users to load:" + m_pUserCache.Count);
             // Progress is logged roughly every tenth of the cache. With 95 users iModSize is 9, so
@@ -84,7 +84,7 @@ namespace SELSARIO.MailSignature
 
             foreach (AzureUser pUser in m_pUserCache)
             {
-                List<String> strEmailsInString = new List<string>();
+                List<String> lstUserGroups = new List<string>();
                 String strPrincipal="";
                 // A failure for one user is logged and skipped so the remaining users still get
                 // their groups loaded; the method therefore always returns true.
@@ -92,7 +92,7 @@ namespace SELSARIO.MailSignature
                 {
                     // The emails and principal filled in here are not used afterwards; the call is
                     // made for its caching side effect.
-                    IsInternalUser(pUser.PrincipalName, ref strEmailsInString, ref strPrincipal);
+                    IsInternalUser(pUser.PrincipalName, ref lstUserGroups, ref strPrincipal);
                 }
                 catch (Exception ex1)
                 {
@@ -101,12 +101,12 @@ namespace SELSARIO.MailSignature
                     m_log.Warn(ex1.StackTrace);
                 }
 
-                iCountRecordsExpired++;
-                iCountRecordsExpiredTotal++;
-                if (iCountRecordsExpired > iModSize)
+                iCountSinceLog++;
+                iCountTotal++;
+                if (iCountSinceLog > iModSize)
                 {
-                    m_log.Info("LoadUserGroups:Processed:" + iCountRecordsExpiredTotal + ": Users to load:" + m_pUserCache.Count);
-                    iCountRecordsExpired = 0;
+                    m_log.Info("LoadUserGroups:Processed:" + iCountTotal + ": Users to load:" + m_pUserCache.Count);
+                    iCountSinceLog = 0;
                 }
             }
             m_log.Info("LoadUserGroups:END Load Group membership for domain:" + m_strTenant );
@@ -129,20 +129,20 @@ namespace SELSARIO.MailSignature
             pTempUserCache = new List<AzureUser>();
             JavaScriptSerializer js = new JavaScriptSerializer ();
 
-            var array = js.Deserialize<dynamic> (strJSON);
-            this.ProcessUserCacheJSON(pTempUserCache, array);
+            var d = js.Deserialize<dynamic> (strJSON);
+            this.ProcessUserCacheJSON(pTempUserCache, d);
             // Paging continues while the response carries "odata.nextLink"; only the skip token is
             // taken from that URL and sent back through GetJSONRequest.
-            while (array.ContainsKey ("odata.nextLink"))
+            while (d.ContainsKey ("odata.nextLink"))
             {
                 m_log.Debug ("LoadUserCache:Next link foubnd:");
-                string strURL = array["odata.nextLink"];
+                string strURL = d["odata.nextLink"];
                 strJSON = this.GetJSONRequest (strAuthToken, "GET", strObjectType, "", GetSkipToken (strURL), "");
 
                 js = new JavaScriptSerializer();
     
-                array = js.Deserialize<dynamic> (strJSON);
-                this.ProcessUserCacheJSON(pTempUserCache, array);
+                d = js.Deserialize<dynamic> (strJSON);
+                this.ProcessUserCacheJSON(pTempUserCache, d);
             }
             m_pUserCache = pTempUserCache;
             bResult = true;

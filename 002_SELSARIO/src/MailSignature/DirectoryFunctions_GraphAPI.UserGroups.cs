@@ -82,17 +82,15 @@ namespace SELSARIO.MailSignature
             var json_serializer = new JavaScriptSerializer();
             dynamic d = json_serializer.Deserialize<dynamic>(strJSONResult);
 
-            List<string> lstTempGroupMembers = new List<string>();
-
             if (d.ContainsKey("value"))
             {
-                foreach (dynamic strCurrentGroup in d["value"])
+                foreach (dynamic objGroup in d["value"])
                 {
-                    if (strCurrentGroup.ContainsKey("displayName"))
+                    if (objGroup.ContainsKey("displayName"))
                     {
                         // Objects without a displayName are left out, so the names added need not
                         // match the requested IDs one to one.
-                        lstUserGroups.Add(strCurrentGroup["displayName"]);
+                        lstUserGroups.Add(objGroup["displayName"]);
                     }
                 }
             }
@@ -177,19 +175,18 @@ namespace SELSARIO.MailSignature
                 var json_serializer = new JavaScriptSerializer();
                 dynamic d = json_serializer.Deserialize<dynamic>(strJSONResult);
 
-                List<string> lstTempGroupMembers = new List<string>();
+                List<string> lstGroupIDs = new List<string>();
 
                 if (d.ContainsKey("value"))
                 {
                     foreach (dynamic currentValue in d["value"])
                     {
-                        string strTest = currentValue;
-                        lstTempGroupMembers.Add(currentValue);
+                        lstGroupIDs.Add(currentValue);
                     }
 
                     if (m_tDirectoryCacheType == DIRECTORYCACHE_TYPE.DIRECTORYCACHE_NONE)
                     {
-                        if (lstTempGroupMembers.Count == 0)
+                        if (lstGroupIDs.Count == 0)
                         {
                             m_log.Warn("IsInternalUserUser is not a member of any groups:" + strDistingushedName);
                         }
@@ -198,7 +195,7 @@ namespace SELSARIO.MailSignature
                             // Without a directory cache, group IDs are turned into display names
                             // by a second batched request; with no IDs that request is skipped,
                             // since it would send an empty objectIds array.
-                            GetUserGroupsRaw(lstTempGroupMembers, ref lstUserGroups);
+                            GetUserGroupsRaw(lstGroupIDs, ref lstUserGroups);
                         }
                     }
                     else
@@ -206,7 +203,7 @@ namespace SELSARIO.MailSignature
                         // With a cache, only IDs already present are named; unknown IDs are logged
                         // and left out, so the result can hold fewer names than the query
                         // returned.
-                        foreach (string strCurrentGroup in lstTempGroupMembers)
+                        foreach (string strCurrentGroup in lstGroupIDs)
                         {
                             if (m_pGroupCache.ContainsKey(strCurrentGroup))
                             {

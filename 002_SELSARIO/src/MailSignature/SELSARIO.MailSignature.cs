@@ -46,10 +46,10 @@ namespace SELSARIO.MailSignature
 
 			// Get an instance of a type defined in loaded asm, then the
 			// requested method.
-			object obj1 = currentAss.CreateInstance(strTypeName);
-			Type type = obj1.GetType();
+			object objInstance = currentAss.CreateInstance(strTypeName);
+			Type type = objInstance.GetType();
 			MethodInfo mi = type.GetMethod(strMethod);
-			return mi.Invoke(obj1, parameters);
+			return mi.Invoke(objInstance, parameters);
 		}
 		/// <summary>
 		/// Directory holding this library, from its CodeBase URI. Unescaping turns sequences such
@@ -89,7 +89,7 @@ namespace SELSARIO.MailSignature
 			// The loader must be created inside the new domain and used through a proxy;
 			// constructing it here would load the plug-in into the host domain without the
 			// sandbox.
-			AppDomLoader obda = (AppDomLoader)objDomain.CreateInstanceAndUnwrap(
+			AppDomLoader objLoader = (AppDomLoader)objDomain.CreateInstanceAndUnwrap(
 			System.Reflection.Assembly.GetExecutingAssembly().FullName,
 			typeof(AppDomLoader).FullName);
 
@@ -99,7 +99,7 @@ namespace SELSARIO.MailSignature
 				// Arguments and result cross the domain boundary, so they must be serializable or
 				// MarshalByRefObject. Changes made to the parameters array are returned through
 				// the ref argument.
-				obj = (T)obda.CallInternal(strDLL, strTypeName, strMethod, ref parameters);
+				obj = (T)objLoader.CallInternal(strDLL, strTypeName, strMethod, ref parameters);
 			}
 			catch (Exception objException)
 			{
@@ -635,12 +635,12 @@ namespace SELSARIO.MailSignature
 			{
 				// An example principal: the searcher returns users whose email address matches.
 				// Only the first match in the first domain that has one is used.
-				using UserPrincipal pQuery2 = new UserPrincipal(objCtx.pPrincipalCtx)
+				using UserPrincipal pQuery = new UserPrincipal(objCtx.pPrincipalCtx)
 				{
 					EmailAddress = strEmail,
 				};
 
-				using PrincipalSearcher pSS = new PrincipalSearcher(pQuery2);
+				using PrincipalSearcher pSS = new PrincipalSearcher(pQuery);
 				pUser = pSS.FindOne() as UserPrincipal;
 				if (pUser != null)
 					break;
@@ -733,7 +733,6 @@ namespace SELSARIO.MailSignature
 				offset = inputString.IndexOf(@"CN=");
 				if (offset == 0)
 				{
-					int iA = inputString.Length;
 					// The first comma that is not escaped, as in "CN=Jones\, Dan,OU=Staff".
 					offset = System.Text.RegularExpressions.Regex.Match(inputString, @"^(?:[^\\,]|\\.)*,").Length - 1;
 					if (offset >= 0)
@@ -744,7 +743,6 @@ namespace SELSARIO.MailSignature
 							lstUserGroups.Add(inputString);
 						}
 					}
-					int iB = inputString.Length;
 				}
 			}
 		}
@@ -808,10 +806,10 @@ namespace SELSARIO.MailSignature
 
 					parsedSID = result.Properties["objectSid"][0].ToString();
 
-					Byte[] pDD = (result.Properties["objectSid"][0] as byte[]) ?? (byte[])((DirectoryEntry)UserPrincipal.FindByIdentity(objCtx.pPrincipalCtx, IdentityType.DistinguishedName, result.Properties["distinguishedname"][0].ToString()).GetUnderlyingObject()).Properties["objectSid"].Value;
+					Byte[] bUserSid = (result.Properties["objectSid"][0] as byte[]) ?? (byte[])((DirectoryEntry)UserPrincipal.FindByIdentity(objCtx.pPrincipalCtx, IdentityType.DistinguishedName, result.Properties["distinguishedname"][0].ToString()).GetUnderlyingObject()).Properties["objectSid"].Value;
 					// The primary group has to be worked out from the SID because the memberOf and
 					// member attributes never list it.
-					var sid = new SecurityIdentifier(CreatePrimaryGroupSID(pDD, intPrimaryGroupID), 0);
+					var sid = new SecurityIdentifier(CreatePrimaryGroupSID(bUserSid, intPrimaryGroupID), 0);
 
 
 					// From here we got the primary ID - but not be able to work with it!

@@ -117,15 +117,15 @@ namespace MailSignatureAzure
 
             byte[] decompressed = Decompress(bytes);
 
-            DateTime decompressed2 = DateTime.Now;
+            DateTime DecompressComplete = DateTime.Now;
 
             T ret = Deserialize<T>(decompressed);
 
             DateTime DeserializeComplete = DateTime.Now;
 
             TimeSpan RedisTotalTime = redisReceived - start;
-            TimeSpan RedisDecompressed = decompressed2 - redisReceived;
-            TimeSpan RedisDeserialized = DeserializeComplete - decompressed2;
+            TimeSpan RedisDecompressed = DecompressComplete - redisReceived;
+            TimeSpan RedisDeserialized = DeserializeComplete - DecompressComplete;
 
             m_log.Info("GetCompressed:Finished String:" + key + 
                 ":Redis=" +  RedisTotalTime.TotalMilliseconds + 
@@ -189,8 +189,7 @@ namespace MailSignatureAzure
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 binaryFormatter.Serialize(memoryStream, o);
-                byte[] objectDataAsStream = memoryStream.ToArray();
-                return objectDataAsStream;
+                return memoryStream.ToArray();
             }
         }
 
@@ -328,15 +327,15 @@ namespace MailSignatureAzure
                
                     string decompressed = Encoding.UTF8.GetString(bytes);
                     m_log.Info("JSONGetCompressed:Converted String:" + key);
-                    T obj_Isay2 = JSONDeserialize<T>(decompressed);
-                    if (obj_Isay2 == null)
+                    T objFromFile = JSONDeserialize<T>(decompressed);
+                    if (objFromFile == null)
                     {
                         m_log.Error("Failed to deserlaite temp cache2:" + filePath);
                         return JSONGetCompressed<T>(cache, key);
                     }
 
                     m_log.Info("Loaded cache from file:" + filePath);
-                    return obj_Isay2;
+                    return objFromFile;
                 }
                 catch (Exception ex)
                 {
@@ -375,7 +374,7 @@ namespace MailSignatureAzure
 
             byte[] decompressed = Decompress(bytes);
             m_log.Info("JSONGetCompressed:Decompressed String:" + key);
-            DateTime decompressed2 = DateTime.Now;
+            DateTime DecompressComplete = DateTime.Now;
      
             try
             {
@@ -400,8 +399,8 @@ namespace MailSignatureAzure
             DateTime DeserializeComplete = DateTime.Now;
 
             TimeSpan RedisTotalTime = redisReceived - start;
-            TimeSpan RedisDecompressed = decompressed2 - redisReceived;
-            TimeSpan RedisDeserialized = DeserializeComplete - decompressed2;
+            TimeSpan RedisDecompressed = DecompressComplete - redisReceived;
+            TimeSpan RedisDeserialized = DeserializeComplete - DecompressComplete;
 
             m_log.Info("JSONGetCompressed:Finished String:" + key + 
                 ":Redis=" + RedisTotalTime.TotalMilliseconds + 
