@@ -23,7 +23,7 @@ namespace SELSARIO.Tests
 		[Fact]
 		public void XMLConfigReadsAppSettings()
 		{
-			Assert.Equal("True|False|^x-debug|2525", XMLConfig.GetSaveDebugFile() + "|" + XMLConfig.GetSaveDebugFileLocal() + "|" + XMLConfig.GetSaveDebugRegex() + "|" + XMLConfig.GetGetSMTPPort());
+			Assert.Equal("True|False|^x-debug|2525", XMLConfig.GetSaveDebugFile() + "|" + XMLConfig.GetSaveDebugFileLocal() + "|" + XMLConfig.GetSaveDebugRegex() + "|" + XMLConfig.GetSMTPPort());
 		}
 
 		[Fact]

@@ -119,8 +119,8 @@ namespace SELSARIO.Tests
 			Assert.False(c.DoesRuleEvaluateToTrue("Urgent", ref h));
 			h.Add("X-Urgent", "yes");
 			Assert.True(c.DoesRuleEvaluateToTrue("Urgent", ref h));
-			Assert.Equal("BOSS@EXAMPLE.COM", new LookupFormula("test").RunFormla("return EmailProperties[\"SMTPFROM\"].ToUpper();", ref h));
-			Assert.Equal("", new LookupFormula("test").RunFormla("return EmailProperties[\"missing\"];", ref h));
+			Assert.Equal("BOSS@EXAMPLE.COM", new LookupFormula("test").RunFormula("return EmailProperties[\"SMTPFROM\"].ToUpper();", ref h));
+			Assert.Equal("", new LookupFormula("test").RunFormula("return EmailProperties[\"missing\"];", ref h));
 		}
 
 		[Fact]

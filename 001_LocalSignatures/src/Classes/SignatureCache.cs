@@ -71,7 +71,7 @@ namespace LocalSignatures.Classes
         {
             m_objSigConfigList = new SignatureConfigurationList();
 
-            m_objSigConfigList.LoadSingleObect(Settings.GetDBConnection());
+            m_objSigConfigList.LoadSingleObject(Settings.GetDBConnection());
         }
 
 		public void RefreshTenant(string strRedisConnection, string strTenant)

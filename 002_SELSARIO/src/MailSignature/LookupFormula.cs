@@ -21,11 +21,11 @@ namespace SELSARIO.MailSignature
         /// <summary>
         /// Returns the formula's result, or "" when it does not compile, throws or returns null.
         /// </summary>
-        public string RunFormla(string strFormula, ref EmailHeaders pEmailHeaders)
+        public string RunFormula(string strFormula, ref EmailHeaders pEmailHeaders)
         {
-            log.Debug("RunFormla:START:" + m_strDirectoryName);
+            log.Debug("RunFormula:START:" + m_strDirectoryName);
             string strResult = RuleSelection.RunFormula("string", "StringFormula", strFormula, ref pEmailHeaders) as string;
-            log.Debug("RunFormla:End:" + strResult);
+            log.Debug("RunFormula:End:" + strResult);
             return strResult ?? "";
         }
     }

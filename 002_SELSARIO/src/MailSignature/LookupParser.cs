@@ -336,7 +336,7 @@ namespace SELSARIO.MailSignature
             log.Debug("DoFormula:Creating object");
             LookupFormula objFormula = new LookupFormula(m_objCache.SignatureDirectory.DirectoryName());
             log.Debug("DoFormula:Runninf formula");
-            pData = objFormula.RunFormla(strFromFormula, ref pEmailHeaders);
+            pData = objFormula.RunFormula(strFromFormula, ref pEmailHeaders);
             log.Debug("DoFormula:Returned data:" + pData);
             log.Debug("DoFormula:End");
             return true;

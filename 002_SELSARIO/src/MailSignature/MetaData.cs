@@ -46,7 +46,7 @@ namespace SELSARIO.MailSignature
             int iCount = 0;
             foreach (KeyValuePair<string, List<string>> pair in m_AllMetaDataItems)
             {
-                foreach (String strIndidivualge in pair.Value)
+                foreach (String strValue in pair.Value)
                 {
                     iCount++;
                 }

@@ -92,11 +92,11 @@ namespace SELSARIO.MailSignature
 
             // The arguments must match the RunFormula signature above: raw headers first, then
             // email properties.
-            object[] paramaters = { pEmailHeaders.RawHeaders, pEmailHeaders.EmailProperties };
+            object[] parameters = { pEmailHeaders.RawHeaders, pEmailHeaders.EmailProperties };
             try
             {
                 object instance = Activator.CreateInstance(mi.DeclaringType);
-                return mi.Invoke(instance, paramaters);
+                return mi.Invoke(instance, parameters);
             }
             catch (Exception ex)
             {

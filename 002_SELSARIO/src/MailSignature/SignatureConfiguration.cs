@@ -109,7 +109,7 @@ namespace SELSARIO.MailSignature
             get { return m_objMainSignature; }
         }
 
-        public SignatureConfigurationCache SignatureConfiguartionCache
+        public SignatureConfigurationCache SignatureConfigurationCache
         {
             get { return m_objCache; }
             set { m_objCache = value; }

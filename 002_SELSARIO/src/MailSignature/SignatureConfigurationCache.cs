@@ -541,8 +541,6 @@ namespace SELSARIO.MailSignature
         /// </summary>
         public SignatureConfiguration GetConfigurationDocumentByID(int iID)
         {
-            SignatureConfiguration objTempConfiguration = null;
-
             log.Debug("GetConfigurationDocumentsByID:START");
             log.Debug("GetConfigurationDocumentsByID:Looking for ID:" + iID);
 
@@ -554,13 +552,11 @@ namespace SELSARIO.MailSignature
                     return objPosibility;
                 }
             }
-            return objTempConfiguration;
+            return null;
         }
 
         public MailSignature GetSubSignatureConfigurationDocumentByID(int iID)
         {
-            MailSignature objSubSignature = null;
-
             log.Debug("GetSubSignatureConfigurationDocumentByID:START");
             log.Debug("GetSubSignatureConfigurationDocumentByID:Looking for ID:" + iID);
             if (m_objSubSignatures.ContainsKey(iID))
@@ -569,7 +565,7 @@ namespace SELSARIO.MailSignature
                 return m_objSubSignatures[iID];
             }
             log.Warn("GetSubSignatureConfigurationDocumentByID:Failed to find subsignature with ID:" + iID);
-            return objSubSignature;
+            return null;
         }
 
 
@@ -698,21 +694,21 @@ namespace SELSARIO.MailSignature
         { 
             string strLookupName="";
             string strLookupCommand="";
-            SqlDataAdapter penRunner;
-            DataTable dtbContactTemp;
+            SqlDataAdapter objAdaptor;
+            DataTable objTable;
             Dictionary<string, string> dLookups = null;
 
             log.Debug("LoadLookups:START");
 
-	        penRunner = new SqlDataAdapter();
+	        objAdaptor = new SqlDataAdapter();
 	        dLookups = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         	
-	        penRunner.SelectCommand = new SqlCommand("SlcLookupsTA", conn);
-	        penRunner.SelectCommand.CommandType = CommandType.StoredProcedure;
-	        dtbContactTemp = new DataTable();
-	        penRunner.Fill(dtbContactTemp);
+	        objAdaptor.SelectCommand = new SqlCommand("SlcLookupsTA", conn);
+	        objAdaptor.SelectCommand.CommandType = CommandType.StoredProcedure;
+	        objTable = new DataTable();
+	        objAdaptor.Fill(objTable);
         	
-		        foreach (DataRow row in dtbContactTemp.Rows)
+		        foreach (DataRow row in objTable.Rows)
 		        { strLookupName = row["lookupname"].ToString();
 			        strLookupCommand = row["lookupcommand"].ToString();
 			        log.Debug("LoadLookups:Added:" + "(!" + strLookupName + "!)");
@@ -775,33 +771,33 @@ namespace SELSARIO.MailSignature
         {            
             string strImageName;
 
-            SqlDataAdapter penRunner;
+            SqlDataAdapter objAdaptor;
             string strImageData;
             byte[] arrayImage;
-            string ID;
+            string strImageID;
             string strExtension;
-            DataTable dtbContactTemp;
+            DataTable objTable;
 
             log.Debug("LoadImageItems:START");
 
-            penRunner = new SqlDataAdapter();
+            objAdaptor = new SqlDataAdapter();
         	
-	        penRunner.SelectCommand = new SqlCommand("select ImageName, ImageData from ImageLibraryItem where LibraryID = @LibraryID", conn);
-	        penRunner.SelectCommand.Parameters.AddWithValue("@LibraryID", objTempLibrary.ID);
-	        dtbContactTemp = new DataTable();
-	        penRunner.Fill(dtbContactTemp);
+	        objAdaptor.SelectCommand = new SqlCommand("select ImageName, ImageData from ImageLibraryItem where LibraryID = @LibraryID", conn);
+	        objAdaptor.SelectCommand.Parameters.AddWithValue("@LibraryID", objTempLibrary.ID);
+	        objTable = new DataTable();
+	        objAdaptor.Fill(objTable);
         	
-		        foreach (DataRow row in dtbContactTemp.Rows)
+		        foreach (DataRow row in objTable.Rows)
 		        {             
                     strImageName = row["ImageName"].ToString();                    
                      // The ID prefix is the current millisecond (0-999), so two images loaded
                      // within the same millisecond with the same name get identical IDs.
-                     ID = DateTime.Now.Millisecond.ToString() + "_CWImage" + strImageName;
+                     strImageID = DateTime.Now.Millisecond.ToString() + "_CWImage" + strImageName;
                      arrayImage = (byte[])row["ImageData"];
                      strImageData = Convert.ToBase64String(arrayImage, Base64FormattingOptions.InsertLineBreaks);
 
                     strExtension = StringTools.GetImageExtention(strImageData);
-                    objTempLibrary.AddImage(strExtension, strImageName, ID, strImageData, arrayImage);
+                    objTempLibrary.AddImage(strExtension, strImageName, strImageID, strImageData, arrayImage);
                     log.Debug("LoadImageItems:Added:" + strImageName);
 			    }
         	
@@ -817,9 +813,9 @@ namespace SELSARIO.MailSignature
             bool bExists= false;
             try
             {
-                var str = "select case when exists((select * from information_schema.tables where table_name = @TableName)) then 1 else 0 end";
+                var strSQL = "select case when exists((select * from information_schema.tables where table_name = @TableName)) then 1 else 0 end";
 
-                SqlCommand cmd = new SqlCommand(str, conn);
+                SqlCommand cmd = new SqlCommand(strSQL, conn);
                 cmd.Parameters.AddWithValue("@TableName", (object)strTable ?? DBNull.Value);
                 int result = (int) cmd.ExecuteScalar();
                 bExists = (result == 1);
@@ -835,11 +831,11 @@ namespace SELSARIO.MailSignature
 
         Dictionary<string, EmailModifier> LoadEmailModifiers2(SqlConnection conn)
         {
-            Dictionary<string, EmailModifier> objModifierItem = null;
+            Dictionary<string, EmailModifier> dModifiers = null;
 
             log.Debug("LoadImageLibrary:START");
 
-            objModifierItem = new Dictionary<string, EmailModifier>();
+            dModifiers = new Dictionary<string, EmailModifier>();
 
 
             SqlDataAdapter objAdaptor = new SqlDataAdapter();
@@ -848,31 +844,31 @@ namespace SELSARIO.MailSignature
 	        DataTable objTable = new DataTable();
             objAdaptor.Fill(objTable);
 
-            string strLibraryName;
+            string strModifierName;
             EmailModifier objTempModifier;
 
             foreach (DataRow row in objTable.Rows) 
-	        { strLibraryName = row["ModifierName"].ToString(); 
+	        { strModifierName = row["ModifierName"].ToString(); 
 		        objTempModifier = new EmailModifier();
-		        objTempModifier.ModifierName = strLibraryName;
+		        objTempModifier.ModifierName = strModifierName;
                 LoadModifierItems(conn,ref objTempModifier);
-		        log.Debug("LoadImageLibrary:Added:" + strLibraryName);
+		        log.Debug("LoadImageLibrary:Added:" + strModifierName);
                 // For duplicate names the first modifier is kept; later ones are still queried,
                 // then dropped.
-                if (objModifierItem.ContainsKey(strLibraryName))
+                if (dModifiers.ContainsKey(strModifierName))
                 {
-                    log.Error("LoadEmailModifiers2:Duplicate Modifier Exists:" + strLibraryName);
+                    log.Error("LoadEmailModifiers2:Duplicate Modifier Exists:" + strModifierName);
                 }
                 else
                 {
-                    objModifierItem.Add(strLibraryName, objTempModifier);
-                    log.Debug("LoadImageLibrary:Added:" + strLibraryName);
+                    dModifiers.Add(strModifierName, objTempModifier);
+                    log.Debug("LoadImageLibrary:Added:" + strModifierName);
                 }
 	        }
 	        
-	        log.Info("LoadEmailModifiers2:Modifiers loaded into cache:" + objModifierItem.Count );
+	        log.Info("LoadEmailModifiers2:Modifiers loaded into cache:" + dModifiers.Count );
             log.Debug("LoadEmailModifiers2:End");
-            return objModifierItem;
+            return dModifiers;
             
         }
         /// <summary>
@@ -881,18 +877,18 @@ namespace SELSARIO.MailSignature
         /// </summary>
         Dictionary<string, EmailModifier> LoadEmailModifiers(SqlConnection conn)
         {
-            Dictionary<string, EmailModifier> objModifierItem = null;
+            Dictionary<string, EmailModifier> dModifiers = null;
 
            if(DoesTableExists(conn, "EmailModifier"))
            {
-                objModifierItem= LoadEmailModifiers2(conn);
+                dModifiers= LoadEmailModifiers2(conn);
            }
            else
            {
                 log.Info("LoadEmailModifiers: Tables do not exist assuming older database");
-                objModifierItem = new Dictionary<string, EmailModifier>();
+                dModifiers = new Dictionary<string, EmailModifier>();
            }
-            return objModifierItem;
+            return dModifiers;
         }
 
 
@@ -998,17 +994,17 @@ namespace SELSARIO.MailSignature
 			    return ;
 		    }
         	
-	        byte[] fs = (byte[]) row[strImageName];
-	        byte[] fsid=(byte[]) row[strIDName];
+	        byte[] bImages = (byte[]) row[strImageName];
+	        byte[] bImageNames=(byte[]) row[strIDName];
 	       
         	
-	        MemoryStream memoryStream = new MemoryStream(fs);
-	         MemoryStream mid  = new MemoryStream(fsid);
+	        MemoryStream memoryStream = new MemoryStream(bImages);
+	         MemoryStream msImageNames  = new MemoryStream(bImageNames);
           
             // Both streams go through the restricted binder, so a blob that holds any other type
             // throws here, and the exception reaches the caller's catch.
             byte [][] images = (byte[][])binaryFormatter.Deserialize(memoryStream);
-            string [] ImageNames = (string[])binaryFormatter.Deserialize(mid);
+            string [] ImageNames = (string[])binaryFormatter.Deserialize(msImageNames);
 	        
 	        // Image names and image data are paired by index, so the two arrays must be the same
 	        // length; when they differ, no image is attached and the HTML keeps its original src
@@ -1254,34 +1250,34 @@ namespace SELSARIO.MailSignature
         /// </summary>
         private EMAIL_INSERT_TYPE GetEmailInsertType(DataRow row)
         {
-            string strPos;
-            EMAIL_INSERT_TYPE ePos = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL;
-            strPos = row["insertInto"].ToString();
-            switch (strPos)
+            string strInsertType;
+            EMAIL_INSERT_TYPE eInsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL;
+            strInsertType = row["insertInto"].ToString();
+            switch (strInsertType)
             {
                 case "A":
                     {
-                        ePos = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL;
+                        eInsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL;
                         break;
                     }
                 case "N":
                     {
-                        ePos = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_NEWONLY;
+                        eInsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_NEWONLY;
                         break;
                     }
                 case "R":
                     {
-                        ePos = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_REPLYONLY;
+                        eInsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_REPLYONLY;
                         break;
                     }
                 default:
                     {
-                        ePos = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL;
+                        eInsertType = EMAIL_INSERT_TYPE.EMAIL_INSERT_TYPE_ALL;
                         break;
 
                     }
             }
-            return ePos;
+            return eInsertType;
         }
 
 

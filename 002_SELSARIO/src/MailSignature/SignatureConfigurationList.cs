@@ -82,7 +82,7 @@ namespace SELSARIO.MailSignature
             string strTenantList = "";
             foreach (KeyValuePair<int, SignatureConfigurationListItem> entry in m_objAllSigConfig)
             {
-                if (entry.Value.Isvalid)
+                if (entry.Value.IsValid)
                 {
                     strTenantList = strTenantList + entry.Value.Domain + ";";
                 }
@@ -210,18 +210,16 @@ namespace SELSARIO.MailSignature
         }
 
         /// <summary>
-        /// Uses key 0, which only LoadSingleObect adds. In multitenant mode, where keys are
+        /// Uses key 0, which only LoadSingleObject adds. In multitenant mode, where keys are
         /// CustomerIDs, the indexer throws KeyNotFoundException unless some customer has ID 0.
         /// </summary>
         public SignatureConfigurationCache GetSingleObject()
         {
-            SignatureConfigurationCache objCache = null;
-            
             if (m_objAllSigConfig.Count > 0)
             {
                 return m_objAllSigConfig[0].SignatureConfigObject;
             }                       
-            return objCache;
+            return null;
         }
 
         /// <summary>
@@ -247,10 +245,10 @@ namespace SELSARIO.MailSignature
         /// Single-tenant mode: one "Default" tenant under key 0 with an empty domain. Calling this
         /// twice throws, because key 0 already exists.
         /// </summary>
-        public bool LoadSingleObect(string strConnectionString)
+        public bool LoadSingleObject(string strConnectionString)
         {
 
-            m_log.Debug("LoadSingleObect:start");
+            m_log.Debug("LoadSingleObject:start");
             SignatureConfigurationListItem objTempNew = new SignatureConfigurationListItem(true);
 
             objTempNew.CustomerName = "Default";
@@ -263,13 +261,13 @@ namespace SELSARIO.MailSignature
             objTempNew.DomainUser = "";
             objTempNew.DomainKey = "";
                
-            m_log.Debug("LoadSingleObect:Adding single object to list");
+            m_log.Debug("LoadSingleObject:Adding single object to list");
            
             m_objAllSigConfig.Add(0, objTempNew);          
                
            bool bRet = m_objAllSigConfig[0].InitCache(true);
                               
-            m_log.Debug("LoadSingleObect:End");
+            m_log.Debug("LoadSingleObject:End");
             return bRet;
 
            

@@ -83,7 +83,7 @@ namespace SELSARIO.MailSignature
         {
             m_strCustomerName = objOrig.CustomerName;
             m_strConectionString = objOrig.ConnectionString;
-            m_bValid = objOrig.Isvalid;
+            m_bValid = objOrig.IsValid;
             m_eDirectory = objOrig.DirectoryType;
             m_eMonitor = objOrig.MonitorType;
             m_strDomain = objOrig.Domain;
@@ -212,7 +212,7 @@ namespace SELSARIO.MailSignature
         {
             foreach (SignatureConfiguration objCon in m_objSigCache.SignataureConfigurationList)
             {
-                objCon.SignatureConfiguartionCache = m_objSigCache;
+                objCon.SignatureConfigurationCache = m_objSigCache;
             }
 
         }
@@ -607,7 +607,7 @@ namespace SELSARIO.MailSignature
             }
         }
 
-        public bool Isvalid
+        public bool IsValid
         {
             get
             {

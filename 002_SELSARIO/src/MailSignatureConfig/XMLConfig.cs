@@ -37,8 +37,7 @@ namespace SELSARIO.MailSignatureConfig
         public static string ConnectionString { set { m_strConnectionString = value; } }
         public static string GetConnectionString()
         {
-            var setting = CloudConfigurationManager.GetSetting("ConnectionString");
-            return setting;
+            return CloudConfigurationManager.GetSetting("ConnectionString");
         }
 
         private static string m_strComputerDNSString = null;
@@ -72,20 +71,20 @@ namespace SELSARIO.MailSignatureConfig
         }
 
 
-        public static int GetGetSMTPPort()
+        public static int GetSMTPPort()
         {
-            log.Debug("GetGetSMTPPort:START");
+            log.Debug("GetSMTPPort:START");
 
             var settings = RoleEnvironment.CurrentRoleInstance.InstanceEndpoints;
             var endpoint = settings["SMTPIn"];
-            var strpOrt = endpoint.IPEndpoint.Port.ToString();
+            var strPort = endpoint.IPEndpoint.Port.ToString();
 
-            log.Debug("GetGetSMTPPort:End:" + strpOrt);
+            log.Debug("GetSMTPPort:End:" + strPort);
             int iPort = 25;
-            if (int.TryParse(strpOrt, out iPort) == false)
+            if (int.TryParse(strPort, out iPort) == false)
             {
                 iPort = 25;
-                log.Warn("GetGetSMTPPort:not define/not numeric defaulting to 25:" + strpOrt);
+                log.Warn("GetSMTPPort:not define/not numeric defaulting to 25:" + strPort);
             }
 
             return iPort;
