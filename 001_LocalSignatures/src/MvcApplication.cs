@@ -15,7 +15,7 @@ namespace LocalSignatures
         private void Application_End(object sender, EventArgs e)
         {
             m_log.Info("-----------------------Application End----------------------------------");
-            Classes.RedisStore.DoUnscubscibe();
+            Classes.RedisStore.DoUnsubscribe();
 
             m_log.Info("-----------------------Application End completed----------------------------------");
         }
@@ -28,18 +28,18 @@ namespace LocalSignatures
 
             var version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
 
-            var v = log4net.LogManager.GetRepository().GetAppenders();
+            var objAppenders = log4net.LogManager.GetRepository().GetAppenders();
 
             m_log.Info("-----------------------Application Start("+version+")----------------------------------");
-            foreach(var x in v)
+            foreach(var objAppender in objAppenders)
             {
-                m_log.Info("Logger running:"+x.Name);
+                m_log.Info("Logger running:"+objAppender.Name);
             }
 
             try
             {
-                ISignatureCache l = Classes.SignatureCache.GetSignatureCache();
-                m_log.Info("Cache count:" + l.GetCustomerListSize().ToString());
+                ISignatureCache objCache = Classes.SignatureCache.GetSignatureCache();
+                m_log.Info("Cache count:" + objCache.GetCustomerListSize().ToString());
             }
             catch (Exception ex)
             {

@@ -13,7 +13,6 @@ using System.Net.Mime;
 using Microsoft.Exchange.Data.Transport.Email;
 using Microsoft.Exchange.Data.Mime;
 using SELSARIO.MailSignatureStringTools;
-using li = LocalSignatures.Classes.LocalSignatureImageLibrary;
 
 namespace LocalSignatures.Classes
 {
@@ -67,8 +66,6 @@ namespace LocalSignatures.Classes
         public bool GenerateLocalSignature(SignatureConfigurationListItem objTempItem)
         {
             bool bRet = false;
-
-            MemoryStream OutMemoryStream = new MemoryStream();
 
             string strMimeHeader = "";
             string strFakeBody = "";
@@ -143,11 +140,8 @@ namespace LocalSignatures.Classes
             // The source stream is rewound after Create reads it, because GenerateLS passes the
             // same stream to the engine as its input.
             objMemorySource.Seek(0, SeekOrigin.Begin);
-            Microsoft.Exchange.Data.Mime.MimeNode objTestheader;
-            objTestheader = objEmailMessage.MimeDocument.RootPart.Headers.LastChild;
             #endregion
 
-            TextHeader objUseSig = new TextHeader("CWUseSignature", "-1");
             // The configuration item is checked only after the message is built, and a null item
             // is reported as an error instead of causing an exception.
             if (objTempItem == null)
@@ -228,7 +222,7 @@ namespace LocalSignatures.Classes
                 }
                 //// return the sucessful item
                 if (stOut != null)
-                    bRet = ProcessReturnMemooryStream(stOut, objConfig, headers);
+                    bRet = ProcessReturnMemoryStream(stOut, objConfig, headers);
                 else
                 {
                     AddError("An error occured processing the signature:Invalid stream");
@@ -261,13 +255,13 @@ namespace LocalSignatures.Classes
                 // being handed to the extension check and to the image library.
                 strImageB64 = System.Text.Encoding.Default.GetString(objImage.RawData);
                 var strExt = StringTools.GetImageExtention(strImageB64);
-                var fileguid = li.AddImage(m_iCustID, strImageB64, strExt); //need to pass back file format
+                var strImageKey = LocalSignatureImageLibrary.AddImage(m_iCustID, strImageB64, strExt); //need to pass back file format
                 // The public link is BaseURL + "LocalSignatures/ImagesEx/" + customer id + "/" +
                 // stored id, so BaseURL is expected to end with "/". For example, customer 42
                 // gives ".../LocalSignatures/ImagesEx/42/<id>".
-                var srcs = m_strBaseURL + "LocalSignatures/ImagesEx/" + m_iCustID.ToString() + "/" + fileguid;
+                var strSrc = m_strBaseURL + "LocalSignatures/ImagesEx/" + m_iCustID.ToString() + "/" + strImageKey;
                      
-                strImageB64 = "src='" + srcs + "'";
+                strImageB64 = "src='" + strSrc + "'";
                 strImageB64 = "<img " + strImageB64 + " />";
                 return strImageB64;
 
@@ -281,17 +275,15 @@ namespace LocalSignatures.Classes
             // Matches only the exact shapes the engine emits: an optional alt, a src of cid: with
             // optional single or double quotes, an optional style, and a self-closing " />". Tags
             // with other attributes or ordering are left unchanged.
-            string text = @"<img( alt=""[a-zA-Z0-9 _-]*""|) src=(""|'){0,1}cid:(?<cid>[0-9a-zA-Z_-]*)(""|'){0,1}( style=""[a-zA-Z0-9:; _-]*""|) />";
+            string strPattern = @"<img( alt=""[a-zA-Z0-9 _-]*""|) src=(""|'){0,1}cid:(?<cid>[0-9a-zA-Z_-]*)(""|'){0,1}( style=""[a-zA-Z0-9:; _-]*""|) />";
          
-            foreach (Match match in Regex.Matches(m_strSignature, text))
+            foreach (Match match in Regex.Matches(m_strSignature, strPattern))
             {
                 Console.WriteLine("Found '{0}' at position {1}",match.Value, match.Index);
             }
-            var regex = new Regex(text);
+            var regex = new Regex(strPattern);
 
-            string strRet;
-            strRet = regex.Replace(m_strSignature, match => ReplaceCID(match, objParser));
-            m_strSignature = strRet;
+            m_strSignature = regex.Replace(m_strSignature, match => ReplaceCID(match, objParser));
             return true;
         }
         private string ReplaceOWAServiceCID(Match m, MimeParser objParser)
@@ -306,17 +298,15 @@ namespace LocalSignatures.Classes
         {
             // Matches img tags whose src is a relative service.svc GetFileAttachment query, as
             // found in replies composed in web mail.
-            string text = @"<img [0-9a-zA-Z_"":= ]* src=""(service.svc/s/GetFileAttachment\?[0-9a-zA-Z=%&;\-_=.]*)""[0-9a-zA-Z_"":= ;-]*>";
+            string strPattern = @"<img [0-9a-zA-Z_"":= ]* src=""(service.svc/s/GetFileAttachment\?[0-9a-zA-Z=%&;\-_=.]*)""[0-9a-zA-Z_"":= ;-]*>";
 
-            foreach (Match match in Regex.Matches(m_strSignature, text))
+            foreach (Match match in Regex.Matches(m_strSignature, strPattern))
             {
                 Console.WriteLine("Found '{0}' at position {1}", match.Value, match.Index);
             }
-            var regex = new Regex(text);
+            var regex = new Regex(strPattern);
 
-            string strRet;
-            strRet = regex.Replace(m_strSignature, match => ReplaceOWAServiceCID(match, objParser));
-            m_strSignature = strRet;
+            m_strSignature = regex.Replace(m_strSignature, match => ReplaceOWAServiceCID(match, objParser));
             return true;
         }
         /// <summary>
@@ -353,9 +343,9 @@ namespace LocalSignatures.Classes
                     {
                         strImageB64 = System.Text.Encoding.Default.GetString(objImage.RawData);
                         var strExt = StringTools.GetImageExtention(strImageB64); //need to pass back file format                        
-                        var fileguid = li.AddImage(m_iCustID, strImageB64, strExt); //need to pass back file format                        
-                        var srcs = m_strBaseURL + "LocalSignatures/ImagesEx/" + m_iCustID.ToString() + "/" + fileguid;                        
-                        strImageB64 = "src='" + srcs + "'";
+                        var strImageKey = LocalSignatureImageLibrary.AddImage(m_iCustID, strImageB64, strExt); //need to pass back file format                        
+                        var strSrc = m_strBaseURL + "LocalSignatures/ImagesEx/" + m_iCustID.ToString() + "/" + strImageKey;                        
+                        strImageB64 = "src='" + strSrc + "'";
                     }
                     else
                     {
@@ -417,13 +407,9 @@ Content-Type: multipart/alternative;
         /// Parses the engine output, records the applied configuration, chooses the body that
         /// matches the signature type, and rewrites the image links in it.
         /// </summary>
-        private bool ProcessReturnMemooryStream(Stream stReturn, SignatureConfigurationCache objConfig, EmailHeaders pEmailHeaders)
+        private bool ProcessReturnMemoryStream(Stream stReturn, SignatureConfigurationCache objConfig, EmailHeaders pEmailHeaders)
         {
             bool bRet = false;
-            List<string> lstValids = new List<string>();
-            lstValids.Add("src=cid:");
-            lstValids.Add("src=\"cid:");
-            lstValids.Add("src='cid:");
             // The stream is rewound before the raw copy and again before parsing, because reading
             // it for the debug text leaves the position at the end.
             stReturn.Seek(0, SeekOrigin.Begin);

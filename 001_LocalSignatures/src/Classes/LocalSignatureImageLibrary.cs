@@ -31,7 +31,7 @@ namespace LocalSignatures.Classes
                     if(!Settings.IsExchangeServer())
                         new System.Threading.Thread(delegate ()
                         {
-                            LocalSignatureImageLibrary.AddImageAsyc(strHash, strImgBase64);
+                            LocalSignatureImageLibrary.AddImageAsync(strHash, strImgBase64);
 
                         }).Start();
                 }
@@ -47,7 +47,7 @@ namespace LocalSignatures.Classes
         /// <summary>
         /// Runs on a background thread, so failures are only logged and the caller never sees them.
         /// </summary>
-        public static void AddImageAsyc(string strHash, string strData)
+        public static void AddImageAsync(string strHash, string strData)
         {
             SqlConnection oConn = null;
             try
@@ -64,7 +64,7 @@ namespace LocalSignatures.Classes
             }
             catch (Exception oEx)
             {
-                m_log.Fatal("AddImageAsyc(:" + oEx.Message);
+                m_log.Fatal("AddImageAsync(:" + oEx.Message);
                 m_log.Error(oEx.StackTrace.ToString());
             }
             finally

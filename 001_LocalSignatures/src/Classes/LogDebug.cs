@@ -42,10 +42,10 @@ namespace LocalSignatures.Classes
         }
 
         /// <summary>
-        /// Uploads the raw payload as a text blob named tenant\message\date\source.txt in the
+        /// Uploads the raw payload as a text blob named tenant\sender\date\source.txt in the
         /// "debugfile" container. Failures are only logged, so a dump never interrupts the caller.
         /// </summary>
-        public static void DumpRawDebugToFile(string strJSON, string strTennant, string strMessageID, string strSource)
+        public static void DumpRawDebugToFile(string strJSON, string strTennant, string strFrom, string strSource)
         {
             try
             {
@@ -57,11 +57,11 @@ namespace LocalSignatures.Classes
                 // than "2024-03-05".
                 String strDate = year + "-" + month + "-" + day;
 
-                var dump = Settings.DumpRegexConnectionString();
+                var strConn = Settings.DumpRegexConnectionString();
 
                 // An empty connection string from Settings makes Parse throw, which lands in the
                 // catch below.
-                CloudStorageAccount account = CloudStorageAccount.Parse(dump);
+                CloudStorageAccount account = CloudStorageAccount.Parse(strConn);
 
                 var blobClient = account.CreateCloudBlobClient();
 
@@ -72,8 +72,8 @@ namespace LocalSignatures.Classes
                 m_log.Debug("RAW Content dumping:Source=" + strSource);
 
                 // Each part goes into the blob name unescaped, so a separator inside the tenant or
-                // message ID adds extra path levels.
-                string strPath = strTennant + "\\" + strMessageID + "\\" + strDate + "\\" + strSource + ".txt";
+                // sender adds extra path levels.
+                string strPath = strTennant + "\\" + strFrom + "\\" + strDate + "\\" + strSource + ".txt";
                 CloudBlob blob = objContainer.GetBlockBlobReference(strPath);
                 blob.UploadText(strJSON);
                 m_log.Info("Writing log file:" + strPath);

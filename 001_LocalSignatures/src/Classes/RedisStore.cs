@@ -26,7 +26,7 @@ namespace LocalSignatures.Classes
         /// logged and ignored, and any other value is taken as a tenant ID to reload from the Redis
         /// connection it arrived on.
         /// </summary>
-        private static void DoSubscribeHandled(string strRedConnection, string strData)
+        private static void DoSubscribeHandled(string strRedisConnection, string strData)
         {
             switch (strData)
             {
@@ -53,7 +53,7 @@ namespace LocalSignatures.Classes
                     return;
 
                 default:
-                    SignatureCache.GetSignatureCache().RefreshTenant(strRedConnection, strData);
+                    SignatureCache.GetSignatureCache().RefreshTenant(strRedisConnection, strData);
                     return;
             }
         }
@@ -62,11 +62,11 @@ namespace LocalSignatures.Classes
         /// Catches everything so a failed refresh cannot escape into the Redis subscription
         /// callback.
         /// </summary>
-        private static void DoSubscribe(string strRedConnection, string strData)
+        private static void DoSubscribe(string strRedisConnection, string strData)
         {
             try
             {
-                DoSubscribeHandled(strRedConnection, strData);
+                DoSubscribeHandled(strRedisConnection, strData);
             }
             catch (Exception ex)
             {
@@ -101,7 +101,7 @@ namespace LocalSignatures.Classes
             }
         }
 
-        public static void DoUnscubscibe()
+        public static void DoUnsubscribe()
         {
             foreach (var objEntry in m_lstSub)
             {

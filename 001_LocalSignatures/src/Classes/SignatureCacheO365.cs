@@ -53,11 +53,10 @@ namespace LocalSignatures.Classes
 
             // The parallel bodies only set the shared bError flag to true; no body ever clears it,
             // so the unsynchronised writes cannot lose a failure.
-            var tasks = Parallel.ForEach(m_objTenantList, objTenant =>
+            Parallel.ForEach(m_objTenantList, objTenant =>
             {
                 var objTennantRedis = RedisStore.GetConnection(objTenant.Redis);
                 var objDomainCache = objTennantRedis.GetDatabase(0);
-                var objUserCache = objTennantRedis.GetDatabase(1);
 
                 m_log.Info("LoadConfigurationList:--Loading Tenant:" + objTenant.TenantID);
               
@@ -349,16 +348,14 @@ namespace LocalSignatures.Classes
         {
             SignatureConfigurationListItem objNEWSignatureConfigListItem;
 
-            SignatureConfigurationList lstCustomers = m_objSigConfigList;
-
             m_log.Info("RefreshTenant:--Loading Single Tenant:" + strTenant);
 
             using (log4net.ThreadContext.Stacks["TennantID"].Push(strTenant))
             {
      
-                LocalSignatureCustomers objNewTenant = GetLocalCustomerConfiguration(strRedisConnection,strTenant);
+                LocalSignatureCustomers objTenant = GetLocalCustomerConfiguration(strRedisConnection,strTenant);
 
-                if (objNewTenant == null)
+                if (objTenant == null)
                 {
                     m_log.Error("RefreshTenant: Invalid Customer:" + strTenant + ":" + RedisStore.GetConnectionNice (strRedisConnection));
                     return;
@@ -366,7 +363,7 @@ namespace LocalSignatures.Classes
 
                 if (m_objSigConfigList.IsTenantInCache(strTenant) == true)
                 {
-                    var objTennantRedis = RedisStore.GetConnection(objNewTenant.Redis);
+                    var objTennantRedis = RedisStore.GetConnection(objTenant.Redis);
                     var objDomainCache = objTennantRedis.GetDatabase(0);
                     var objUserCache = objTennantRedis.GetDatabase(1);
 
@@ -382,7 +379,7 @@ namespace LocalSignatures.Classes
 
                     m_log.Info("RefreshTenant:Tenant:" + strTenant + ":" + objNEWSignatureConfigListItem.GraphClientType.ToString() + ":" + objNEWSignatureConfigListItem.DomainUser + ":" + objNEWSignatureConfigListItem.DomainKey.Substring(0, 4) + "....");
 
-                    if (lstCustomers.UpdateTenantCache(objNEWSignatureConfigListItem) == true)
+                    if (m_objSigConfigList.UpdateTenantCache(objNEWSignatureConfigListItem) == true)
                     {
                         m_log.Info("RefreshTenant:--Updated Single Tenant:" + strTenant);
                     }

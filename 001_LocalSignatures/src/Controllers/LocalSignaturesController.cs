@@ -36,7 +36,6 @@
                 response = (HttpWebResponse)request.GetResponse();
                 m_log.Debug("GetJSONRequest-Got Request:");
 
-                string strDebug = response.ToString();
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
                     m_log.Warn("GetJSONRequest request returned following error code:" + response.StatusCode.ToString());
@@ -131,7 +130,6 @@
                 string strTestToken = Settings.GetTestToken();
                 if (strTestToken == "" || strAuthToken != strTestToken)
                 {
-                    var handler = new JwtSecurityTokenHandler();
                     JwtSecurityToken token = new JwtSecurityToken(strAuthToken);
 
                     strURL = "https://outlook.office365.com/api/v2.0/me";
@@ -189,8 +187,8 @@
                     try
                     {
                         LocalSignatureCustomers objCustomer;
-                        ISignatureCache l = Classes.SignatureCache.GetSignatureCache();
-                        objCustomer = l.GetLocalSignatureCustomerObject(strFrom);
+                        ISignatureCache objCache = Classes.SignatureCache.GetSignatureCache();
+                        objCustomer = objCache.GetLocalSignatureCustomerObject(strFrom);
                         
                         if (objCustomer == null)
                         {
@@ -201,7 +199,7 @@
                         }
 
                         SignatureConfigurationListItem oCacheItem = null;
-                        oCacheItem = l.GetCustomerCacheWithDomain(objCustomer);
+                        oCacheItem = objCache.GetCustomerCacheWithDomain(objCustomer);
 
                         if (oCacheItem == null)
                         {
@@ -332,8 +330,8 @@
                     try
                     {
                         LocalSignatureCustomers objCustomer;
-                        ISignatureCache l = Classes.SignatureCache.GetSignatureCache();
-                        objCustomer = l.GetLocalSignatureCustomerObject(from);
+                        ISignatureCache objCache = Classes.SignatureCache.GetSignatureCache();
+                        objCustomer = objCache.GetLocalSignatureCustomerObject(from);
                         if (objCustomer == null)
                         {
                             m_log.Error("generatesignature:Invalid from:" + from);
@@ -352,7 +350,7 @@
                         }
 
                         SignatureConfigurationListItem oCacheItem = null;
-                        oCacheItem = l.GetCustomerCacheWithDomain(objCustomer);
+                        oCacheItem = objCache.GetCustomerCacheWithDomain(objCustomer);
                         if (oCacheItem == null)
                         {
                             status = LOCALSIGNATURE_STATUS.STATUS_NOTAUTHORISED;
@@ -423,10 +421,10 @@
         [OutputCache(VaryByParam = "*", Duration = 0, NoStore = true)]
         public ActionResult Images(string id)
         {
-            byte[] base64EncodedBytes = null;
+            byte[] bytImage = null;
             try
             {
-                base64EncodedBytes = System.Convert.FromBase64String(LocalSignatureImageLibrary.GetImageData(id));
+                bytImage = System.Convert.FromBase64String(LocalSignatureImageLibrary.GetImageData(id));
             }
             catch (Exception ex)
             {
@@ -435,17 +433,17 @@
                 return HttpNotFound();
             }
 
-            return File(base64EncodedBytes, "image/png");
+            return File(bytImage, "image/png");
         }
 
         [AllowAnonymous]
         [OutputCache(VaryByParam = "*", Duration = 0, NoStore = true)]
         public ActionResult ImagesEx(int iCustID, string strHash)
         {
-            byte[] base64EncodedBytes = null;
+            byte[] bytImage = null;
             try
             {
-                base64EncodedBytes = System.Convert.FromBase64String(LocalSignatureImageLibrary.GetImageData (strHash));
+                bytImage = System.Convert.FromBase64String(LocalSignatureImageLibrary.GetImageData (strHash));
             }
             catch (Exception ex)
             {
@@ -454,7 +452,7 @@
                 return HttpNotFound();
             }
 
-            return File(base64EncodedBytes, "image/png");
+            return File(bytImage, "image/png");
         }
     }
 }

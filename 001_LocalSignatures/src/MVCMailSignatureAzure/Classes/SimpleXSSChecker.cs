@@ -52,22 +52,22 @@ namespace MVCMailSignatureAzure.Classes
 		/// Same check, but it applies to the strings in the list themselves rather than to form
 		/// values.
 		/// </summary>
-		public bool CheckAllFieldsWithExcludeL(List<String> rLIST, List<String> lstExclude)
+		public bool CheckAllFieldsWithExcludeL(List<String> lstValues, List<String> lstExclude)
 		{
 			bool bReturn = true;
 
 			String strPattern = @"^[\w .\[\]{}()_@\/-]+$";
 
-			foreach (var key in rLIST)
+			foreach (var strValue in lstValues)
 			{
-				if (lstExclude.Contains(key) == false)
+				if (lstExclude.Contains(strValue) == false)
 				{
 					if (
-						(key != "") &&
-							(Regex.IsMatch(key, strPattern) == false)
+						(strValue != "") &&
+							(Regex.IsMatch(strValue, strPattern) == false)
 					   )
 					{
-						m_lstLastError.Add("Potentially dangerous code detected:" + key);
+						m_lstLastError.Add("Potentially dangerous code detected:" + strValue);
 
 						bReturn = false;
 					}
