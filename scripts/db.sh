@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Starts MariaDB (the stand-in for SQL Server) on 127.0.0.1:3306 if it is not running, then
 # (re)creates the two databases, the user, and loads the schema and sample data:
-#   selsario_config   configuration database of the engine (Exchange mode): 002_SELSARIO/sql
-#   selsario_central  central database of the web app (multi-tenant mode): 001_LocalSignatures/sql
+#   selsario_config   configuration database of the engine (Exchange mode): SELSARIO.MailSignature/sql
+#   selsario_central  central database of the web app (multi-tenant mode): LocalSignatures/sql
 #   user selsario / password selsario-dev, from 127.0.0.1 and localhost
 # Connection strings (MySqlConnector syntax, used by the SqlClient stand-in):
 #   Server=127.0.0.1;Port=3306;Database=selsario_central;User ID=selsario;Password=selsario-dev
@@ -59,10 +59,10 @@ GRANT ALL PRIVILEGES ON selsario_central.* TO '$DB_USER'@'127.0.0.1', '$DB_USER'
 FLUSH PRIVILEGES;
 SQLEOF
 
-$SQL selsario_config < "$ROOT/002_SELSARIO/sql/config_schema.sql"
-$SQL selsario_config < "$ROOT/002_SELSARIO/sql/config_sample.sql"
-$SQL selsario_central < "$ROOT/001_LocalSignatures/sql/central_schema.sql"
-$SQL selsario_central < "$ROOT/001_LocalSignatures/sql/central_sample.sql"
+$SQL selsario_config < "$ROOT/SELSARIO.MailSignature/sql/config_schema.sql"
+$SQL selsario_config < "$ROOT/SELSARIO.MailSignature/sql/config_sample.sql"
+$SQL selsario_central < "$ROOT/LocalSignatures/sql/central_schema.sql"
+$SQL selsario_central < "$ROOT/LocalSignatures/sql/central_sample.sql"
 
 mariadb --protocol=tcp -h 127.0.0.1 -P 3306 -u "$DB_USER" -p"$DB_PASSWORD" selsario_central -e "select count(*) from signaturecustomers" >/dev/null
 echo "db.sh: MariaDB on 127.0.0.1:3306, databases selsario_config and selsario_central loaded (user $DB_USER)"

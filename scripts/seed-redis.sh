@@ -1,5 +1,5 @@
 #!/bin/bash
-# Seeds the Redis keys of each sample tenant of the web app from 001_LocalSignatures/data/<tenant>/:
+# Seeds the Redis keys of each sample tenant of the web app from LocalSignatures/data/<tenant>/:
 #   domains.txt            -> db 0 DOMAINS-<tenant>   (comma list of the tenant's mail domains)
 #   jsoncache.json         -> db 0 JSONCACHE-<tenant> (the tenant's configuration, gzip JSON as
 #                             StackExchangeRedisExtensions.JSONGetCompressed reads it)
@@ -7,7 +7,7 @@
 #                             user-cache mode tenants only)
 # The sample tenants' Redis (SMTPDeployment.RedisConnection in the sample database) is 127.0.0.1:6379.
 set -e
-cd "$(dirname "$0")/../001_LocalSignatures/data"
+cd "$(dirname "$0")/../LocalSignatures/data"
 R="redis-cli -h 127.0.0.1 -p 6379"
 for dir in */; do
 	tenant=${dir%/}

@@ -1,5 +1,5 @@
 #!/bin/bash
-# The README's start command for the web app (001_LocalSignatures):
+# The README's start command for the web app (LocalSignatures):
 #   bash scripts/start.sh        installs what is missing, builds the app, starts the services
 #                                (scripts/services.sh), seeds each sample tenant's Redis keys
 #                                (scripts/seed-redis.sh), serves the app with Debian's mono-fastcgi-server4
@@ -7,13 +7,13 @@
 #   bash scripts/start.sh stop   unloads the app first (so MvcApplication.Application_End runs), then stops
 #                                the FastCGI server and nginx.
 # Environment: WEB_PORT (default 8480; FastCGI listens on WEB_PORT+1000), WEB_SITE (the site folder,
-# default 001_LocalSignatures), WEB_NO_BUILD=1 (skip install, build, services and seeding).
+# default LocalSignatures), WEB_NO_BUILD=1 (skip install, build, services and seeding).
 # Run files and logs: /tmp/localsignatures-<port>/ (fastcgi.log holds the app's log).
 set -e
 cd "$(dirname "$0")/.."
 PORT=${WEB_PORT:-8480}
 FCGI_PORT=$((PORT + 1000))
-SITE=$(cd "${WEB_SITE:-001_LocalSignatures}" && pwd)
+SITE=$(cd "${WEB_SITE:-LocalSignatures}" && pwd)
 RUN=/tmp/localsignatures-$PORT
 URL=http://127.0.0.1:$PORT/
 
@@ -51,7 +51,7 @@ fi
 
 if [ "$WEB_NO_BUILD" != "1" ]; then
 	bash scripts/install.sh
-	dotnet build 001_LocalSignatures/LocalSignatures.csproj -nologo -v q
+	dotnet build LocalSignatures/LocalSignatures.csproj -nologo -v q
 	bash scripts/services.sh
 	bash scripts/seed-redis.sh
 fi

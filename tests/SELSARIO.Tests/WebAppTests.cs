@@ -15,7 +15,7 @@ using Xunit;
 
 namespace SELSARIO.Tests
 {
-	// The web app (001_LocalSignatures) over HTTP, started as the README starts it (scripts/start.sh:
+	// The web app (LocalSignatures) over HTTP, started as the README starts it (scripts/start.sh:
 	// mono-fastcgi-server4 behind nginx on 127.0.0.1, sample tenants seeded in Redis). If it is not up at
 	// WEB_PORT (default 8480) the fixture starts it and stops it at the end. Runs apart from the other
 	// tests, since the start reloads the sample database and Redis keys.
@@ -229,7 +229,7 @@ namespace SELSARIO.Tests
 			Match m = Regex.Match(strSig, "src='(" + Regex.Escape(m_app.Url) + "LocalSignatures/ImagesEx/1/([^']+))'");
 			Assert.True(m.Success, strSig);
 			// The logo stored with the signature in the tenant's configuration.
-			string strJson = File.ReadAllText(Path.Combine(m_app.Root, "001_LocalSignatures", "data", "contoso.onmicrosoft.com", "jsoncache.json"));
+			string strJson = File.ReadAllText(Path.Combine(m_app.Root, "LocalSignatures", "data", "contoso.onmicrosoft.com", "jsoncache.json"));
 			byte[] bPng = (byte[])JObject.Parse(strJson).SelectTokens("$..m_lstImages[0].m_bRawData").First();
 			Assert.Equal(bPng, GetBytes(m.Groups[1].Value));
 			Assert.Equal(bPng, GetBytes(m_app.Url + "LocalSignatures/Images/" + m.Groups[2].Value));
@@ -290,7 +290,7 @@ namespace SELSARIO.Tests
 			{
 				m_main = main;
 				string strSite = Path.Combine(Path.GetTempPath(), "localsignatures-site-" + iPort);
-				string strSrc = Path.Combine(main.Root, "001_LocalSignatures");
+				string strSrc = Path.Combine(main.Root, "LocalSignatures");
 				if (Directory.Exists(strSite)) Directory.Delete(strSite, true);
 				foreach (string strFile in Directory.GetFiles(strSrc, "*", SearchOption.AllDirectories))
 				{
