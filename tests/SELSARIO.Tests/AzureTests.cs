@@ -14,7 +14,7 @@ using Xunit;
 
 namespace SELSARIO.Tests
 {
-	// The Azure jobs through the stand-ins in stubs/Azure: settings, debug dumps (blob files), sent-item export (queue files).
+	// The Azure parts through the stand-ins in stubs/Azure: settings, debug dumps (blob files), sent-item export (queue files).
 	// The appSettings under test are in this project's app.config, as an application's would be.
 	public class AzureTests
 	{
