@@ -18,7 +18,7 @@ RUN=/tmp/localsignatures-$PORT
 URL=http://127.0.0.1:$PORT/
 
 # alive fastcgi|nginx: the process recorded in <run folder>/<name>.pid is still that server.
-alive() { [ -f "$RUN/$1.pid" ] && grep -qa "$1" "/proc/$(cat "$RUN/$1.pid")/cmdline" 2>/dev/null; }
+alive() { [ -f "$RUN/$1.pid" ] && grep -qa "$1" "/proc/$(cat "$RUN/$1.pid" 2>/dev/null)/cmdline" 2>/dev/null; }
 
 stop_pid() {
 	alive "$1" && kill "-$2" "$(cat "$RUN/$1.pid" 2>/dev/null)" 2>/dev/null || true
